@@ -1,0 +1,45 @@
+using System;
+
+namespace dalviNo.Events
+{
+    /// <summary>
+    /// Identifies which toolbar feature raised an event; None is the zero default.
+    /// </summary>
+    [Serializable]
+    public enum ToolBarSender : byte
+    {
+        None,
+        ScreenShare,
+        CameraBack,
+        ToolBar
+    }
+
+    /// <summary>
+    /// Requested toolbar step; None is the zero default.
+    /// </summary>
+    [Serializable]
+    public enum ToolBarAction : byte
+    {
+        None,
+        Start,
+        Cleanup
+    }
+
+    /// <summary>
+    /// Outcome reported for a toolbar action; None means no result yet. Values are ordinal, so keep
+    /// the order stable.
+    /// </summary>
+    [Serializable]
+    public enum ToolBarResult : byte
+    { 
+        None,
+        Success,
+        Started,
+        Aborted,
+        TimedOut,
+        Failed,
+        WindowLost,
+        ConnectionLost,
+        CaptureFailed
+    }
+}

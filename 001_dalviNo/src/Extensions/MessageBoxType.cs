@@ -1,0 +1,14 @@
+namespace dalviNo.Extensions
+{
+    /// <summary>
+    /// Selects the icon and style of a message box; TextOnly shows no icon.
+    /// </summary>
+    public enum MessageBoxType
+    {
+        TextOnly,
+        Info,
+        Question,
+        Warning,
+        Error
+    }
+}

@@ -1,0 +1,12 @@
+namespace dalviNo.Models.ScreenSharing
+{
+    /// <summary>
+    /// The image shown in place of live content.
+    /// </summary>
+    public enum StillImages
+    {
+        Default,
+        LorviRio,
+        WaitingForContent
+    }
+}

@@ -1,0 +1,10 @@
+namespace dalviNo.Services
+{
+    public enum ReconnectDeviceResult
+    {
+        OK,
+        Canceled,
+        Failed,
+        Undefined = -1
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace dalviNo.Views
+{
+    public partial class TitleBarView : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML layout; this view has no code-behind logic.
+        /// </summary>
+        public TitleBarView()
+        {
+            InitializeComponent();
+        }
+    }
+}

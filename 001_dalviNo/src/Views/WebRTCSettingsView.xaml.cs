@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace dalviNo.Views;
+
+public partial class WebRTCSettingsView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML layout; this view has no code-behind logic.
+    /// </summary>
+    public WebRTCSettingsView()
+    {
+        InitializeComponent();
+    }
+}
