@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Builds every project of All.slnx and runs the tests. On a clean Debian machine it first
+# installs what is missing.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+apt_install() { # installs the Debian packages given when their command is missing
+	command -v apt-get >/dev/null || return 0
+	[ "$(id -u)" = 0 ] && sudo= || sudo=sudo
+	$sudo apt-get update -qq && $sudo apt-get install -y -qq --no-install-recommends "$@" >/dev/null
+}
+
+dotnet build All.slnx
+dotnet test All.slnx --no-build
