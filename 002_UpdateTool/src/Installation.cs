@@ -21,6 +21,14 @@ namespace UpdateTool
 		/// </summary>
 		Unknown,
 		x86,
-		x64
+		x64,
+		WIN32 = x86,
+		WIN64 = x64
+	}
+
+	public enum FileItemType
+	{
+		Standalone,
+		MSI
 	}
 }

@@ -644,7 +644,7 @@ public class ChangesViewModel : BindableBase
 
         // loop through all files
         // of MSI or of EXE installation
-        foreach (var item in PreChecks.UpdateDownloads.Where(entry => entry.Type == (isMSIInstallation ? FileType.Msi : FileType.Exe)))
+        foreach (var item in PreChecks.UpdateDownloads.Where(entry => entry.Type == (isMSIInstallation ? FileItemType.MSI : FileItemType.Standalone)))
             try
             {
                 var thisLength = (int)FileDownloader.GetRemoteFileLength(item.Url);

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 using MahApps.Metro.Controls;
+using UpdateTool.ViewModels;
 
 namespace UpdateTool.Views
 {
@@ -14,6 +15,9 @@ namespace UpdateTool.Views
         public ChangesView()
         {
             InitializeComponent();
+            // the changes go into the document once it is shown; closing the window ends the tool
+            Loaded += (_, _) => ((ChangesViewModel)DataContext).FlowDocumentLoadedCommand.Execute(RichTextBox.Document);
+            Closing += (_, _) => ((ChangesViewModel)DataContext).ClosingCommand.Execute(null);
         }
         private void MetroWindow_MouseDown(object sender, MouseButtonEventArgs e)
         {
