@@ -10,5 +10,11 @@ apt_install() { # installs the Debian packages given when their command is missi
 	$sudo apt-get update -qq && $sudo apt-get install -y -qq --no-install-recommends "$@" >/dev/null
 }
 
+# DevCon (net48) runs under Mono on the SetupAPI stand-in, a C library built here with gcc.
+command -v mono >/dev/null || apt_install mono-runtime libmono-system4.0-cil
+command -v gcc >/dev/null || apt_install gcc libc6-dev
+mkdir -p stubs/SetupAPI/bin
+gcc -shared -fPIC -O2 -o stubs/SetupAPI/bin/libsetupapi.so stubs/SetupAPI/setupapi.c
+
 dotnet build All.slnx
 dotnet test All.slnx --no-build

@@ -221,8 +221,8 @@ namespace DevCon
                 // the driver update finds a device matching hwID.
                 if (!UpdateDriverForPlugAndPlayDevices(
                            IntPtr.Zero,
-                           encoding.GetBytes(hwID),
-                           encoding.GetBytes(inf),
+                           encoding.GetBytes(hwID + "\0"),
+                           encoding.GetBytes(inf + "\0"),
                            FLAG_FORCE,
                            ref rebootRequired))
                 {
@@ -256,8 +256,8 @@ namespace DevCon
                 // fall through to a fresh install.
                 return UpdateDriverForPlugAndPlayDevices(
                    IntPtr.Zero,
-                   encoding.GetBytes(hwID),
-                   encoding.GetBytes(inf),
+                   encoding.GetBytes(hwID + "\0"),
+                   encoding.GetBytes(inf + "\0"),
                    FLAG_FORCE,
                    ref rebootRequired);
             }
