@@ -1014,6 +1014,12 @@ namespace dalviNo.Properties {
             }
         }
         
+        public static string files_section_headline {
+            get {
+                return ResourceManager.GetString("files_section_headline", resourceCulture);
+            }
+        }
+        
         public static string home__connect__connect_button {
             get {
                 return ResourceManager.GetString("home__connect__connect_button", resourceCulture);
