@@ -68,13 +68,31 @@ public static class PreChecks
     }
 
     /// <summary>
-    /// True when another instance of this tool runs (e.g. the one that restarted this one elevated). It is asked
-    /// before the config file is read, so it goes by the tool's own process name.
+    /// True when a program of the application's folder (the base directory) runs, other than this process. It is
+    /// asked before the config file is read, so it goes by the folder, not by the executable's name.
     /// </summary>
     public static bool IsApplicationRunning()
     {
+        var baseDir = string.IsNullOrEmpty(BaseProgramDirectory) ? AppDomain.CurrentDomain.BaseDirectory : BaseProgramDirectory;
+        baseDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(baseDir));
         using var current = Process.GetCurrentProcess();
-        return Process.GetProcessesByName(current.ProcessName).Any(p => p.Id != current.Id);
+        foreach (var process in Process.GetProcesses())
+        {
+            try
+            {
+                if (process.Id != current.Id && string.Equals(Path.GetDirectoryName(process.MainModule?.FileName), baseDir, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            catch (Exception)
+            {
+                // processes of other users or with higher rights can't be read
+            }
+            finally
+            {
+                process.Dispose();
+            }
+        }
+        return false;
     }
 
     /// <summary>
