@@ -10,5 +10,9 @@ apt_install() { # installs the Debian packages given when their command is missi
 	$sudo apt-get update -qq && $sudo apt-get install -y -qq --no-install-recommends "$@" >/dev/null
 }
 
+# FFmpeg 7.1 for DraviZo, built once into a cache outside the checkout
+export -f apt_install
+bash 003_DraviZo/build-ffmpeg.sh
+
 dotnet build All.slnx
 dotnet test All.slnx --no-build
