@@ -10,8 +10,8 @@ arch=$(uname -m | sed 's/x86_64/x64/; s/aarch64/arm64/')
 cache=${DRAVIZO_FFMPEG_CACHE:-${XDG_CACHE_HOME:-$HOME/.cache}/dravizo-ffmpeg-7.1/$arch}
 [ -e "$cache/libavcodec.so.61" ] && exit 0
 
-command -v dpkg-source >/dev/null && command -v gcc >/dev/null && command -v make >/dev/null &&
-	{ [ "$arch" != x64 ] || command -v nasm >/dev/null; } || apt_install build-essential nasm
+# The compiler, make and dpkg-source; this also refreshes the package lists read below.
+apt_install build-essential nasm
 
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
