@@ -12,6 +12,8 @@ public static partial class AdvApi32
 	{
 		TRACE_LEVEL_NONE = 0,
 		TRACE_LEVEL_CRITICAL = 1,
+		/// <summary>Older name of TRACE_LEVEL_CRITICAL in evntrace.h</summary>
+		TRACE_LEVEL_FATAL = 1,
 		TRACE_LEVEL_ERROR = 2,
 		TRACE_LEVEL_WARNING = 3,
 		TRACE_LEVEL_INFORMATION = 4,
