@@ -1,6 +1,7 @@
 using System.Drawing;
 
 using dalviNo.Models.RallaRen;
+using dalviNo.Models.RallaRen.WindowTypes;
 
 namespace dalviNo.Helper {
 	/// <summary>

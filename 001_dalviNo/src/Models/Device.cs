@@ -1,4 +1,10 @@
+using System.Net;
 using System.Text.Json.Serialization;
+using System.Windows;
+using Prism.Mvvm;
+using dalviNo.Interfaces;
+using dalviNo.Models.Communication;
+using dalviNo.Models.RallaRen;
 using Color = System.Windows.Media.Color;
 using Colors = System.Windows.Media.Colors;
 
@@ -111,5 +117,190 @@ namespace dalviNo.Models
 
         Unknown = 255
 
+    }
+
+    /// <summary>
+    /// A room device as discovery found it, with its connection and command set. Views bind to it,
+    /// so every state a view shows raises PropertyChanged.
+    /// </summary>
+    public class Device : BindableBase
+    {
+        // Firmware versions are compared as strings (CompareTo), as the rest of the app does.
+        private const string FW_SSL = "v1.10";              // below: no WSS, every command fails
+        private const string FW_WINDOWS3 = "v1.52j";        // generic meetings, windows3 list
+        private const string FW_MEETING_URL = "v1.66";      // meeting URLs share natively
+
+        private string m_serialNumber;
+        private string m_typeString;
+        private string m_description;
+        private PowerState m_powerState = PowerState.Unknown;
+        private ScreenSaverState m_screenSaverState;
+        private PasswordType m_passwordType;
+        private bool m_isLoginRequired, m_isComposerMode, m_isUSBMode, m_isConnecting, m_isSelected;
+        private bool m_streamingEnabled, m_rtspEnabled, m_withinRequiredBTSignalRange;
+        private Visibility m_beaconDetected = Visibility.Collapsed;
+        private double? m_filteredDistance;
+
+        /// <summary>
+        /// An empty device: a placeholder for the list skeleton, or the target of CopyData.
+        /// </summary>
+        public Device()
+        {
+        }
+
+        /// <summary>
+        /// A device found at address, reached through the local interfaceAddress. A name given by
+        /// the device is shown in place of the description.
+        /// </summary>
+        public Device(string serialNumber, string firmwareVersion, string typeString, string name, string description,
+                      IPAddress address, IPAddress interfaceAddress, ICommands? commands = null)
+        {
+            m_serialNumber = serialNumber;
+            FirmwareVersion = firmwareVersion;
+            TypeString = typeString;
+            Description = string.IsNullOrEmpty(name) ? description : name;
+            Address = address;
+            InterfaceAddress = interfaceAddress;
+            FoundDevice = true;
+            Commands = commands ?? new Commands();
+            Connection = new Communicator(this);
+        }
+
+        #region Identity
+
+        public ICommunicator Connection { get; set; }
+        public ICommands Commands { get; private set; }
+
+        public IPAddress Address { get; set; }
+        public IPAddress InterfaceAddress { get; set; }
+        /// <summary>
+        /// The address discovery asked at when the device answered from another one.
+        /// </summary>
+        public IPAddress ManualDeviceDiscoveryAddress { get; set; }
+
+        /// <summary>
+        /// The access token is stored under the serial number, so its credential name follows it.
+        /// </summary>
+        public string SerialNumber
+        {
+            get => m_serialNumber;
+            set { m_serialNumber = value; Connection?.GenerateAccessTokenCredentialName(); }
+        }
+        public string FirmwareVersion { get; set; }
+        public string TypeString
+        {
+            get => m_typeString;
+            set
+            {
+                m_typeString = value;
+                DevType = Enum.TryParse((value ?? string.Empty).Replace('-', '_'), true, out DeviceType type) ? type : DeviceType.UNKNOWN;
+            }
+        }
+        public DeviceType DevType { get; private set; } = DeviceType.UNKNOWN;
+        public string Description { get => m_description; set => SetProperty(ref m_description, value); }
+        public string DescriptionForSort => Description?.ToLowerInvariant() ?? string.Empty;
+        public bool UseSSL { get; set; }
+
+        #endregion
+
+        #region State
+
+        public bool FoundDevice { get; set; }
+        public DateTime LastSeen_ConnectionCheck { get; set; }
+        public DateTime LastSeen_DeviceDiscovery { get; set; }
+        public PowerState PowerState
+        {
+            get => m_powerState;
+            set { SetProperty(ref m_powerState, value); RaisePropertyChanged(nameof(IsAvailableForActions)); }
+        }
+        public ScreenSaverState ScreenSaverState
+        {
+            get => m_screenSaverState;
+            set { SetProperty(ref m_screenSaverState, value); RaisePropertyChanged(nameof(IsAvailableForActions)); }
+        }
+        /// <summary>
+        /// A device can be opened while it is on and its screen is not off.
+        /// </summary>
+        public bool IsAvailableForActions => PowerState == PowerState.On && ScreenSaverState is not (ScreenSaverState.ScreenOff or ScreenSaverState.Unknown);
+        public PasswordType PasswordType { get => m_passwordType; set => SetProperty(ref m_passwordType, value); }
+        public bool IsLoginRequired { get => m_isLoginRequired; set => SetProperty(ref m_isLoginRequired, value); }
+        public bool IsComposerMode { get => m_isComposerMode; set => SetProperty(ref m_isComposerMode, value); }
+        public bool IsUSBMode { get => m_isUSBMode; set => SetProperty(ref m_isUSBMode, value); }
+        public bool IsConnecting { get => m_isConnecting; set => SetProperty(ref m_isConnecting, value); }
+        public bool IsSelected { get => m_isSelected; set => SetProperty(ref m_isSelected, value); }
+        public bool StreamingEnabled { get => m_streamingEnabled; set => SetProperty(ref m_streamingEnabled, value); }
+        public bool RTSPEnabled { get => m_rtspEnabled; set => SetProperty(ref m_rtspEnabled, value); }
+        public Visibility BeaconDetected { get => m_beaconDetected; set => SetProperty(ref m_beaconDetected, value); }
+        public double? FilteredDistance { get => m_filteredDistance; set => SetProperty(ref m_filteredDistance, value); }
+        public bool WithinRequiredBTSignalRange { get => m_withinRequiredBTSignalRange; set => SetProperty(ref m_withinRequiredBTSignalRange, value); }
+        public string BTDeviceDiscoveryLog { get; set; }
+        public DateTime MeetingStartTime { get; set; }
+        public string TeamsMeetingTitle { get; set; }
+
+        #endregion
+
+        #region Capabilities
+
+        /// <summary>
+        /// The Melnotro models (CB/CP families) speak the Prot2 protocol over WebSocket.
+        /// </summary>
+        public bool IsMelnotro => DevType is (>= DeviceType.CB1 and <= DeviceType.CVB) or (>= DeviceType.CBB_ROCK5T and <= DeviceType.CBC_WVCORE);
+        public bool SupportsAuthentication => FirmwareAtLeast(FW_SSL);
+        public bool Supports4K => IsMelnotro;
+        public bool SupportsStreaming => IsMelnotro;
+        public bool SupportsViewerMode => IsMelnotro;
+        public bool SupportsTouchEvents => IsMelnotro;
+        public bool SupportsvCast => IsMelnotro;
+        public bool SupportsSimpleWindowsBasic => IsMelnotro;
+        public bool SupportsvCastPIN => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsGenericMeetings => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsGenericMeetingsAndAuthentication => SupportsGenericMeetings && SupportsAuthentication;
+        public bool SupportsOnlyLegacyMeetingWolkflow => IsMelnotro && !SupportsGenericMeetings;
+        public bool SupportsNativeScreenShare => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsComposerMode => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsCameraBack => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsWaitingRoom => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsZoomSpeakerGalleryView => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsvMeeting => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsBYODEndlessWindowMode => FirmwareAtLeast(FW_MEETING_URL);
+        public bool RequiresPollingOfAppRecordingState => FirmwareAtLeast(FW_MEETING_URL);
+
+        private bool FirmwareAtLeast(string version) => IsMelnotro && FirmwareVersion != null && FirmwareVersion.CompareTo(version) >= 0;
+
+        #endregion
+
+        /// <summary>
+        /// Takes over every value of other, including its connection and command set.
+        /// </summary>
+        public void CopyData(Device other)
+        {
+            Commands = other.Commands;
+            Connection = other.Connection;
+            Address = other.Address;
+            InterfaceAddress = other.InterfaceAddress;
+            ManualDeviceDiscoveryAddress = other.ManualDeviceDiscoveryAddress;
+            m_serialNumber = other.SerialNumber;
+            FirmwareVersion = other.FirmwareVersion;
+            TypeString = other.TypeString;
+            Description = other.Description;
+            UseSSL = other.UseSSL;
+            FoundDevice = other.FoundDevice;
+            LastSeen_ConnectionCheck = other.LastSeen_ConnectionCheck;
+            LastSeen_DeviceDiscovery = other.LastSeen_DeviceDiscovery;
+            PowerState = other.PowerState;
+            ScreenSaverState = other.ScreenSaverState;
+            PasswordType = other.PasswordType;
+            IsLoginRequired = other.IsLoginRequired;
+            IsComposerMode = other.IsComposerMode;
+            IsUSBMode = other.IsUSBMode;
+            StreamingEnabled = other.StreamingEnabled;
+            RTSPEnabled = other.RTSPEnabled;
+            BeaconDetected = other.BeaconDetected;
+            FilteredDistance = other.FilteredDistance;
+            WithinRequiredBTSignalRange = other.WithinRequiredBTSignalRange;
+            BTDeviceDiscoveryLog = other.BTDeviceDiscoveryLog;
+            MeetingStartTime = other.MeetingStartTime;
+            TeamsMeetingTitle = other.TeamsMeetingTitle;
+        }
     }
 }

@@ -1,3 +1,5 @@
+using dalviNo.Models.RallaRen.WindowTypes;
+
 namespace dalviNo.Models.RallaRen {
 
 	/// <summary>

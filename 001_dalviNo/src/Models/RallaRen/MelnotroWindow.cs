@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using dalviNo.Models.RallaRen.WindowTypes;
 
 namespace dalviNo.Models.RallaRen
 {
