@@ -21,7 +21,12 @@ namespace dalviNo.Events
         ConnectionLost,
         ConnectionError,
         RoomDisplayOpened,
-        RoomDisplayClosed
+        RoomDisplayClosed,
+        CameraConnected = Started,
+        ConnectionTimedOut = StartTimedOut,
+        DisconnectedByError = ConnectionLost,
+        ShowRoomDisplay = RoomDisplayOpened,
+        HideRoomDisplay = RoomDisplayClosed
     }
 
     /// <summary>
@@ -31,6 +36,7 @@ namespace dalviNo.Events
     public enum ScreenShareError : byte
     {
         CaptureFailed,
+        Capture = CaptureFailed,
         WindowLost,
         ConnectionLost
     }

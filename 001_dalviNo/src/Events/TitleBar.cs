@@ -17,6 +17,7 @@ namespace dalviNo.Events
     [Serializable]
     public enum TitleBarAction : byte
     {
-        Clicked
+        Clicked,
+        Triggered = Clicked
     }
 }

@@ -11,7 +11,8 @@ namespace dalviNo.Events
         None,
         ScreenShare,
         CameraBack,
-        ToolBar
+        ToolBar,
+        FactoryReset = ToolBar      // the toolbar's own cleanup notice
     }
 
     /// <summary>
@@ -22,7 +23,11 @@ namespace dalviNo.Events
     {
         None,
         Start,
-        Cleanup
+        Cleanup,
+        Close,
+        Prepare = Start,
+        CleanUp = Cleanup,
+        Invalid = Close
     }
 
     /// <summary>
@@ -40,6 +45,8 @@ namespace dalviNo.Events
         Failed,
         WindowLost,
         ConnectionLost,
-        CaptureFailed
+        CaptureFailed,
+        Start = Started,
+        StartTimedOut = TimedOut
     }
 }

@@ -9,6 +9,8 @@ namespace dalviNo.Extensions
         Info,
         Question,
         Warning,
-        Error
+        Error,
+        Information = Info,
+        CustomData = TextOnly       // the caller brings its own buttons
     }
 }

@@ -2,6 +2,7 @@ using System;
 using dalviNo.Models.RallaRen;
 using dalviNo.Models.Communication;
 using Device = dalviNo.Models.Device;
+using WindowTypes = dalviNo.Models.RallaRen.WindowTypes;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using Konscious.Security.Cryptography;
@@ -9,7 +10,6 @@ using Vanara.PInvoke;
 using System.IO;
 using System.Text.Json.Nodes;
 using System.Collections.ObjectModel;
-using dalviNo.UserControls;
 using dalviNo.Models;
 using DirectN;
 

@@ -125,9 +125,13 @@ namespace dalviNo.Models
     /// </summary>
     public class Device : BindableBase
     {
-        // Firmware versions are compared as strings (CompareTo), as the rest of the app does.
+        // Firmware versions are compared as strings (CompareTo), as the rest of the app does. The
+        // values are the minimum versions Commands names for the commands each capability gates.
         private const string FW_SSL = "v1.10";              // below: no WSS, every command fails
-        private const string FW_WINDOWS3 = "v1.52j";        // generic meetings, windows3 list
+        private const string FW_VIEWER = "v1.35";           // 0xCCAD viewer support
+        private const string FW_VMEETING = "v1.49";         // 0xCCD7/0xCCCB vMeeting
+        private const string FW_SIMPLE_WINDOWS = "v1.52";   // 0xCD73 simple windows basic
+        private const string FW_MEETINGS = "v1.54";         // 0xCD4B/0xCD49 status, 0xCD5F, 0xCD71/0xCD72
         private const string FW_MEETING_URL = "v1.66";      // meeting URLs share natively
 
         private string m_serialNumber;
@@ -248,22 +252,22 @@ namespace dalviNo.Models
         public bool SupportsAuthentication => FirmwareAtLeast(FW_SSL);
         public bool Supports4K => IsMelnotro;
         public bool SupportsStreaming => IsMelnotro;
-        public bool SupportsViewerMode => IsMelnotro;
         public bool SupportsTouchEvents => IsMelnotro;
         public bool SupportsvCast => IsMelnotro;
-        public bool SupportsSimpleWindowsBasic => IsMelnotro;
-        public bool SupportsvCastPIN => FirmwareAtLeast(FW_WINDOWS3);
-        public bool SupportsGenericMeetings => FirmwareAtLeast(FW_WINDOWS3);
+        public bool RequiresPollingOfAppRecordingState => IsMelnotro;
+        public bool SupportsViewerMode => FirmwareAtLeast(FW_VIEWER);
+        public bool SupportsvCastPIN => FirmwareAtLeast(FW_VIEWER);
+        public bool SupportsvMeeting => FirmwareAtLeast(FW_VMEETING);
+        public bool SupportsSimpleWindowsBasic => FirmwareAtLeast(FW_SIMPLE_WINDOWS);
+        public bool SupportsGenericMeetings => FirmwareAtLeast(FW_MEETINGS);
         public bool SupportsGenericMeetingsAndAuthentication => SupportsGenericMeetings && SupportsAuthentication;
         public bool SupportsOnlyLegacyMeetingWolkflow => IsMelnotro && !SupportsGenericMeetings;
-        public bool SupportsNativeScreenShare => FirmwareAtLeast(FW_WINDOWS3);
-        public bool SupportsComposerMode => FirmwareAtLeast(FW_WINDOWS3);
-        public bool SupportsCameraBack => FirmwareAtLeast(FW_WINDOWS3);
-        public bool SupportsWaitingRoom => FirmwareAtLeast(FW_WINDOWS3);
-        public bool SupportsZoomSpeakerGalleryView => FirmwareAtLeast(FW_WINDOWS3);
-        public bool SupportsvMeeting => FirmwareAtLeast(FW_WINDOWS3);
+        public bool SupportsNativeScreenShare => FirmwareAtLeast(FW_MEETINGS);
+        public bool SupportsComposerMode => FirmwareAtLeast(FW_MEETINGS);
+        public bool SupportsCameraBack => FirmwareAtLeast(FW_MEETINGS);
+        public bool SupportsWaitingRoom => FirmwareAtLeast(FW_MEETINGS);
+        public bool SupportsZoomSpeakerGalleryView => FirmwareAtLeast(FW_MEETINGS);
         public bool SupportsBYODEndlessWindowMode => FirmwareAtLeast(FW_MEETING_URL);
-        public bool RequiresPollingOfAppRecordingState => FirmwareAtLeast(FW_MEETING_URL);
 
         private bool FirmwareAtLeast(string version) => IsMelnotro && FirmwareVersion != null && FirmwareVersion.CompareTo(version) >= 0;
 

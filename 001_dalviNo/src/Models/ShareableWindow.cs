@@ -4,7 +4,7 @@ using Prism.Mvvm;
 using dalviNo.Models.RallaRen;
 using dalviNo.Models.RallaRen.WindowTypes;
 
-namespace dalviNo.Models
+namespace dalviNo.Models.Meetings
 {
     /// <summary>
     /// A window that can be offered for sharing, with bindable preview and state for the UI.

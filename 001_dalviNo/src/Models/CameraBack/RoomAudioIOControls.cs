@@ -158,6 +158,13 @@ namespace dalviNo.Models.CameraBack
         }
 
         /// <summary>
+        /// The response of the requests the driver answers without data.
+        /// </summary>
+        public struct EmptyResponse
+        {
+        }
+
+        /// <summary>
         /// Unmanaged memory is freed even when the callback throws, so the pointer must not be kept
         /// past the callback.
         /// </summary>

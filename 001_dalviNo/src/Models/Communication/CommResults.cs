@@ -8,6 +8,9 @@ public enum CommResults : int
     /// Zero is success and every error is negative, so callers can test result &lt; 0.
     /// </summary>
     NoError = 0,
+    OK = NoError,
+    Ok = NoError,
+    Success = NoError,
     Err_Connection = -1,
     Err_Application = -2,
     Err_Protocol = -3,

@@ -17,7 +17,6 @@ using dalviNo.Helper;
 using dalviNo.Models.CredentialManager;
 using dalviNo.Models.RallaRen;
 using dalviNo.Properties;
-using Windows.System;
 
 namespace dalviNo.Models.Communication
 {
@@ -1469,6 +1468,15 @@ namespace dalviNo.Models.Communication
         }
 
         /// <summary>
+        /// Logs in the device through the login dialog when showLoginDialog is set
+        /// </summary>
+        /// <returns><c>true</c> when logged in</returns>
+        public bool Login(bool showLoginDialog)
+        {
+            return showLoginDialog && Login() == CommResults.NoError && LoggedIn;
+        }
+
+        /// <summary>
         /// Logs in the device (this issues a dialog box requesting the login of the device)
         /// </summary>
         /// <returns></returns>
@@ -1478,7 +1486,7 @@ namespace dalviNo.Models.Communication
 
             LoggedIn = false;
 
-            m_dialogService?.ShowLogin(m_device, animated: false,
+            m_dialogService?.ShowLogin(m_device, isvCastPINLogin: false,
                 new Action<Prism.Services.Dialogs.IDialogResult>((dlgResult) =>
                 {
                     LoggedIn = (dlgResult.Result == Prism.Services.Dialogs.ButtonResult.OK);

@@ -45,6 +45,17 @@ public class KeyMapBase
     }
 
     /// <summary>
+    /// Adds a run of letter keys on consecutive scan codes, each with its capital on Shift.
+    /// </summary>
+    protected void AddLetters(ushort firstScanCode, string letters)
+    {
+        for (int i = 0; i < letters.Length; i++)
+        {
+            Add((ushort)(firstScanCode + i), letters[i].ToString(), char.ToUpperInvariant(letters[i]).ToString());
+        }
+    }
+
+    /// <summary>
     /// The layout code wins over the culture name, so mixed language and keyboard combinations get
     /// the map that matches the physical keys. US English is the fallback.
     /// </summary>

@@ -7,5 +7,8 @@ public enum OAuthCommStatus
     OK,
     Unauthorized,
     CommunicationFailed,
-    Failed
+    Failed,
+    Success = OK,
+    NotAuthenticated = Unauthorized,
+    AuthExpired = Unauthorized
 }

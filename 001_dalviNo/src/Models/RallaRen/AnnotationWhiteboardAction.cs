@@ -15,6 +15,7 @@ public enum AnnotationWhiteboardAction : byte
     Snapshot,
     ConnectWithDefaultNickname,
     DisconnectMe,
+    DisconnectUser = DisconnectMe,
     DisconnectAll,
     PauseAnnotation = 0x0b,
 }

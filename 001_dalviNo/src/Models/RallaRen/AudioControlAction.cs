@@ -11,6 +11,7 @@ public enum AudioControlAction : byte
     Rewind,
     FullPath,
     Seek,
+    SetProgressValue = Seek,
     LoopOff,
     LoopOn,
     LoopToggle

@@ -6,6 +6,7 @@ namespace dalviNo.Models.RallaRen;
 public enum BrowserControlAction : byte
 {
     Url = 0x00,
+    Navigate = Url,
     Reload = 0x01,
     Stop = 0x02,
     ZoomIn = 0x03,

@@ -18,4 +18,14 @@ public enum InputEventAction : byte
     TouchMotion = 6,            // for touch screens
     TouchUp = 7,                // for touch screens
     TouchCancel = 8,            // for touch screens
+
+    /// <summary>
+    /// The names the window handlers and input events use for the same wire values: a key goes
+    /// down (and is held) with KeyHit, a mouse event is an absolute pointer event.
+    /// </summary>
+    KeyPress = KeyHit,
+    Press = KeyHit,
+    Memory = KeyHit,
+    Release = KeyRelease,
+    Mouse = PointerAbsolute,
 }

@@ -42,6 +42,7 @@ namespace dalviNo.Models.RallaRen
         Rewind = 0x04,
         FullPath = 0x05,
         Seek = 0x06,
+        SetProgressValue = Seek,
         LoopOff = 0x07,
         LoopOn = 0x08,
         LoopToggle = 0x09

@@ -7,6 +7,8 @@ namespace dalviNo.Models.ScreenSharing
     {
         Default,
         LorviRio,
-        WaitingForContent
+        WaitingForContent,
+        None = Default,
+        DesktopScreenShareOn = WaitingForContent
     }
 }

@@ -3,6 +3,7 @@ namespace dalviNo.Models.RallaRen.WindowTypes
     public enum WindowType : byte
     {
         None = 0x00,
+        Unused = None,
         Visualizer = 0x01,
         HDMI = 0x02,
         Browser = 0x03,

@@ -1,0 +1,103 @@
+using System;
+using System.Windows.Input;
+using NLog;
+using dalviNo.Common.Threading;
+using dalviNo.Interfaces;
+using dalviNo.Models.Communication;
+
+namespace dalviNo.Models
+{
+    /// <summary>
+    /// Runs a view's update function every interval on a SynchronousTimer, so runs never overlap.
+    /// When the update throws, or after maxCycles runs (0 runs endless), the polling ends by
+    /// itself: it stops, calls the owner's cleanup function and executes the result command with
+    /// Err_Application or OK.
+    /// </summary>
+    public class Polling : IPolling
+    {
+        private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
+
+        private readonly string m_logSource;
+        private readonly Action m_cleanupFct;
+        private readonly Device m_device;
+        private readonly ICommand m_okResultAction;
+        private readonly Action m_NoErrNoOkResultAction;
+        private readonly TimeSpan m_interval;
+        private readonly int m_maxCycles;
+        private readonly object m_lockObj = new object();
+
+        private SynchronousTimer m_timer;
+        private int m_cycles;
+
+        /// <param name="m_fct">The owner's start function (it calls Start)</param>
+        /// <param name="m_cleanupFct">The owner's stop function, called when the polling ends by itself</param>
+        /// <param name="m_okResultAction">Executed with the CommResults the polling ended with; may be null</param>
+        /// <param name="m_NoErrNoOkResultAction">The update function run on every cycle</param>
+        public Polling(string m_logSource, Action m_fct, Action m_cleanupFct, Device m_device, ICommand m_okResultAction,
+                       Action m_NoErrNoOkResultAction, TimeSpan m_interval, int m_maxCycles = 0)
+        {
+            this.m_logSource = m_logSource;
+            this.m_cleanupFct = m_cleanupFct;
+            this.m_device = m_device;
+            this.m_okResultAction = m_okResultAction;
+            this.m_NoErrNoOkResultAction = m_NoErrNoOkResultAction;
+            this.m_interval = m_interval;
+            this.m_maxCycles = m_maxCycles;
+        }
+
+        public bool IsEnabled => m_timer?.IsEnabled ?? false;
+
+        /// <summary>
+        /// dueTimeMs 0 runs the first cycle at once; null waits one interval. A running polling is
+        /// restarted and counts its cycles anew.
+        /// </summary>
+        public void Start(int? dueTimeMs = null)
+        {
+            lock (m_lockObj)
+            {
+                m_timer?.Stop();
+                m_cycles = 0;
+                m_timer = new SynchronousTimer(Cycle, m_interval);
+                m_timer.Start(dueTimeMs);
+            }
+        }
+
+        public void Stop()
+        {
+            lock (m_lockObj)
+            {
+                m_timer?.Stop();
+                m_timer = null;
+            }
+        }
+
+        private void Cycle()
+        {
+            try
+            {
+                m_NoErrNoOkResultAction?.Invoke();
+            }
+            catch (Exception ex)
+            {
+                m_logger.Error(ex, $"{m_logSource}.Polling{(m_device != null ? $"({m_device.Address})" : string.Empty)}: Update failed -> Stop");
+                End(CommResults.Err_Application);
+                return;
+            }
+
+            if (m_maxCycles > 0 && ++m_cycles >= m_maxCycles)
+            {
+                End(CommResults.OK);
+            }
+        }
+
+        private void End(CommResults result)
+        {
+            Stop();
+            m_cleanupFct?.Invoke();
+            if (m_okResultAction != null && m_okResultAction.CanExecute(result))
+            {
+                m_okResultAction.Execute(result);
+            }
+        }
+    }
+}
