@@ -28,7 +28,7 @@ namespace dalviNo.Interfaces
         /// <summary>
         /// The cancel token lets a caller stop a reachability check that is slow to answer.
         /// </summary>
-        bool IsDeviceAvailable(Device device, CancellationToken cancelToken);
+        bool IsDeviceAvailable(Device device, CancellationToken cancelToken = default);
         bool PauseDeviceDiscovery();
         bool ResumeDeviceDiscovery();
         bool StopDeviceDiscovery();

@@ -151,10 +151,7 @@ namespace dalviNo.Services
                 // Disconnect existing screen share session
                 if (m_screenShareService.IsRunning)
                 {
-                    // The call is not awaited. The static-image share can start before this
-                    // disconnect has finished, and StartScreenShareWithStaticImage fails if
-                    // IsRunning is still true.
-                    _ = m_screenShareService.DisconnectAndCleanup(keptOpen: false);
+                    m_screenShareService.DisconnectAndCleanup(isForStream2: false);
                 }
 
                 // Start screen share with a 'Waiting for content' image
@@ -189,7 +186,7 @@ namespace dalviNo.Services
                 if (startSessionResult == CameraBackResult.Success)
                 {
                     // Open 'Switch Source' dialog to start camera back -> Screen share
-                    _ = m_dialogService.ShowShareContent(m_device, false, true, (dlgResult) =>
+                    m_dialogService.ShowShareContent(m_device, false, true, (dlgResult) =>
                     {
                         // Check the 'Switch Source' dialog result
                         if (dlgResult.Result != ButtonResult.OK && dlgResult.Parameters != null && dlgResult.Parameters.Count > 0)
@@ -219,7 +216,7 @@ namespace dalviNo.Services
                         if (m_isCameraBackSessionStarting)
                         {
                             // Open 'Connecting Room Audio & Video' window
-                            _ = m_dialogService.ShowWaitingDialog((IWaitingWindowEvent)m_eventAggregator.GetEvent<CameraBackEvent>(), string.Empty, Properties.Resources.dialog__connecting_room_audio_video__msg);
+                            m_dialogService.ShowWaitingDialog((IWaitingWindowEvent)m_eventAggregator.GetEvent<CameraBackEvent>(), string.Empty, Properties.Resources.dialog__connecting_room_audio_video__msg);
                         }
                         return;
                     });
@@ -280,7 +277,7 @@ namespace dalviNo.Services
                     Dispatcher?.Invoke(() =>
                     {
                         // Close the Melnotro window (if not closed, the screen share cannot be started)
-                        _ = m_dialogService.ShowCloseMelnotroWindow(m_device, false, (dlgResult) =>
+                        m_dialogService.ShowCloseMelnotroWindow(m_device, false, (dlgResult) =>
                         {
                             if (dlgResult.Result == ButtonResult.OK)
                             {
@@ -393,7 +390,7 @@ namespace dalviNo.Services
             m_device = device;
 
             // Open 'Switch Source' dialog to start camera back -> Screen share
-            _ = m_dialogService.ShowShareContent(m_device, false, false, (dlgResult) =>
+            m_dialogService.ShowShareContent(m_device, false, false, (dlgResult) =>
             {
                 // Check IDialogResult
 
@@ -443,7 +440,7 @@ namespace dalviNo.Services
             m_screenShareService.StopPollingTeamsContent();
 
             // Disconnect the screen share
-            _ = m_screenShareService.DisconnectAndCleanup(keptOpen: false);
+            m_screenShareService.DisconnectAndCleanup(isForStream2: false);
         }
 
         /// <summary>
@@ -460,9 +457,9 @@ namespace dalviNo.Services
             {
                 m_screenShareService.StopPollingTeamsContent();
 
-                // keptOpen: true drops only the stream, leaving the camera back session and the
-                // tool bar in place.
-                _ = m_screenShareService.DisconnectAndCleanup(keptOpen: true);
+                // Drops only the second stream (the shared Teams content), leaving the camera back
+                // session, its main stream and the tool bar in place.
+                m_screenShareService.DisconnectAndCleanup(isForStream2: true);
             }
         }
 
@@ -471,7 +468,7 @@ namespace dalviNo.Services
         /// </summary>
         public void TogglePause()
         {
-            _ = m_screenShareService.TogglePause();
+            m_screenShareService.TogglePause();
         }
 
         /// <summary>
@@ -497,7 +494,7 @@ namespace dalviNo.Services
                     else
                     {
                         // Disconnect the screen share without closing the tool bar
-                        _ = m_screenShareService.DisconnectAndCleanup(keptOpen: true);
+                        m_screenShareService.DisconnectAndCleanup(isForStream2: true);
                     }
                     break;
 

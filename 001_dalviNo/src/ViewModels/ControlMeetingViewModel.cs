@@ -452,7 +452,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 		// Clears the flag for the duration of this call so that the screenshare check is skipped
 		// meanwhile. It is restored before returning.
 		PollScreenShareState = false;
-		_ = m_dialogService?.ShowShareContent(m_device, true, dontAutomaticallyClose: false, new Action<IDialogResult>(dlgResult =>
+		m_dialogService?.ShowShareContent(m_device, true, isCameraBackActive: false, new Action<IDialogResult>(dlgResult =>
 		{
 			if (dlgResult.Result == Prism.Services.Dialogs.ButtonResult.OK)
 			{

@@ -7,6 +7,7 @@ using dalviNo.Models.Controls;
 using dalviNo.Services;
 using dalviNo.ViewParameters;
 using dalviNo.Common;
+using dalviNo.Extensions;
 using System.Collections.ObjectModel;
 using dalviNo.Properties;
 using System.Windows;

@@ -1478,7 +1478,7 @@ namespace dalviNo.Models.Communication
 
             LoggedIn = false;
 
-            m_dialogService?.ShowLogin(m_device, animated: false,
+            m_dialogService?.ShowLogin(m_device, isvCastPINLogin: false,
                 new Action<Prism.Services.Dialogs.IDialogResult>((dlgResult) =>
                 {
                     LoggedIn = (dlgResult.Result == Prism.Services.Dialogs.ButtonResult.OK);

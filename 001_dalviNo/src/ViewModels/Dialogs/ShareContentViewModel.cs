@@ -143,7 +143,7 @@ namespace dalviNo.ViewModels.Dialogs
             // m_resumeScreenShareOnClose records this so CloseDialog can undo the pause.
             if (m_screenShareService.IsRunning && !m_screenShareService.IsPaused)
             {
-                m_screenShareService.TogglePause(showDialogClosed: false);
+                m_screenShareService.TogglePause(isForStream2: false);
                 m_resumeScreenShareOnClose = true;
             }
         }
@@ -594,7 +594,7 @@ namespace dalviNo.ViewModels.Dialogs
                 // is not toggled.
                 if (m_screenShareService.IsPaused)
                 {
-                    m_screenShareService.TogglePause(showDialogClosed: false);
+                    m_screenShareService.TogglePause(isForStream2: false);
                 }
             }
 
