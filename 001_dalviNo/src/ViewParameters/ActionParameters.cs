@@ -1,3 +1,6 @@
+using System.Windows.Input;
+using dalviNo.Models;
+
 namespace dalviNo.ViewParameters
 {
     /// <summary>

@@ -1,3 +1,5 @@
+using System.Windows.Input;
+
 namespace dalviNo.ViewParameters
 {
     /// <summary>
@@ -5,6 +7,11 @@ namespace dalviNo.ViewParameters
     /// </summary>
     public class ClosableViewParameters
     {
+        /// <summary>
+        /// The navigation parameter key these parameters are passed under, the same for every view.
+        /// </summary>
+        public const string ParameterKey = Const.ViewParameterNameNoName;
+
         public ICommand? CloseCommand;
     }
 }

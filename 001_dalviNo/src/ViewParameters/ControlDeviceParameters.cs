@@ -1,3 +1,5 @@
+using dalviNo.Models;
+
 namespace dalviNo.ViewParameters
 {
     /// <summary>

@@ -1,3 +1,4 @@
+using dalviNo.Models;
 using dalviNo.Models.Meetings;
 
 namespace dalviNo.ViewParameters

@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+using System.Windows.Input;
 using dalviNo.Models.Controls;
 
 namespace dalviNo.ViewParameters
