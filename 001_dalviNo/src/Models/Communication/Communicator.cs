@@ -17,7 +17,6 @@ using dalviNo.Helper;
 using dalviNo.Models.CredentialManager;
 using dalviNo.Models.RallaRen;
 using dalviNo.Properties;
-using Windows.System;
 
 namespace dalviNo.Models.Communication
 {
@@ -1466,6 +1465,15 @@ namespace dalviNo.Models.Communication
 
             LoggedIn = true;
             return CommResults.NoError;
+        }
+
+        /// <summary>
+        /// Logs in the device through the login dialog when showLoginDialog is set
+        /// </summary>
+        /// <returns><c>true</c> when logged in</returns>
+        public bool Login(bool showLoginDialog)
+        {
+            return showLoginDialog && Login() == CommResults.NoError && LoggedIn;
         }
 
         /// <summary>
