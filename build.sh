@@ -16,5 +16,9 @@ command -v gcc >/dev/null || apt_install gcc libc6-dev
 mkdir -p stubs/SetupAPI/bin
 gcc -shared -fPIC -O2 -o stubs/SetupAPI/bin/libsetupapi.so stubs/SetupAPI/setupapi.c
 
+# FFmpeg 7.1 for DraviZo, built once into a cache outside the checkout
+export -f apt_install
+bash 003_DraviZo/build-ffmpeg.sh
+
 dotnet build All.slnx
 dotnet test All.slnx --no-build
