@@ -91,6 +91,8 @@ namespace dalviNo
 
             containerRegistry.RegisterSingleton<ITitleBarService, TitleBarService>();
             containerRegistry.RegisterSingleton<ICloseAppService, CloseAppService>();
+            containerRegistry.RegisterSingleton<IMainWindowSizeMonitoringService, MainWindowSizeMonitoringService>();
+            containerRegistry.RegisterSingleton<IPowerModeMonitoringService, PowerModeMonitoringService>();
             containerRegistry.RegisterSingleton<IDeviceListService, DeviceListService>();
             containerRegistry.RegisterSingleton<IMeetingService, MeetingService>();
             containerRegistry.RegisterSingleton<IToolBarService, ToolBarService>();

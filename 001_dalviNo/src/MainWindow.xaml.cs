@@ -5,6 +5,7 @@ using Prism.Services.Dialogs;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Interop;
 using dalviNo.Common;
 using dalviNo.Events;
 using dalviNo.Extensions;
@@ -21,6 +22,8 @@ namespace dalviNo
     {
         private readonly ICloseAppService m_closeAppService;
         private readonly ITitleBarService m_titleBarService;
+        private readonly IMainWindowSizeMonitoringService m_sizeMonitoringService;
+        private readonly IPowerModeMonitoringService m_powerModeMonitoringService;
 
         /// <summary>
         /// The title bar's right buttons. HomeViewModel takes search and add device out while a
@@ -40,12 +43,15 @@ namespace dalviNo
             set => MainWebViewHost.Content = value;
         }
 
-        public MainWindow(IEventAggregator eventAggregator, IDialogService dialogService, ICloseAppService closeAppService, ITitleBarService titleBarService)
+        public MainWindow(IEventAggregator eventAggregator, IDialogService dialogService, ICloseAppService closeAppService, ITitleBarService titleBarService,
+            IMainWindowSizeMonitoringService sizeMonitoringService, IPowerModeMonitoringService powerModeMonitoringService)
         {
             InitializeComponent();
 
             m_closeAppService = closeAppService;
             m_titleBarService = titleBarService;
+            m_sizeMonitoringService = sizeMonitoringService;
+            m_powerModeMonitoringService = powerModeMonitoringService;
 
             // HomeViewModel answers the search and add device buttons through TitleBarEvent.
             SearchButton = new LabelLabelItem
@@ -77,6 +83,27 @@ namespace dalviNo
         {
             m_closeAppService.EventArgs = e;
             e.Cancel = m_closeAppService.IsAppBusy;
+        }
+
+        /// <summary>
+        /// Windows sends its power broadcasts to this window's handle, which exists from here on.
+        /// </summary>
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            m_powerModeMonitoringService.Start(new WindowInteropHelper(this).Handle);
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            m_powerModeMonitoringService.Stop();
+            base.OnClosed(e);
+        }
+
+        private void MainWindow_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            m_sizeMonitoringService.CurrentWidth = ActualWidth;
+            m_sizeMonitoringService.CurrentHeight = ActualHeight;
         }
 
         private void MainWindow_StateChanged(object sender, EventArgs e)
