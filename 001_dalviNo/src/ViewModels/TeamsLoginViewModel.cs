@@ -15,6 +15,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.Text.Json.Nodes;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows;
 using System.Text.Json;
 using System.Web;

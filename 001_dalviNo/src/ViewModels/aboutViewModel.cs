@@ -1,4 +1,14 @@
+using NLog;
 using Notifications.Wpf.Core;
+using System.IO;
+using Prism.Commands;
+using Prism.Mvvm;
+using Prism.Regions;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Input;
 using Syroot.Windows.IO;
 using System.IO.Compression;
 using dalviNo.Properties;

@@ -1,3 +1,10 @@
+using Notifications.Wpf.Core;
+using Prism.Mvvm;
+using Prism.Regions;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Input;
+using dalviNo.Models;
 using dalviNo.ViewParameters;
 
 namespace dalviNo.ViewModels

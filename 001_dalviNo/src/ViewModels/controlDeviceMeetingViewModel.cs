@@ -1,3 +1,13 @@
+using Prism.Commands;
+using Prism.Regions;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Input;
+using dalviNo.Interfaces;
+using dalviNo.Models;
+using dalviNo.Models.Communication;
+using dalviNo.Models.Meetings;
+using dalviNo.Models.RallaRen.WindowTypes;
 using dalviNo.ViewParameters;
 
 namespace dalviNo.ViewModels
