@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using dalviNo.Extensions;
-using dalviNo.Models.RallaRen;
+using dalviNo.Models.RallaRen.WindowTypes;
 
 namespace dalviNo.Converters {
 
