@@ -6,8 +6,9 @@ namespace dalviNo.Helper
     public static class RegexHelper
     {
         // http(s) links in plain text or HTML: the link ends at white space, a quote or an angle
-        // bracket, so a link inside href="..." or <...> is found without its delimiters.
-        private static readonly Regex m_urlRegex = new Regex(@"https?://[^\s""'<>]+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        // bracket, so a link inside href="..." or <...> is found without its delimiters, and
+        // punctuation ending a sentence is not part of it.
+        private static readonly Regex m_urlRegex = new Regex(@"https?://[^\s""'<>]*[^\s""'<>.,;:!?]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
         /// True if the whole text matches the pattern; IPAddress accepts dotted IPv4 addresses
