@@ -530,7 +530,7 @@ namespace dalviNo.ViewModels
             var mainWindow = System.Windows.Application.Current;
             if (mainWindow is not null)
             {
-                mainWindow.MainWindow.SetWindowState();
+                mainWindow.MainWindow.SetWindowState(WindowState.Normal);
             }
         }
 
