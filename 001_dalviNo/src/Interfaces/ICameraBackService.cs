@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using dalviNo.Events;
-using dalviNo.UserControls;
 
 namespace dalviNo.Interfaces
 {

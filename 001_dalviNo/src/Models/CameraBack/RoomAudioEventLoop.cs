@@ -35,7 +35,7 @@ namespace dalviNo.Models.CameraBack
                 throw new Exception("Failed to create event");
             }
 
-            m_ioControls.SetNotificationEvent(m_eventHandle);
+            m_ioControls.SetNotificationEvent(m_eventHandle.DangerousGetHandle());
         }
 
         private CommonDataDesc ReadCommonData()

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Vanara.PInvoke;

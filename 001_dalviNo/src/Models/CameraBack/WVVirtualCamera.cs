@@ -1,4 +1,5 @@
 using DirectN;
+using DirectN.Extensions.Com;
 using NLog;
 using SIPSorcery.Net;
 using System;

@@ -1,4 +1,5 @@
 using DirectN;
+using DirectN.Extensions.Utilities;
 using NLog;
 using System;
 using System.ComponentModel;
@@ -46,13 +47,14 @@ namespace dalviNo.Models.CameraBack
             m_sinkStreamClient = new SinkStreamClient(m_sink, trackInfo, sinkStream);
 
             HRESULT hr;
+            using Pwstr friendlyName = new(Announcement.Label), sourceId = new("{C3C8B8B6-BC1C-4706-9213-40118500CA49}");
             hr = Functions.MFCreateVirtualCamera(
-                 __MIDL___MIDL_itf_mfvirtualcamera_0000_0000_0001.MFVirtualCameraType_SoftwareCameraSource,
-                 __MIDL___MIDL_itf_mfvirtualcamera_0000_0000_0002.MFVirtualCameraLifetime_Session,
-                 __MIDL___MIDL_itf_mfvirtualcamera_0000_0000_0003.MFVirtualCameraAccess_CurrentUser,
-                 Announcement.Label,
-                 "{C3C8B8B6-BC1C-4706-9213-40118500CA49}",
-                 null, 0, out IMFVirtualCamera pVirtualCamera);
+                 MFVirtualCameraType.MFVirtualCameraType_SoftwareCameraSource,
+                 MFVirtualCameraLifetime.MFVirtualCameraLifetime_Session,
+                 MFVirtualCameraAccess.MFVirtualCameraAccess_CurrentUser,
+                 friendlyName,
+                 sourceId,
+                 0, 0, out IMFVirtualCamera pVirtualCamera);
             // On failure the constructor returns without throwing and leaves the session
             // unconnected.
             if (hr.IsError)

@@ -1,4 +1,3 @@
-using dalviNo.Exceptions;
 using dalviNo.Models.Communication;
 
 namespace dalviNo.Models.Meetings;

@@ -1,7 +1,6 @@
 using NLog;
 using System;
 using System.Text;
-using dalviNo.Models.Wolf_Properties;
 
 namespace dalviNo.Models.RallaRen
 {
