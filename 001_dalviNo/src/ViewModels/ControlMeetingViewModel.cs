@@ -266,7 +266,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 					m_logger.Error(methodName + ": Failed to get app status (Error: " + Communicator.GetError(commResult) + ")");
 					// Closing goes through the UI dispatcher. When Application.Current is null,
 					// nothing is closed.
-					_ = Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new MeetingCloseInfo(commResult)));
+					Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new MeetingCloseInfo(commResult)));
 					return;
 				}
 
@@ -278,17 +278,17 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 				if (commResult != CommResults.NoError)
 				{
 					m_logger.Error(methodName + ": Failed to get windows (Error: " + Communicator.GetError(commResult) + ")");
-					_ = Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new MeetingCloseInfo(commResult)));
+					Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new MeetingCloseInfo(commResult)));
 					return;
 				}
 
 				m_meetingWindow = windows.Windows[m_windowId];
 				// Any of these conditions makes the window unusable for input scaling. commResult
 				// is NoError on this path.
-				if (m_meetingWindow is null || m_meetingWindow.WindowType is MelnotroWindowTypes.Unknown || m_meetingWindow.Width is 0 || m_meetingWindow.Height is 0)
+				if (m_meetingWindow is null || m_meetingWindow.WindowType is WindowType.None || m_meetingWindow.Width is 0 || m_meetingWindow.Height is 0)
 				{
 					m_logger.Info(methodName + ": Window is invalid -> Close view");
-					_ = Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new MeetingCloseInfo(commResult)));
+					Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new MeetingCloseInfo(commResult)));
 					return;
 				}
 				else
@@ -307,12 +307,13 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 
 			// Start session keep alive
 			m_polling = new(
-				pollName: nameof(ControlMeetingViewModel),
-				pollStartAction: StartPolling,
-				pollBreakAction: StopPolling,
-				pollDevice: m_device,
-				pollFailCommand: new DelegateCommand<object>((commResult) => CloseMeeting(new((CommResults)commResult))),
-				action: UpdateMelnotroWindowInfos);
+				nameof(ControlMeetingViewModel),
+				StartPolling,
+				StopPolling,
+				m_device,
+				new DelegateCommand<object>((commResult) => CloseMeeting(new((CommResults)commResult))),
+				UpdateMelnotroWindowInfos,
+				TimeSpan.FromSeconds(1));
 
 			StartPolling();
 		}
@@ -340,7 +341,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 		if (commResult != CommResults.NoError)
 		{
 			m_logger.Error(methodName + ": Failed to get meeting window (Error: " + Communicator.GetError(commResult) + ")");
-			_ = Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
+			Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
 			return;
 		}
 
@@ -357,12 +358,12 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 		PreviewWindow? previewWindow = null;
 		// The preview is always requested at 1920x1080 JPEG, whatever the window size.
 		commResult = m_device.Commands.GetPreviewWindow(
-			device: m_device,
-			width: 1920,
-			height: 1080,
+			dev: m_device,
+			preferredWidth: 1920,
+			preferredHeight: 1080,
 			pictureType: PictureType.Jpeg,
-			previewSource: PreviewSource.MeetingWindow,
-			window: ref previewWindow);
+			sourceType: PreviewSource.MeetingWindow,
+			result: ref previewWindow);
 
 		if (commResult != CommResults.NoError)
 		{
@@ -375,7 +376,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 			else
 			{
 				m_logger.Error(methodName + ": Failed to get preview window (Error: " + Communicator.GetError(commResult) + ")");
-				_ = Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
+				Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
 				return;
 			}
 		}
@@ -383,7 +384,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 		// The stored window is replaced only after the preview succeeded, so pointer calculations
 		// use the geometry of the latest good poll.
 		m_meetingWindow = m_device.IsComposerMode ? meetingContent : meetingWindow;
-		if (previewWindow.Image is not null && m_meetingWindow.WindowType is not MelnotroWindowTypes.Unknown)
+		if (previewWindow.Image is not null && m_meetingWindow.WindowType is not WindowType.None)
 		{
 			// The conversion and disposal run together on the UI thread, so the image is not
 			// disposed before it has been converted.
@@ -398,7 +399,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 		{
 			// A preview without an image, or an unknown window type, closes the meeting.
 			// commResult is NoError at this point.
-			_ = Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
+			Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
 		}
 
 		// Handle shared content only for melnotro meetings. (Composer doesn't have shared content)
@@ -412,7 +413,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 			if (commResult != CommResults.NoError)
 			{
 				m_logger.Error(methodName + ": Failed to get sceenshare window visibility state (Error: " + Communicator.GetError(commResult) + ")");
-				_ = Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
+				Application.Current?.Dispatcher.Invoke(() => CloseMeeting(new(commResult)));
 				return;
 			}
 			else
@@ -422,7 +423,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 				if (isScreenshareWindowVisible)
 				{
 					// The dialog and the close run on the UI thread.
-					_ = Application.Current?.Dispatcher.Invoke(() =>
+					Application.Current?.Dispatcher.Invoke(() =>
 					{
 						// The meeting is closed only when the dialog was not confirmed and it
 						// reported an error. A plain cancel keeps the meeting open.
@@ -607,11 +608,11 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 				// of 0 scrolls down or right.
 				if (args.Delta > 0)
 				{
-					_ = leftRight ? m_melnotroWindowHandler.ScrollLeft(position) : m_melnotroWindowHandler.ScrollUp(position);
+					if (leftRight) m_melnotroWindowHandler.ScrollLeft(position); else m_melnotroWindowHandler.ScrollUp(position);
 				}
 				else
 				{
-					_ = leftRight ? m_melnotroWindowHandler.ScrollRight(position) : m_melnotroWindowHandler.ScrollDown(position);
+					if (leftRight) m_melnotroWindowHandler.ScrollRight(position); else m_melnotroWindowHandler.ScrollDown(position);
 				}
 			}
 		}

@@ -66,13 +66,13 @@ namespace dalviNo.ViewModels
             {
                 m_closeMeetingCommand = parameters.CloseMeetingCommand;
                 m_polling = new Polling(
-                    messageContent: nameof(ControlDeviceMeetingViewModel),
-                    startPolling: StartPolling,
-                    stopPolling: StopPolling,
-                    device: Device,
-                    commResultCommand: new DelegateCommand<object>(commResult => CloseMeeting(new MeetingCloseInfo((CommResults)commResult, moderatorClosed: false))),
-                    callback: CheckIsMeetingActive,
-                    interval: new TimeSpan(hours: 0, minutes: 0, seconds: 1)
+                    nameof(ControlDeviceMeetingViewModel),
+                    StartPolling,
+                    StopPolling,
+                    Device,
+                    new DelegateCommand<object>(commResult => CloseMeeting(new MeetingCloseInfo((CommResults)commResult, closedByApp: false))),
+                    CheckIsMeetingActive,
+                    new TimeSpan(hours: 0, minutes: 0, seconds: 1)
                 );
                 StartPolling();
             }
@@ -100,7 +100,7 @@ namespace dalviNo.ViewModels
             {
                 m_logger.Error(nameof(ControlDeviceMeetingViewModel) + "." + nameof(CheckIsMeetingActive) + $": Failed to get windows (Error: {Communicator.GetError(result)})");
                 //If command failed close meeting
-                CloseMeeting(new MeetingCloseInfo(result, moderatorClosed: false));
+                CloseMeeting(new MeetingCloseInfo(result, closedByApp: false));
                 return;
             }
 
@@ -114,7 +114,7 @@ namespace dalviNo.ViewModels
             //If no meeting window is active anymore, the meeting ended
             if (m_checkMeetingEnded && meetingWindow == null)
             {
-                CloseMeeting(new MeetingCloseInfo(result, moderatorClosed: false));
+                CloseMeeting(new MeetingCloseInfo(result, closedByApp: false));
                 return;
             }
             // Reached only while the meeting is still considered active.
