@@ -25,7 +25,6 @@ using dalviNo.Interfaces;
 using dalviNo.Models;
 using dalviNo.Models.Communication;
 using dalviNo.Models.ScreenSharing;
-using dalviNo.Models.Settings;
 using dalviNo.Models.VirtualScreen;
 using dalviNo.Models.RallaRen;
 using dalviNo.Properties;
