@@ -17,7 +17,7 @@ using dalviNo.Models;
 using dalviNo.Models.Controls;
 using dalviNo.Models.Meetings;
 using dalviNo.Properties;
-using dalviNo.Views.TitleBar.Dialogs;
+using dalviNo.Views.Dialogs;
 
 namespace dalviNo.Extensions
 {

@@ -24,7 +24,6 @@ using dalviNo.Models.Controls;
 using dalviNo.Models.RallaRen;
 using dalviNo.Models.RallaRen.WindowTypes;
 using dalviNo.Properties;
-using dalviNo.View.Controls;
 
 namespace dalviNo.ViewModels;
 

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using dalviNo.Common;
 using dalviNo.Models;
 using dalviNo.Models.Meetings;
-using dalviNo.Models.Recordings;
 using dalviNo.Properties;
 
 namespace dalviNo.ViewModels.Dialogs
