@@ -91,7 +91,7 @@ public abstract class MelnotroWindowsViewModelBase(
             {
                 // A communication failure reported by the poller closes the dialog with that
                 // result.
-                m_polling = new("MelnotroWindowsViewModelBase", StartPolling, StopPolling, Device, new(commResult => Back((CommResults)commResult)), UpdatePreviewWindows, new(0, 0, 0, 0, 50), 0);
+                m_polling = new("MelnotroWindowsViewModelBase", StartPolling, StopPolling, Device, new DelegateCommand<object>(commResult => Back((CommResults)commResult)), UpdatePreviewWindows, new(0, 0, 0, 0, 50), 0);
                 StartPolling();
             }
         }
@@ -107,7 +107,7 @@ public abstract class MelnotroWindowsViewModelBase(
 
     #endregion
 
-    protected void Back(CommResults? commResult)
+    protected void Back(CommResults? commResult = null)
     {
         RaiseRequestClose(CreateRallaRenDialogResult(commResult));
     }

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using dalviNo.Enum;
 using dalviNo.Events;
 using dalviNo.Extensions;
 using dalviNo.Helper;
