@@ -11,7 +11,6 @@ using dalviNo.Events;
 using dalviNo.Extensions;
 using dalviNo.Interfaces;
 using dalviNo.Models.Controls;
-using dalviNo.Properties;
 
 namespace dalviNo
 {
@@ -57,19 +56,19 @@ namespace dalviNo
             SearchButton = new LabelLabelItem
             {
                 Icon = Icons.icon_v3_search,
-                Text = Resources.common__actions__search,
+                Text = Properties.Resources.common__actions__search,
                 ClickCommand = new DelegateCommand(() => eventAggregator.GetEvent<TitleBarEvent>().Publish(new TitleBarEventArgs(TitleBarSender.SearchButton, TitleBarAction.Clicked)))
             };
             AddDeviceButton = new LabelLabelItem
             {
                 Icon = Icons.icon_v3_plus,
-                Text = Resources.common__actions__add_device,
+                Text = Properties.Resources.common__actions__add_device,
                 ClickCommand = new DelegateCommand(() => eventAggregator.GetEvent<TitleBarEvent>().Publish(new TitleBarEventArgs(TitleBarSender.AddDeviceButton, TitleBarAction.Clicked)))
             };
             SettingsButton = new LabelLabelItem
             {
                 Icon = Icons.icon_v3_settings,
-                Text = Resources.common__titles__settings,
+                Text = Properties.Resources.common__titles__settings,
                 ClickCommand = new DelegateCommand(dialogService.ShowSettings)
             };
         }
