@@ -172,9 +172,9 @@ namespace dalviNo
         {
             string driverName = driver switch
             {
-                DrvInstaller.Driver.RoomAudio => Properties.Resources.driver_name__room_audio,
-                DrvInstaller.Driver.VirtualAudioDevice => Properties.Resources.driver_name__virtual_audio_device,
-                _ => Properties.Resources.driver_name__virtual_grapics_adapter,
+                DrvInstaller.Driver.RoomAudio => dalviNo.Properties.Resources.driver_name__room_audio,
+                DrvInstaller.Driver.VirtualAudioDevice => dalviNo.Properties.Resources.driver_name__virtual_audio_device,
+                _ => dalviNo.Properties.Resources.driver_name__virtual_grapics_adapter,
             };
             IDialogService dialogService = Container.Resolve<IDialogService>();
 
@@ -184,7 +184,7 @@ namespace dalviNo
                     if (t.Result != ReturnCodes.OK)
                     {
                         dialogService.ShowMsgBox(MessageBoxType.Warning, null,
-                            string.Format(Properties.Resources.dialog__driver_install__failed, driverName));
+                            string.Format(dalviNo.Properties.Resources.dialog__driver_install__failed, driverName));
                     }
                 });
         }

@@ -44,7 +44,8 @@ namespace dalviNo.Services {
                 StopSession();
                 StartEtwEvents();
 
-                m_session = new CameraBackSession(device);
+                // Two receive slots: the room's camera and the room display (HDMI).
+                m_session = new CameraBackSession(device, 2);
                 return CameraBackResult.Success;
             } catch (Exception e) {
                 m_logger.Error(e, "CameraBackService.CreateSession: Failed");
