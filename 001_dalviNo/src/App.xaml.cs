@@ -34,7 +34,10 @@ namespace dalviNo
         /// The user's folder of the app; NLog.config writes the dalviNo*.log files here.
         /// </summary>
         public static readonly string AppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorviRio GmbH", "vSolution App");
-        public static readonly string AppTmpPath = Path.Combine(AppDataPath, "Tmp");
+        /// <summary>
+        /// Browser profiles, recordings before they are moved, snapshots: in the user's temp folder.
+        /// </summary>
+        public static readonly string AppTmpPath = Path.Combine(Path.GetTempPath(), "LorviRio GmbH", "vSolution App");
         public static readonly string AppContentPath = Path.Combine(AppDataPath, "Content");
 
         /// <summary>
