@@ -158,20 +158,6 @@ namespace dalviNo.Extensions
 
         #endregion
 
-        #region Connecting To Device Dialog
-
-        /// <summary>
-        /// Connects to the device while a dialog shows the progress; the dialog hands the connected
-        /// device back in its "Device" result parameter.
-        /// </summary>
-        public static void ShowConnectingToDevice(this IDialogService dialogService, Device device, Action<IDialogResult> callback)
-        {
-            var dialogParameters = new DialogParameters { { "Device", device } };
-            ShowDialogOrToast(dialogService, "ConnectingToDeviceView", dialogParameters, callback);
-        }
-
-        #endregion
-
         #region Add Device Dialog
 
         public static void ShowAddDevice(this IDialogService dialogService, Action<IDialogResult> callback)
@@ -197,15 +183,6 @@ namespace dalviNo.Extensions
         {
             var dialogParameters = new DialogParameters { { "Device", device }, { "ShowMelnotroWindows", isSharedInMeeting }, { "IsCameraBackActive", isCameraBackActive } };
             ShowDialogOrToast(dialogService, nameof(ShareContentView), dialogParameters, callback);
-        }
-
-        /// <summary>
-        /// Shares a window into the running meeting: the share content dialog with the room
-        /// windows.
-        /// </summary>
-        public static void ShowShareMelnotroWindow(this IDialogService dialogService, Device device, Action<IDialogResult> callback)
-        {
-            dialogService.ShowShareContent(device, true, false, callback);
         }
 
         public static void ShowSelectSharedContent(this IDialogService dialogService, Device device, bool showCandidatesOnly, Action<IDialogResult> callback)

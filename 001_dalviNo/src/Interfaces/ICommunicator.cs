@@ -31,10 +31,6 @@ namespace dalviNo.Interfaces
         void GenerateAccessTokenCredentialName();
         CommResults LoginIfRequired();
         /// <summary>
-        /// Without showLoginDialog no dialog opens and the result is false.
-        /// </summary>
-        bool Login(bool showLoginDialog);
-        /// <summary>
         /// Results come back through out parameters, so callers must check the bool and commResult
         /// before reading reply.
         /// </summary>

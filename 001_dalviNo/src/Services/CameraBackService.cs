@@ -44,8 +44,10 @@ namespace dalviNo.Services {
                 StopSession();
                 StartEtwEvents();
 
-                // Two receive slots: the room's camera and the room display (HDMI).
-                m_session = new CameraBackSession(device, 2);
+                // One receive slot per stream the device may announce: the webcams (WebRTCSink
+                // numbers them 1 to 4) and the room display of each output (HDMI1, HDMI2). Slots
+                // left free get the device's logo; a stream without a free slot could not be shown.
+                m_session = new CameraBackSession(device, 4 + 2);
                 return CameraBackResult.Success;
             } catch (Exception e) {
                 m_logger.Error(e, "CameraBackService.CreateSession: Failed");

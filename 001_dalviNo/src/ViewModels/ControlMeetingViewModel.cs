@@ -248,7 +248,7 @@ public class ControlMeetingViewModel : BindableBase, INavigationAware, IRegionMe
 	/// <inheritdoc/>
 	public void OnNavigatedTo(NavigationContext navigationContext)
 	{
-		if (navigationContext.Parameters[nameof(MelnotroWindowControlParameters)] is MelnotroWindowControlParameters parameters)
+		if (navigationContext.Parameters[MelnotroWindowControlParameters.ParameterKey] is MelnotroWindowControlParameters parameters)
 		{
 			m_closeViewCommand = parameters.CloseCommand;
 			m_closeMeetingCommand = parameters.CloseMeetingCommand;

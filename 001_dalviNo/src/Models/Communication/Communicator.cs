@@ -1468,15 +1468,6 @@ namespace dalviNo.Models.Communication
         }
 
         /// <summary>
-        /// Logs in the device through the login dialog when showLoginDialog is set
-        /// </summary>
-        /// <returns><c>true</c> when logged in</returns>
-        public bool Login(bool showLoginDialog)
-        {
-            return showLoginDialog && Login() == CommResults.NoError && LoggedIn;
-        }
-
-        /// <summary>
         /// Logs in the device (this issues a dialog box requesting the login of the device)
         /// </summary>
         /// <returns></returns>

@@ -155,7 +155,7 @@ class VirtualScreenSource : BindableBase, ICaptureSource
 
         // Week of the year
         byte mfr_week = (byte)((DateTime.Now.DayOfYear / 7) + 1);
-        const short product = 192; // for virtual screens
+        const short product = 0x0100; // for virtual screens: Windows names the monitor WVI0100 (MANUFACTURER_ID)
         const short serial = 108;  // for virtual screens
 
         EDID edid = new EDID(mfr_week, (ushort)DateTime.Now.Year, product, serial);
