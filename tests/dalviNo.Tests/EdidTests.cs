@@ -8,7 +8,7 @@ public class EdidTests
 	/// <summary>The virtual screen's EDID as VirtualScreenSource builds it for 1080p60.</summary>
 	private static EDID Create1080p()
 	{
-		var edid = new EDID(23, 2024, 192, 108);
+		var edid = new EDID(23, 2024, 0x0100, 108);
 		edid.SetDetailedTimingDescriptor(1, 148500, 1920, 280, 1080, 45, 88, 44, 4, 5, 1920, 1080, 0, 0);
 		return edid;
 	}
@@ -20,8 +20,9 @@ public class EdidTests
 
 		Assert.Equal(128, data.Length);
 		Assert.Equal(new byte[] { 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00 }, data[..8]);
-		// "WVI" in 5-bit letters, product 192 and serial 108 little-endian, week 23, 2024 - 1990
-		Assert.Equal(new byte[] { 0x5E, 0xC9, 0xC0, 0x00, 108, 0, 0, 0, 23, 34, 1, 3 }, data[8..20]);
+		// "WVI" in 5-bit letters, product 0x0100 (Windows names the monitor WVI0100, the id the virtual
+		// screen is looked up by) and serial 108 little-endian, week 23, 2024 - 1990
+		Assert.Equal(new byte[] { 0x5E, 0xC9, 0x00, 0x01, 108, 0, 0, 0, 23, 34, 1, 3 }, data[8..20]);
 		Assert.Equal(0, data.Sum(b => b) % 256);
 	}
 

@@ -141,11 +141,11 @@ public class ToolBarViewModel : BindableBase
                 }
                 else
                 {
-                    // Pause and room-display buttons are mutually exclusive: pause only while
-                    // camera back is active, room display otherwise. A null service counts as not
-                    // active.
-                    PauseButtonVisibility = (m_toolBarService != null && m_toolBarService.IsCameraBackActive) ? Visibility.Visible : Visibility.Collapsed;
-                    RoomDisplayButtonVisibility = (m_toolBarService != null && m_toolBarService.IsCameraBackActive) ? Visibility.Collapsed : Visibility.Visible;
+                    // Pause and room-display buttons are mutually exclusive: the room display is
+                    // camera back's (its session shows it), pause is offered otherwise. A null
+                    // service counts as not active.
+                    PauseButtonVisibility = (m_toolBarService != null && m_toolBarService.IsCameraBackActive) ? Visibility.Collapsed : Visibility.Visible;
+                    RoomDisplayButtonVisibility = (m_toolBarService != null && m_toolBarService.IsCameraBackActive) ? Visibility.Visible : Visibility.Collapsed;
 
                     // The main window is minimized each time the toolbar becomes visible, so the
                     // two are not shown together. ClosingWindow restores it.
