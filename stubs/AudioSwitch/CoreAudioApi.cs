@@ -8,9 +8,7 @@ namespace AudioSwitch.CoreAudioApi;
 /// <summary>Direction of an audio endpoint (Windows' EDataFlow)</summary>
 public enum EDataFlow
 {
-	eRender,
-	eCapture,
-	eAll
+	eRender
 }
 
 /// <summary>An audio endpoint device</summary>

@@ -17,7 +17,7 @@ public static class Interaction
 	// Registered under another name than "Triggers", so XAML adds to the collection GetTriggers
 	// creates instead of setting the property.
 	private static readonly DependencyProperty TriggersProperty = DependencyProperty.RegisterAttached(
-		"ShadowTriggers", typeof(TriggerCollection), typeof(Interaction), new PropertyMetadata(null));
+		"TriggerList", typeof(TriggerCollection), typeof(Interaction), new PropertyMetadata(null));
 
 	/// <summary>The triggers of the element; each trigger added listens to the element's event.</summary>
 	public static TriggerCollection GetTriggers(DependencyObject obj)
@@ -50,7 +50,7 @@ public class TriggerCollection : FreezableCollection<EventTrigger>
 public class EventTrigger : Freezable
 {
 	private static readonly DependencyProperty ActionsProperty = DependencyProperty.Register(
-		"ShadowActions", typeof(FreezableCollection<InvokeCommandAction>), typeof(EventTrigger));
+		"ActionList", typeof(FreezableCollection<InvokeCommandAction>), typeof(EventTrigger));
 
 	private DependencyObject? m_associatedObject;
 	private string? m_eventName;

@@ -5,8 +5,6 @@ namespace SIPSorcery.Net;
 /// <summary>Payload protocol identifiers of WebRTC data channel messages (RFC 8831)</summary>
 public enum DataChannelPayloadProtocols : uint
 {
-	WebRTC_String = 51,
-	WebRTC_Binary = 53
 }
 
 public delegate void OnDataChannelMessageDelegate(RTCDataChannel dc, DataChannelPayloadProtocols protocol, byte[] data);

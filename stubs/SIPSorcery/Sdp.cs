@@ -13,10 +13,7 @@ public enum SDPMediaTypesEnum
 /// <summary>Direction of a media stream, as written in its SDP attribute</summary>
 public enum MediaStreamStatusEnum
 {
-	SendRecv,
-	SendOnly,
-	RecvOnly,
-	Inactive
+	RecvOnly
 }
 
 /// <summary>One RTP payload format of an audio or video media line</summary>

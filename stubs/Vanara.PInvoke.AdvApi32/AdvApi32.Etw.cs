@@ -10,9 +10,7 @@ public static partial class AdvApi32
 	/// <summary>Levels of ETW events</summary>
 	public enum TRACE_LEVEL : byte
 	{
-		TRACE_LEVEL_NONE = 0,
-		TRACE_LEVEL_CRITICAL = 1,
-		/// <summary>Older name of TRACE_LEVEL_CRITICAL in evntrace.h</summary>
+		/// <summary>Critical: evntrace.h's older name for level 1</summary>
 		TRACE_LEVEL_FATAL = 1,
 		TRACE_LEVEL_ERROR = 2,
 		TRACE_LEVEL_WARNING = 3,

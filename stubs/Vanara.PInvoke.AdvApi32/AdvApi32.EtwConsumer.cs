@@ -28,7 +28,6 @@ public static partial class AdvApi32
 
 	public enum EVENT_CONTROL_CODE : uint
 	{
-		EVENT_CONTROL_CODE_DISABLE_PROVIDER = 0,
 		EVENT_CONTROL_CODE_ENABLE_PROVIDER = 1
 	}
 

@@ -9,9 +9,7 @@ public static partial class WinMm
 	/// <summary>Results of the multimedia timer functions</summary>
 	public enum MMRESULT : uint
 	{
-		MMSYSERR_NOERROR = 0,
-		/// <summary>The resolution asked for is out of range</summary>
-		TIMERR_NOCANDO = 97
+		MMSYSERR_NOERROR = 0
 	}
 
 	/// <summary>Asks for a minimum timer resolution in milliseconds</summary>

@@ -5,9 +5,6 @@ namespace Vlc.DotNet.Core.Interops.Signatures;
 /// <summary>Severity of a libvlc log message</summary>
 public enum VlcLogLevel
 {
-	Debug = 0,
-	Notice = 2,
-	Warning = 3,
 	Error = 4
 }
 
@@ -16,9 +13,7 @@ public enum MediaStates
 {
 	NothingSpecial = 0,
 	Opening = 1,
-	Buffering = 2,
 	Playing = 3,
-	Paused = 4,
 	Stopped = 5,
 	Ended = 6,
 	Error = 7

@@ -22,12 +22,12 @@ public class DialogParameters : ParametersBase, IDialogParameters
 /// <summary>The button a dialog was closed with; None when it was closed without one.</summary>
 public enum ButtonResult
 {
-	None = 0,
-	OK = 1,
-	Cancel = 2,
-	Abort = 3,
-	Yes = 6,
-	No = 7
+	None,
+	OK,
+	Cancel,
+	Abort,
+	Yes,
+	No
 }
 
 public interface IDialogResult

@@ -11,8 +11,6 @@ namespace Prism.Regions;
 
 public interface IRegion
 {
-	string Name { get; }
-
 	/// <summary>The views the region holds: the shown one and those kept alive.</summary>
 	IEnumerable<object> Views { get; }
 

@@ -59,8 +59,6 @@ public class RegionManager : IRegionManager
 	public static readonly DependencyProperty RegionNameProperty = DependencyProperty.RegisterAttached(
 		"RegionName", typeof(string), typeof(RegionManager), new PropertyMetadata(null, OnRegionNameChanged));
 
-	public static string GetRegionName(DependencyObject regionTarget) => (string)regionTarget.GetValue(RegionNameProperty);
-
 	public static void SetRegionName(DependencyObject regionTarget, string regionName) => regionTarget.SetValue(RegionNameProperty, regionName);
 
 	public static readonly DependencyProperty RegionManagerProperty = DependencyProperty.RegisterAttached(
