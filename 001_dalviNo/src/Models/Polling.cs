@@ -11,13 +11,15 @@ namespace dalviNo.Models
     /// Runs a view's update function every interval on a SynchronousTimer, so runs never overlap.
     /// When the update throws, or after maxCycles runs (0 runs endless), the polling ends by
     /// itself: it stops, calls the owner's cleanup function and executes the result command with
-    /// Err_Application or OK.
+    /// Err_Application or OK. While the system sleeps a running polling is stopped through the
+    /// owner's cleanup function and restarted through its start function when the system resumes.
     /// </summary>
-    public class Polling : IPolling
+    public class Polling : IPolling, IObserver
     {
         private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
 
         private readonly string m_logSource;
+        private readonly Action m_fct;
         private readonly Action m_cleanupFct;
         private readonly Device m_device;
         private readonly ICommand m_okResultAction;
@@ -25,24 +27,28 @@ namespace dalviNo.Models
         private readonly TimeSpan m_interval;
         private readonly int m_maxCycles;
         private readonly object m_lockObj = new object();
+        private readonly IPowerModeMonitoringService m_powerModeMonitoringService;
+        private bool m_restartOnResume;
 
         private SynchronousTimer m_timer;
         private int m_cycles;
 
-        /// <param name="m_fct">The owner's start function (it calls Start)</param>
-        /// <param name="m_cleanupFct">The owner's stop function, called when the polling ends by itself</param>
+        /// <param name="m_fct">The owner's start function (it calls Start), called when the system resumes</param>
+        /// <param name="m_cleanupFct">The owner's stop function, called when the polling ends by itself or the system suspends</param>
         /// <param name="m_okResultAction">Executed with the CommResults the polling ended with; may be null</param>
         /// <param name="m_NoErrNoOkResultAction">The update function run on every cycle</param>
         public Polling(string m_logSource, Action m_fct, Action m_cleanupFct, Device m_device, ICommand m_okResultAction,
                        Action m_NoErrNoOkResultAction, TimeSpan m_interval, int m_maxCycles = 0)
         {
             this.m_logSource = m_logSource;
+            this.m_fct = m_fct;
             this.m_cleanupFct = m_cleanupFct;
             this.m_device = m_device;
             this.m_okResultAction = m_okResultAction;
             this.m_NoErrNoOkResultAction = m_NoErrNoOkResultAction;
             this.m_interval = m_interval;
             this.m_maxCycles = m_maxCycles;
+            m_powerModeMonitoringService = (System.Windows.Application.Current as Prism.Unity.PrismApplication)?.Container?.Resolve(typeof(IPowerModeMonitoringService)) as IPowerModeMonitoringService;
         }
 
         public bool IsEnabled => m_timer?.IsEnabled ?? false;
@@ -60,6 +66,7 @@ namespace dalviNo.Models
                 m_timer = new SynchronousTimer(Cycle, m_interval);
                 m_timer.Start(dueTimeMs);
             }
+            m_powerModeMonitoringService?.Attach(this);
         }
 
         public void Stop()
@@ -68,6 +75,37 @@ namespace dalviNo.Models
             {
                 m_timer?.Stop();
                 m_timer = null;
+            }
+            // A polling stopped for the system's sleep stays attached to be restarted on resume.
+            if (!m_restartOnResume)
+            {
+                m_powerModeMonitoringService?.Detach(this);
+            }
+        }
+
+        /// <summary>
+        /// The power mode service reports suspend and resume.
+        /// </summary>
+        public void Update(ISubject sender)
+        {
+            if (sender is not IPowerModeMonitoringService powerMode)
+            {
+                return;
+            }
+
+            if (powerMode.IsSuspended)
+            {
+                if (IsEnabled)
+                {
+                    m_restartOnResume = true;
+                    m_cleanupFct?.Invoke();
+                }
+            }
+            else if (m_restartOnResume)
+            {
+                m_restartOnResume = false;
+                m_powerModeMonitoringService.Detach(this);
+                m_fct?.Invoke();
             }
         }
 

@@ -217,11 +217,20 @@ namespace dalviNo.Services
             {
                 if (isManuallyRegistered)
                 {
+                    // The caller goes on to select the device it passed, so that one takes the
+                    // place of a device listed under its address.
                     Device listed = AllDevices.Concat(FavoriteDevices).FirstOrDefault(dev => device.Address.Equals(dev.Address));
                     if (listed != null && !ReferenceEquals(listed, device))
                     {
-                        listed.CopyData(device);
-                        device = listed;
+                        foreach (Collection<Device> list in new[] { NearbyDevices, OtherDevices, AllDevices, FavoriteDevices })
+                        {
+                            int index = list.IndexOf(listed);
+                            if (index >= 0)
+                            {
+                                list[index] = device;
+                            }
+                        }
+                        m_manuallyRegisteredDevices.Remove(listed);
                     }
 
                     if (!m_manuallyRegisteredDevices.Contains(device))

@@ -215,6 +215,19 @@ namespace dalviNo.ViewModels.Dialogs
             }
         }
 
+        /// <summary>
+        /// The PIN the device shows for this dialog is hidden again, however the dialog closes.
+        /// </summary>
+        public override void OnDialogClosed()
+        {
+            if (m_device != null && !m_vCastPINLogin && m_passwordType == PasswordType.PIN)
+            {
+                CommResults retVal = m_device.Commands.SetPINStatus(m_device, false);
+                if (retVal != CommResults.OK)
+                    m_logger.Error(nameof(LoginViewModel) + "." + nameof(OnDialogClosed) + ": Failed to hide PIN (Error: " + Communicator.GetError(retVal) + ")");
+            }
+        }
+
         private void PasswordPreviewKeyDown(KeyEventArgs args)
         {
             if (args.Key == Key.Enter && IsLoginEnabled)
