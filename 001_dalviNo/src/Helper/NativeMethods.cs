@@ -131,7 +131,6 @@ namespace dalviNo.Helper
 
         public enum TOKEN_ELEVATION_TYPE : int
         {
-            TokenElevationTypeDefault = 1,
             TokenElevationTypeFull = 2,
             TokenElevationTypeLimited = 3
         }

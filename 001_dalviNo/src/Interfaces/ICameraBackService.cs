@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using dalviNo.Events;
+using dalviNo.UserControls;
 
 namespace dalviNo.Interfaces
 {

@@ -10,6 +10,7 @@ using Vanara.PInvoke;
 using System.IO;
 using System.Text.Json.Nodes;
 using System.Collections.ObjectModel;
+using dalviNo.UserControls;
 using dalviNo.Models;
 using DirectN;
 

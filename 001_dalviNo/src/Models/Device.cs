@@ -238,8 +238,6 @@ namespace dalviNo.Models
         public double? FilteredDistance { get => m_filteredDistance; set => SetProperty(ref m_filteredDistance, value); }
         public bool WithinRequiredBTSignalRange { get => m_withinRequiredBTSignalRange; set => SetProperty(ref m_withinRequiredBTSignalRange, value); }
         public string BTDeviceDiscoveryLog { get; set; }
-        public DateTime MeetingStartTime { get; set; }
-        public string TeamsMeetingTitle { get; set; }
 
         #endregion
 
@@ -260,13 +258,9 @@ namespace dalviNo.Models
         public bool SupportsvMeeting => FirmwareAtLeast(FW_VMEETING);
         public bool SupportsSimpleWindowsBasic => FirmwareAtLeast(FW_SIMPLE_WINDOWS);
         public bool SupportsGenericMeetings => FirmwareAtLeast(FW_MEETINGS);
-        public bool SupportsGenericMeetingsAndAuthentication => SupportsGenericMeetings && SupportsAuthentication;
-        public bool SupportsOnlyLegacyMeetingWolkflow => IsMelnotro && !SupportsGenericMeetings;
         public bool SupportsNativeScreenShare => FirmwareAtLeast(FW_MEETINGS);
         public bool SupportsComposerMode => FirmwareAtLeast(FW_MEETINGS);
         public bool SupportsCameraBack => FirmwareAtLeast(FW_MEETINGS);
-        public bool SupportsWaitingRoom => FirmwareAtLeast(FW_MEETINGS);
-        public bool SupportsZoomSpeakerGalleryView => FirmwareAtLeast(FW_MEETINGS);
         public bool SupportsBYODEndlessWindowMode => FirmwareAtLeast(FW_MEETING_URL);
 
         private bool FirmwareAtLeast(string version) => IsMelnotro && FirmwareVersion != null && FirmwareVersion.CompareTo(version) >= 0;
@@ -303,8 +297,6 @@ namespace dalviNo.Models
             FilteredDistance = other.FilteredDistance;
             WithinRequiredBTSignalRange = other.WithinRequiredBTSignalRange;
             BTDeviceDiscoveryLog = other.BTDeviceDiscoveryLog;
-            MeetingStartTime = other.MeetingStartTime;
-            TeamsMeetingTitle = other.TeamsMeetingTitle;
         }
     }
 }

@@ -17,6 +17,7 @@ using dalviNo.Helper;
 using dalviNo.Models.CredentialManager;
 using dalviNo.Models.RallaRen;
 using dalviNo.Properties;
+using Windows.System;
 
 namespace dalviNo.Models.Communication
 {

@@ -60,7 +60,7 @@ namespace dalviNo.Models.Communication
                     {
                         client.JoinMulticastGroup(group, interfaceAddress);
                     }
-                    m_state = new UDPState { Client = client, Devices = new Collection<Device>() };
+                    m_state = new UDPState { Client = client };
                     client.BeginReceive(OnReceive, m_state);
                 }
                 catch (Exception ex)
@@ -152,16 +152,7 @@ namespace dalviNo.Models.Communication
                     }
                     var tasks = answered.Select(address => (address, Task.Run(() => DeviceDiscoveryHelper.GetDeviceWithRallaRen(address)))).ToArray();
                     Task.WaitAll(tasks.Select(t => t.Item2).ToArray());
-                    var answers = tasks.Where(t => t.Item2.Result != null).Select(t => (t.address, t.Item2.Result)).ToList();
-                    if (m_state != null)
-                    {
-                        lock (m_state.Devices)
-                        {
-                            m_state.Devices.Clear();
-                            answers.ForEach(answer => m_state.Devices.Add(answer.Result));
-                        }
-                    }
-                    return answers;
+                    return tasks.Where(t => t.Item2.Result != null).Select(t => (t.address, t.Item2.Result)).ToList();
                 }
                 finally
                 {

@@ -44,11 +44,7 @@ namespace dalviNo.Models.CredentialManager
                 NativeCredential native = Marshal.PtrToStructure<NativeCredential>(credentialPtr);
                 return new Credential
                 {
-                    Target = Marshal.PtrToStringUni(native.TargetName),
-                    UserName = Marshal.PtrToStringUni(native.Username),
-                    Comment = Marshal.PtrToStringUni(native.Comment),
-                    Password = native.CredentialBlobSize > 0 ? Marshal.PtrToStringUni(native.CredentialBlob, (int)native.CredentialBlobSize / 2) : string.Empty,
-                    Persistence = native.Persist
+                    Password = native.CredentialBlobSize > 0 ? Marshal.PtrToStringUni(native.CredentialBlob, (int)native.CredentialBlobSize / 2) : string.Empty
                 };
             }
             finally

@@ -147,7 +147,7 @@ namespace dalviNo.ViewModels.Dialogs
 
                 if (foundDevice != null)
                 {
-                    foundDevice = DeviceDiscoveryHelper.CheckConnectionPowerAndScreenSaverState(foundDevice, Settings.Default.LogDeviceListUpdate);
+                    foundDevice = DeviceDiscoveryHelper.CheckConnectionAndPowerState(foundDevice, Settings.Default.LogDeviceListUpdate);
 
                     if (cancelToken.IsCancellationRequested)
                         return null;
