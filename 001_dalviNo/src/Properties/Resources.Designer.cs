@@ -648,6 +648,12 @@ namespace dalviNo.Properties {
             }
         }
         
+        public static string dialog__browser_login__message {
+            get {
+                return ResourceManager.GetString("dialog__browser_login__message", resourceCulture);
+            }
+        }
+        
         public static string dialog__change_storage_location__message {
             get {
                 return ResourceManager.GetString("dialog__change_storage_location__message", resourceCulture);
