@@ -11,7 +11,8 @@ public class CustomSettingsReaderTests : IDisposable
 
 	private CustomSettingsFile? Load(string json)
 	{
-		File.WriteAllText(m_path, json);
+		// with a byte order mark, as Windows editors save it
+		File.WriteAllText(m_path, json, System.Text.Encoding.UTF8);
 		return CustomSettingsReader.Load(m_path);
 	}
 

@@ -298,5 +298,17 @@ namespace dalviNo.Models
             WithinRequiredBTSignalRange = other.WithinRequiredBTSignalRange;
             BTDeviceDiscoveryLog = other.BTDeviceDiscoveryLog;
         }
+
+        /// <summary>
+        /// A device found again (by another discovery source or in a later round) is the same
+        /// device: same address and serial number. Devices without an address (placeholders) are
+        /// each only themselves.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            return ReferenceEquals(this, obj) || (obj is Device other && Address != null && Address.Equals(other.Address) && SerialNumber == other.SerialNumber);
+        }
+
+        public override int GetHashCode() => Address?.GetHashCode() ?? 0;
     }
 }

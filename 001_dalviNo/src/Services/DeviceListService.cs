@@ -131,8 +131,8 @@ namespace dalviNo.Services
             RunOnUIThread(() =>
             {
                 var known = AllDevices.Concat(FavoriteDevices).Concat(m_manuallyRegisteredDevices).ToList();
-                List<Device> nearby = e.BTDevices.Select(dev => Merge(known, dev)).ToList();
-                List<Device> others = e.NTDevices.Select(dev => Merge(known, dev)).ToList();
+                List<Device> nearby = e.BTDevices.Select(dev => Merge(known, dev)).Distinct().ToList();
+                List<Device> others = e.NTDevices.Select(dev => Merge(known, dev)).Distinct().ToList();
                 List<Device> all = e.AllDevices.Select(dev => Merge(known, dev)).Distinct().ToList();
 
                 // Favorites the round did not find are shown offline

@@ -135,6 +135,8 @@ namespace dalviNo.UserControls
                     Direction = ListSortDirection.Ascending
                 }
             };
+            control.DeviceList.Items.SortDescriptions.Clear();
+            control.DeviceList.Items.SortDescriptions.Add(control.SortDescriptions[0]);
         }
 
         private void ToggleIsSectionCollapsed()

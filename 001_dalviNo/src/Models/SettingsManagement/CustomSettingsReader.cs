@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using NLog;
 
@@ -44,7 +45,8 @@ public static class CustomSettingsReader
 
         try
         {
-            byte[] content = File.ReadAllBytes(path);
+            // Read as text, so a UTF-8 byte order mark (as Windows editors write it) is dropped.
+            byte[] content = Encoding.UTF8.GetBytes(File.ReadAllText(path));
             var sections = JsonSerializer.Deserialize<Dictionary<string, List<CustomSetting>>>(content, m_jsonOptions);
             if (sections == null)
             {
