@@ -66,6 +66,10 @@ namespace dalviNo
             m_settingsManager.SyncWithAppSettings();
             m_settingsManager.SyncWithUserSettings();
 
+            // An elevated restart (driver installation) is no new start: the first instance started the updater.
+            if (Settings.Default.CheckForUpdates && e.Args.Length == 0)
+                StartUpdateTool();
+
             // Builds the container (RegisterTypes), creates and shows the shell, navigates (OnInitialized).
             base.OnStartup(e);
 
@@ -165,6 +169,23 @@ namespace dalviNo
             }
 
             Shutdown();
+        }
+
+        /// <summary>
+        /// Starts the updater of the app's folder in its mode for a start that is not the user's (no
+        /// -user: failures are only logged); -wait lets it check for an update, and offer it, once the
+        /// app has ended.
+        /// </summary>
+        private static void StartUpdateTool()
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "UpdateTool.exe"), "-wait"))?.Dispose();
+            }
+            catch (Win32Exception ex)
+            {
+                m_logger.Error(ex, $"{nameof(App)}.{nameof(StartUpdateTool)}: UpdateTool.exe could not be started");
+            }
         }
 
         /// <summary>

@@ -219,7 +219,7 @@ public class ChangesViewModel : BindableBase
         else
             processInfos.Arguments = $"-c={PreChecks.Culture} -wait -r -conf=\"{PreChecks.ConfigFile}\"";
         if (!string.IsNullOrEmpty(PreChecks.BaseProgramDirectory))
-            processInfos.Arguments += $" -basedir=\"{PreChecks.BaseProgramDirectory}\"";
+            processInfos.Arguments += $" -basedir=\"{Path.TrimEndingDirectorySeparator(PreChecks.BaseProgramDirectory)}\"";
 
         try
         {
