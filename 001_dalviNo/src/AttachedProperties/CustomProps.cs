@@ -60,11 +60,11 @@ namespace dalviNo.AttachedProperties
                 return;
             }
 
-            // A ColumnDefinition can belong to only one grid, so sharing one collection instance
-            // between several grids makes the second add throw.
+            // A ColumnDefinition can belong to only one grid, so each grid gets its own copies
+            // and one collection instance can be shared between several grids.
             foreach (var item in newValue)
             {
-                grid.ColumnDefinitions.Add(item);
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = item.Width, MinWidth = item.MinWidth, MaxWidth = item.MaxWidth, SharedSizeGroup = item.SharedSizeGroup });
             }
         }
 
@@ -97,7 +97,7 @@ namespace dalviNo.AttachedProperties
 
             foreach (var item in newValue)
             {
-                grid.RowDefinitions.Add(item);
+                grid.RowDefinitions.Add(new RowDefinition { Height = item.Height, MinHeight = item.MinHeight, MaxHeight = item.MaxHeight, SharedSizeGroup = item.SharedSizeGroup });
             }
         }
 
