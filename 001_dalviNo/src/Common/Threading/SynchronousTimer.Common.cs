@@ -61,7 +61,9 @@ namespace dalviNo.Common.Threading
 
         public void Stop()
         {
+            var timerCallBack = m_timerCallBack;
             Dispose();
+            m_timerCallBack = timerCallBack;
         }
 
         public void Dispose()
