@@ -35,7 +35,7 @@ public class StringFormatConverter : IMultiValueConverter
         {
             if (match.Value != "%%")
             {
-                return count >= parameters.Length ? match.Value : parameters[count++].ToString();
+                return count >= parameters.Length ? match.Value : parameters[count++]?.ToString() ?? string.Empty;
             }
 
             return "%";
