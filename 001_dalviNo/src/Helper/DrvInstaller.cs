@@ -153,10 +153,9 @@ namespace dalviNo.Helper
 
                 if (prevAudioOutputDevice != null)
                 {
-                    // Queued with BeginInvoke rather than Invoke because ResetAudioOutputDevice
-                    // polls for up to 10 seconds and the installer should not wait on it.
-                    Application.Current?.Dispatcher.BeginInvoke(
-                        new Action(() => ResetAudioOutputDevice(prevAudioOutputDevice)));
+                    // Run on a worker thread because ResetAudioOutputDevice polls for up to
+                    // 10 seconds and neither the installer nor the UI should wait on it.
+                    Task.Run(() => ResetAudioOutputDevice(prevAudioOutputDevice));
                 }
             }
 
@@ -182,9 +181,12 @@ namespace dalviNo.Helper
             {
                 try
                 {
-                    AudioSwitch.Classes.EndPoints.RefreshDeviceList(AudioSwitch.CoreAudioApi.EDataFlow.eRender);
-
-                    AudioSwitch.CoreAudioApi.MMDevice? device = AudioSwitch.Classes.EndPoints.GetDefaultMMDevice(AudioSwitch.CoreAudioApi.EDataFlow.eRender);
+                    // AudioSwitch operations run on the dispatcher thread, the waits below do not.
+                    AudioSwitch.CoreAudioApi.MMDevice? device = Application.Current?.Dispatcher.Invoke(() =>
+                    {
+                        AudioSwitch.Classes.EndPoints.RefreshDeviceList(AudioSwitch.CoreAudioApi.EDataFlow.eRender);
+                        return AudioSwitch.Classes.EndPoints.GetDefaultMMDevice(AudioSwitch.CoreAudioApi.EDataFlow.eRender);
+                    });
 
                     // Uses Contains instead of equality, so a new default whose name contains the
                     // saved name counts as unchanged.
