@@ -15,9 +15,9 @@ namespace dalviNo.Helper
 
             IntPtr ptr = Marshal.AllocHGlobal(size);
 
-            // fDeleteOld true frees any previous contents of the block, which was freshly
-            // allocated and not initialised.
-            Marshal.StructureToPtr(data, ptr, true);
+            // fDeleteOld is false because the block was freshly allocated and not initialised,
+            // so it holds no previous contents to free.
+            Marshal.StructureToPtr(data, ptr, false);
 
             Marshal.Copy(ptr, ret, 0, size);
 
