@@ -100,6 +100,8 @@ namespace dalviNo.Helper
 
             if (result == CommResults.OK)
             {
+                bool isPreviewImageShared = false;
+
                 foreach (MelnotroWindow window in windows.Windows)
                 {
                     if (window.Width > 0 && window.Height > 0)
@@ -129,6 +131,7 @@ namespace dalviNo.Helper
                         if (IsMeetingWindow(window.WindowType) && desktopImageForMeetingWindow)
                         {
                             croppedImage = previewWindow.Image;
+                            isPreviewImageShared = true;
                         }
                         else
                         {
@@ -143,6 +146,11 @@ namespace dalviNo.Helper
                         // for windows of zero size.
                         previewImages.Add(null!);
                     }
+                }
+
+                if (!isPreviewImageShared)
+                {
+                    previewWindow?.Image?.Dispose();
                 }
             }
 
