@@ -201,10 +201,10 @@ namespace dalviNo.Models.CameraBack
             removedRenderers.ForEach(streamSession => {
                 // Renderers are closed on the UI thread; when no application exists, the close is
                 // skipped but the entry is still removed.
-                Application.Current?.Dispatcher.Invoke(() =>
+                Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     streamSession.Close();
-                });
+                }));
                 
                 m_streamRenderers.Remove(streamSession.StreamId);
             });
@@ -240,22 +240,25 @@ namespace dalviNo.Models.CameraBack
         private void CloseRoomDisplays()
         {
             var locFunctionName = "CameraBackSession.CloseRoomDisplays";
-            foreach (var streamRenderer in m_streamRenderers.Values)
+            lock (this)
             {
-                try
+                foreach (var streamRenderer in m_streamRenderers.Values)
                 {
-                    // Unsubscribing first keeps Close from re-entering ShowRoomDisplay through
-                    // StreamRenderer_Closed.
-                    streamRenderer.Closed -= StreamRenderer_Closed;
-                    streamRenderer.Close();
+                    try
+                    {
+                        // Unsubscribing first keeps Close from re-entering ShowRoomDisplay through
+                        // StreamRenderer_Closed.
+                        streamRenderer.Closed -= StreamRenderer_Closed;
+                        streamRenderer.Close();
+                    }
+                    catch (Exception e)
+                    {
+                        m_logger.Error(e, locFunctionName + ": Failed to close room display '" + streamRenderer.StreamId + "'");
+                    }
                 }
-                catch (Exception e)
-                {
-                    m_logger.Error(e, locFunctionName + ": Failed to close room display '" + streamRenderer.StreamId + "'");
-                }
-            }
 
-            m_streamRenderers.Clear();
+                m_streamRenderers.Clear();
+            }
         }
 
         public void RequestBitrate(uint bitsPerSecond)
@@ -282,20 +285,23 @@ namespace dalviNo.Models.CameraBack
             
             List<Exception> exceptions = new List<Exception>();
 
-            foreach (var webcamSession in m_webcamSessions.Values)
+            lock (this)
             {
-                try
+                foreach (var webcamSession in m_webcamSessions.Values)
                 {
-                    webcamSession.Close();
+                    try
+                    {
+                        webcamSession.Close();
+                    }
+                    catch(Exception e)
+                    {
+                        exceptions.Add(e);
+                    }
                 }
-                catch(Exception e)
-                {
-                    exceptions.Add(e);
-                }
-            }
-            m_webcamSessions.Clear();
+                m_webcamSessions.Clear();
 
-            CloseRoomDisplays();
+                CloseRoomDisplays();
+            }
 
             try
             {
@@ -380,7 +386,7 @@ namespace dalviNo.Models.CameraBack
             var locFunctionName = "CameraBackSession.CreateWebRTCSessionOnMelnotro";
 
             // Waits for the sink before events are attached, because m_sink is null until then.
-            await m_sinkTask;
+            m_sink = await m_sinkTask;
 
             // Stream changes raise a resync under the session lock.
             m_sink.OnAvailableStreamsChanged += (object sender, EventArgs arg) => {
