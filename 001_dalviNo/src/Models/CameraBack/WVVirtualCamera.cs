@@ -194,6 +194,8 @@ namespace dalviNo.Models.CameraBack
                                             }
                                         }
 
+                                        m_collectNalUnits = false;
+                                        while (m_nalUnitQueue.Dequeue() != null) { }
                                         m_logger.Info($"{method_name}: Forwarding NAL units stopped");
                                     }, m_forwardNalUnitsCts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
                                 }
