@@ -169,6 +169,7 @@ namespace dalviNo.Models.Communication
             lock (m_connectionLockObj)
             {
                 Connection = new ClientWebSocket();
+                Authenticated = false;
                 Connection.Options.SetRequestHeader("origin", $"https://{m_device.Address}");
                 Connection.Options.RemoteCertificateValidationCallback += new RemoteCertificateValidationCallback(delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
@@ -1139,13 +1140,13 @@ namespace dalviNo.Models.Communication
             if (commRes == CommResults.NoError)
             {
                 // update result with value received from device
-                if (reply.ParamLength != reply.Param.LongLength)
+                if (reply.Param != null && reply.ParamLength != reply.Param.LongLength)
                 {
                     m_logger.Error($"{locFuncName}: {cmd.Name} failed, reported parameter length ({reply.ParamLength}) didn't match actual parameter length ({reply.Param.Length})");
                     return CommResults.Err_Protocol;
                 }
 
-                Result = reply.GetParamAsString();
+                Result = reply.Param != null ? reply.GetParamAsString() : string.Empty;
 
                 m_logger.Info($"{locFuncName}: {cmd.Name} sent, received '{Result}'");
             }
