@@ -104,9 +104,9 @@ namespace dalviNo.Models.Communication
         {
             lock (m_updateTimer)
             {
-                // Stop acts only while the timer is waiting. If it is called during a pass, or
-                // while paused, Enabled is false and the sources are not stopped.
-                if (m_updateTimer.Enabled)
+                // Stop acts while the timer is waiting, during a pass and while paused. A running
+                // pass then ends at its next exit check.
+                if (m_updateTimer.Enabled || Status == DeviceDiscoveryServiceState.Running || Status == DeviceDiscoveryServiceState.Paused)
                 {
                     m_updateTimer.Stop();
                     m_ntDiscovery.Stop();
@@ -163,8 +163,8 @@ namespace dalviNo.Models.Communication
                     m_ntDiscovery.Start();
                     m_btDiscovery.Start();
                     m_mDNSDiscovery.Start(Properties.Settings.Default.DeviceDiscoveryInterval);
-                    Task.Factory.StartNew(() => UpdateTimer_Elapsed(m_updateTimer, null));
                     Status = DeviceDiscoveryServiceState.Running;
+                    Task.Factory.StartNew(() => UpdateTimer_Elapsed(m_updateTimer, null));
                     m_logger.Info($"{nameof(DeviceDiscoveryService)}.{nameof(Resume)}: Resumed");
                 }
             }
@@ -422,7 +422,8 @@ namespace dalviNo.Models.Communication
                         }
                     }
                     m_updateTimer.Interval = locNextIntervalInMs;
-                    m_updateTimer.Start();
+                    if (Status == DeviceDiscoveryServiceState.Running)
+                        m_updateTimer.Start();
                 }
             }
             else if (Properties.Settings.Default.LogDeviceListUpdate)
