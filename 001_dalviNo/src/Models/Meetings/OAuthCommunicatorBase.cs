@@ -35,11 +35,13 @@ namespace dalviNo.Models.Meetings
         public abstract string Cookies { get; }
         public abstract DateTime CookiesExpirationDate { get; }
         /// <summary>
-        /// A new object is returned on every read, so lock statements on ApiLock or SettingsLock
-        /// never block each other.
+        /// Each property returns one shared object on every read, so lock statements on ApiLock or
+        /// SettingsLock exclude each other.
         /// </summary>
-        protected static object ApiLock => new object();
-        protected static object SettingsLock => new object();
+        private static readonly object m_apiLock = new object();
+        private static readonly object m_settingsLock = new object();
+        protected static object ApiLock => m_apiLock;
+        protected static object SettingsLock => m_settingsLock;
         /// <summary>
         /// True only when a token can be used or refreshed and the login cookies still count; a
         /// refresh token alone is enough, even with an expired access token.
