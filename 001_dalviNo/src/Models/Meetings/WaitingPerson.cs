@@ -108,6 +108,8 @@ namespace dalviNo.Models.Meetings
                     // e.g. "anna" gives "AN".
                     return FirstName.Length < 2 ? $"{FirstName.ToUpper()[0]}" : $"{FirstName.ToUpper().Substring(0, 2)}";
                 }
+                else if (string.IsNullOrEmpty(FirstName))
+                    return LastName.Length < 2 ? $"{LastName.ToUpper()[0]}" : $"{LastName.ToUpper().Substring(0, 2)}";
                 else
                     return $"{FirstName.ToUpper()[0]}{LastName.ToUpper()[0]}";
             }
