@@ -94,9 +94,9 @@ namespace dalviNo.Models.RallaRen
                 8, 52030, pathUTF8, ref data);
             if (commRes == CommResults.Ok)
             {
-                // The reply is read as ASCII JSON. Anything other than a non-empty array leaves
+                // The reply is read as UTF-8 JSON. Anything other than a non-empty array leaves
                 // the list empty while still returning Ok.
-                if (JsonNode.Parse(Encoding.ASCII.GetString(data)) is JsonArray arr
+                if (JsonNode.Parse(Encoding.UTF8.GetString(data)) is JsonArray arr
                     && arr.Count > 0)
                 {
                     foreach (JsonNode node in arr)
