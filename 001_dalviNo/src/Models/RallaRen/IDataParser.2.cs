@@ -32,8 +32,9 @@ namespace dalviNo.Models.RallaRen
                     var imageData = new byte[imageLength];
                     Array.Copy(data, start, imageData, 0, imageLength);
                     using (var memoryStream = new MemoryStream(imageData))
+                    using (var decodedImage = new Bitmap(memoryStream))
                     {
-                        Image = new Bitmap(memoryStream);
+                        Image = new Bitmap(decodedImage);
                     }
                 }
             }
