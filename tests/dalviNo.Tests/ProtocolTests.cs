@@ -90,6 +90,7 @@ public class ProtocolTests
         Assert.True(error.IsErrorReply);
         Assert.Equal(RallaRenCommand.Errors.AccessDenied, error.ErrorCode);
         Assert.Equal(new byte[] { 0x88, 0xCB, 0x42, 0x07 }, new RallaRenCommand(0x08, 0xCB42).CreateErrorReply(7).ToByteArray());
+        Assert.True(RallaRenCommand.Parse(new RallaRenCommand(0x0B01, 0xCD28).CreateErrorReply(7).ToByteArray()).IsErrorReply);
 
         Assert.Null(RallaRenCommand.TryParse([0x08, 0xCB]));
         Assert.Null(RallaRenCommand.TryParse([0x00, 0x00, 0x00]));

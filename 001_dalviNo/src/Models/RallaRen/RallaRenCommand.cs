@@ -581,7 +581,7 @@ namespace dalviNo.Models.RallaRen
                 }
 
                 // Only the first 10 parameter bytes are shown; any more are written as " ...".
-                for (int i = 0; i < this.ParamLength; i++)
+                for (int i = 0; (this.Param != null) && (i < this.ParamLength); i++)
                 {
                     if (i > 9)
                     {
@@ -597,12 +597,12 @@ namespace dalviNo.Models.RallaRen
         }
 
         /// <summary>
-        /// Adding ERROR to the header sets bit 7, which assumes the header does not already have it
+        /// Adding ERROR to the header's first byte sets its bit 7, which assumes the header does not already have it
         /// set; the reply keeps the same command.
         /// </summary>
         public RallaRenCommand CreateErrorReply(byte ErrorCode)
         {
-            return new RallaRenCommand((ushort)(this.Header + ERROR), this.Command, 0, ErrorCode);
+            return new RallaRenCommand((ushort)(this.Header + (this.Is2ByteHeader ? (ERROR << 8) : ERROR)), this.Command, 0, ErrorCode);
         }
 
         /// <summary>
