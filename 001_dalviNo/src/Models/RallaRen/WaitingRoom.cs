@@ -80,10 +80,10 @@ namespace dalviNo.Models.RallaRen
                     // here.
                     this.Participants = tmp_this.Participants ?? new List<WaitingRoomParticipant>();
                 }
-                catch (JsonSerializationException)
+                catch (JsonException)
                 {
-                    // On failure the previous values stay. Only JsonSerializationException is
-                    // caught; other exceptions propagate.
+                    // On failure the previous values stay. Only JsonException and its subclasses
+                    // are caught; other exceptions propagate.
                     return false;
                 }
             }
