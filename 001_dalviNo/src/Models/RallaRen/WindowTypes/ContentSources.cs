@@ -48,9 +48,9 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                 byte contentLength = data[pos];
                 byte sourceStatus = data[pos + 1];
                 ContentSourceType counterType = ContentSourceType.Undefined;
-                // The type byte is validated against WindowType but cast to ContentSourceType.
-                // Values that WindowType does not define stay Undefined.
-                if (Enum.IsDefined(typeof(WindowType), data[pos + 2]))
+                // The type byte is validated against ContentSourceType and cast to it.
+                // Values that ContentSourceType does not define stay Undefined.
+                if (Enum.IsDefined(typeof(ContentSourceType), (ContentSourceType)data[pos + 2]))
                 {
                     counterType = (ContentSourceType)data[pos + 2];
                 }
