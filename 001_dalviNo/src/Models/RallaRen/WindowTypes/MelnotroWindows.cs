@@ -152,7 +152,7 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                         }
                         else
                         {
-                            windowTypeInfo = new BrowserWindowTypeInfo();
+                            windowTypeInfo2 = new BrowserWindowTypeInfo();
                         }
                         break;
                     }
