@@ -31,9 +31,10 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                     byte[] imageData = new byte[imageSize];
                     Array.Copy(data, dataStart, imageData, 0, imageSize);
                     using (MemoryStream ms = new MemoryStream(imageData))
+                    // The Bitmap constructor throws on bytes that are not a valid image.
+                    using (Bitmap decoded = new Bitmap(ms))
                     {
-                        // The Bitmap constructor throws on bytes that are not a valid image.
-                        Image = new Bitmap(ms);
+                        Image = new Bitmap(decoded);
                     }
                 }
             }
