@@ -57,6 +57,10 @@ namespace dalviNo.Models.ScreenSharing
                 {
                     m_hwnd = (m_captureSource as WindowSource).Hwnd;
                 }
+                else
+                {
+                    m_hwnd = IntPtr.Zero;
+                }
             }
         }
 
@@ -217,12 +221,17 @@ namespace dalviNo.Models.ScreenSharing
                     //In any case -> Wait for new event or until all treads gets closed
                     while (locSocket.Available == 0 && m_isRunning)
                     {
+                        //Readable with no data means the remote side closed the connection
+                        if (locSocket.Poll(0, SelectMode.SelectRead) && locSocket.Available == 0)
+                            break;
                         //Sleep for 3 ms | TCP packet delta should be 1-3ms on a 100mbits connection
                         Thread.Sleep(3);
                     }
 
                     //Read 5c touch and key events
                     var locReadBytes = locSocket.Receive(locBuffer);
+                    if (locReadBytes == 0)
+                        break;
                     if (!IsPaused && Source != null && !(Source is StaticImageSource))
                     {
                         var locIsPointer = false; // HID pointer (touchpad)
