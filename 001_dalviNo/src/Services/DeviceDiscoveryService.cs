@@ -130,10 +130,10 @@ namespace dalviNo.Services
         {
             lock (m_updateTimer)
             {
-                // Stop only acts while the timer is enabled. Between cycles the timer is armed,
-                // but while a cycle is running it is off, so a Stop issued then does nothing and
-                // the cycle goes on to rearm the timer.
-                if (m_updateTimer.Enabled)
+                // Stop acts while the timer is enabled or a cycle is running. A running cycle then
+                // sees the new Status at its next ExitUpdateTimerElapsed check and does not rearm
+                // the timer.
+                if (m_updateTimer.Enabled || Status == DeviceDiscoveryServiceState.Running)
                 {
                     m_updateTimer.Stop();
                     m_ntDiscovery.Stop();
@@ -191,12 +191,11 @@ namespace dalviNo.Services
                     m_ntDiscovery.Start();
                     m_btDiscovery.Start();
                     m_mDNSDiscovery.Start(Settings.Default.DeviceDiscoveryInterval);
-                    // The cycle is queued before Status becomes Running. It runs on the pool and
-                    // may start its first ExitUpdateTimerElapsed check before line 174 executes,
-                    // and then it exits without rearming.
+                    // Status becomes Running before the cycle is queued, so the cycle's
+                    // ExitUpdateTimerElapsed checks see Running.
+                    Status = DeviceDiscoveryServiceState.Running;
                     Task.Run(() => UpdateTimer_Elapsed(m_updateTimer, null));
 
-                    Status = DeviceDiscoveryServiceState.Running;
                     m_logger.Info("DeviceDiscoveryService.Resume: Resumed");
                 }
             }
