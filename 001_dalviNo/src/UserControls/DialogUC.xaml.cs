@@ -62,6 +62,8 @@ namespace dalviNo.UserControls {
             set => SetValue(VerticalScrollBarVisibilityProperty, value);
         }
 
+        private Window m_hostWindow;
+
         /// <summary>
         /// Region setup is driven by DataContextChanged, and key handling waits for Loaded, because
         /// the hosting window is only known once the control is in the visual tree.
@@ -82,6 +84,11 @@ namespace dalviNo.UserControls {
         /// </summary>
         void DialogUC_Loaded(object sender, RoutedEventArgs e) {
             Window dialogWindow = Window.GetWindow(this);
+
+            if (m_hostWindow != null) {
+                m_hostWindow.PreviewKeyDown -= PreviewKeyDownHandler;
+            }
+            m_hostWindow = dialogWindow;
 
             if (dialogWindow != null) {
                 dialogWindow.PreviewKeyDown += PreviewKeyDownHandler;
@@ -123,6 +130,10 @@ namespace dalviNo.UserControls {
         /// attached.
         /// </summary>
         void DialogUC_Unloaded(object sender, RoutedEventArgs e) {
+            if (m_hostWindow != null) {
+                m_hostWindow.PreviewKeyDown -= PreviewKeyDownHandler;
+                m_hostWindow = null;
+            }
             var vm = DataContext as DialogViewModelBase;
 
             if (vm != null && !string.IsNullOrEmpty(vm.RegionName) && vm.RegionManager != null) {
