@@ -179,19 +179,20 @@ namespace dalviNo.UserControls
 
         /// <summary>
         /// Copies the selected entries to the Downloads folder one after another and stops at the
-        /// first failure. The success flag is set even after a failure, so the error and success
-        /// states can both be active at once.
+        /// first failure. The success flag is only set when every entry was copied.
         /// </summary>
         private async void DownloadFiles()
         {
             ShouldDisableMenu = true;
             IsFileMenuActive = true;
             IsLoading = true;
+            var succeeded = true;
 
             foreach (var fileObject in SelectedFiles)
             {
                 if(!await CopyFile(fileObject))
                 {
+                    succeeded = false;
                     IsDownloadErrorActive = true;
                     break;
                 }
@@ -200,7 +201,7 @@ namespace dalviNo.UserControls
             IsDownloadFileActive = false;
             IsLoading = false;
             IsSelectionModeActive = false;
-            IsDownloadSuccessfulActive = true;
+            IsDownloadSuccessfulActive = succeeded;
 
             // A new collection with the same items forces the view to rebind, which clears the
             // per-item checked state left over from selection mode.
