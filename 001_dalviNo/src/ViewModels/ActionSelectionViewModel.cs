@@ -100,9 +100,12 @@ namespace dalviNo.ViewModels
         public ICommand LoginForMeetingInfosCommand => new DelegateCommand(() =>
         {
             StopPolling();
-            LoginIfRequired(true, out bool loggedIn);
+            bool deviceQueried = LoginIfRequired(true, out bool loggedIn);
             IsLoginRequiredForMeetingInfos = !loggedIn;
-            StartPolling();
+            if (deviceQueried)
+            {
+                StartPolling();
+            }
         });
 
         public ICommand JoinMeetingCommand => new DelegateCommand(JoinMeeting);
