@@ -141,7 +141,12 @@ namespace dalviNo.ViewModels.Dialogs
                         if (oldClickCommand.CanExecute(null))
                             oldClickCommand.Execute(null);
 
-                        RaiseRequestClose(new DialogResult(btn.ButtonResult));
+                        RaiseRequestClose(ShowToggleButton
+                            ? new DialogResult(btn.ButtonResult, new DialogParameters
+                            {
+                                { "ShowMessageAgain", ShowMessageAgain }
+                            })
+                            : new DialogResult(btn.ButtonResult));
                     });
                 }
                 else if (ShowToggleButton)
