@@ -482,7 +482,7 @@ namespace dalviNo.ViewModels.Dialogs
                                         {   m_logger.Warn($"{locFunctionName}: Failed to initialize audio -> Use video only");
                                             m_dialogService.ShowMsgBox(MessageBoxType.Info, Properties.Resources.common__titles__share_screen, Properties.Resources.screen_share__error__audio_init_failed);
                                         }
-                                        ShareMelnotroWindow(window);
+                                        Application.Current?.Dispatcher.Invoke(() => ShareMelnotroWindow(window));
                                     }
                                     else
                                     {
@@ -761,9 +761,9 @@ namespace dalviNo.ViewModels.Dialogs
                                                                         if(EnterCommand.CanExecute(null))
                                                                         {
                                                                             EnterCommand.Execute(null);
-                                                                            // Runs right after Execute starts the async command,
-                                                                            // without waiting for it to finish.
-                                                                            CloseDialog(commResult: null);
+                                                                            // Polling stops so the shortcut is not repeated. The
+                                                                            // start closes the dialog itself when it finishes.
+                                                                            StopScreenSharePolling();
                                                                         }
                                                                     }
                                                                     else if(Sources.Count == 0)
