@@ -691,7 +691,8 @@ namespace dalviNo.ViewModels
         {
             e.Handled = true;
 
-            Device mouseUpDevice = ((FrameworkElement)e.Source).DataContext as Device;
+            Device mouseUpDevice = ((e.Source as FrameworkElement)?.DataContext as Device)
+                                   ?? ((e.Source as FrameworkContentElement)?.DataContext as Device);
 
             // A device opens only if the mouse went down and up on the same device, it is not
             // already selected, and it is available for actions. A drag that ends on another item
