@@ -75,18 +75,20 @@ namespace dalviNo.ViewModels
             }
 
             // A new timer is created on every navigation to this view.
+            m_elapsedTimeTimer?.Stop();
             m_elapsedTimeTimer = new SynchronousTimer(UpdateElapsedTime, new TimeSpan(0, 0, 1));
             m_elapsedTimeTimer.Start(false, false);
         }
 
         /// <summary>
-        /// Handlers are detached before polling stops. Destroy does not stop the elapsed-time
-        /// timer; only Close does.
+        /// Handlers are detached before polling stops. Destroy also stops the elapsed-time
+        /// timer.
         /// </summary>
         public virtual void Destroy()
         {
             CloseHandlers();
             StopPolling();
+            m_elapsedTimeTimer?.Stop();
         }
 
         protected abstract void UpdateWindowInfo([NotNull] MelnotroWindow<W> meetingWindow);
@@ -259,6 +261,7 @@ namespace dalviNo.ViewModels
                             // polling is already stopped.
                             if (CloseViewCommand.CanExecute(info.CommResult))
                             {
+                                m_elapsedTimeTimer?.Stop();
                                 CloseViewCommand.Execute(info.CommResult);
                                 if (!info.ClosedByApp)
                                 {
