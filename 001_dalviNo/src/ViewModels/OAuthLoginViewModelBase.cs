@@ -130,8 +130,8 @@ namespace dalviNo.ViewModels
             if (Settings.Default.WebView2AllowSSOUsingOSPrimaryAccount && m_communicator is TeamsCommunicator)
             {
                 m_authIsExecuting = true; // set this to false on close to allow cookies to be seen again
-                // With a refresh token already stored, this path opens no browser and returns
-                // null, so the view stays open with nothing loaded.
+                // With a refresh token already stored, this path falls back to the regular login
+                // page with the cookie check enabled.
                 if (string.IsNullOrEmpty(m_communicator.OAuthData.RefreshToken))
                 {
                     var parameters = new List<KeyValuePair<string, string>>(5)
@@ -151,7 +151,8 @@ namespace dalviNo.ViewModels
                 }
                 else
                 {
-                    return null;
+                    m_authIsExecuting = false;
+                    return await CreateBrowserAndLoadUrlAsync(LoginUrl);
                 }
             }
 
