@@ -108,9 +108,21 @@ namespace dalviNo.ViewModels
         {
             CommResults commResult;
             // The user info must be a JSON object that holds "personal_meeting_url". Otherwise
-            // parsing, or the call on the missing field, throws inside the async void handler.
-            JsonObject jsonObject = JsonNode.Parse(Communicator.UserInfo)!.AsObject();
-            var meeting = new Meeting() { JoinUrl = jsonObject["personal_meeting_url"].ToString() };
+            // no meeting is started.
+            JsonNode? userInfoNode;
+            try
+            {
+                userInfoNode = JsonNode.Parse(Communicator.UserInfo);
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                return;
+            }
+            if (userInfoNode is not JsonObject jsonObject || jsonObject["personal_meeting_url"] is not JsonNode urlNode)
+            {
+                return;
+            }
+            var meeting = new Meeting() { JoinUrl = urlNode.ToString() };
             commResult = await MeetingService.StartMeeting(new MeetingType(MeetingFamily.Zoom, MeetingSubType.PersonalMeetingRoom), meeting);
             CloseViewIfRequired(commResult);
         }
