@@ -74,6 +74,7 @@ namespace dalviNo.ViewModels
         private long m_playbackTimeStartRecording = 0;
         private bool m_isSwitchingStreams = false;
         private bool m_toggleStreamWithActiveAnnotation = false;
+        private Action m_pendingSnapshotExitAction;
         private Vlc.DotNet.Wpf.VlcControl m_vlcControl;
         private Viewbox m_inkCanvasViewbox;
         private InkCanvas m_inkCanvas;
@@ -244,7 +245,7 @@ namespace dalviNo.ViewModels
         {
             // The app counts as busy while recording, annotating, holding written subtitle data,
             // finishing a recording or taking a snapshot; the close service checks this flag.
-            m_closeAppService.IsAppBusy = IsRecording || IsAnnotationActive || m_srtFileStream?.Length > 0 || !m_recordingFinished || IsSnapshotActive;
+            m_closeAppService.IsAppBusy = IsRecording || IsAnnotationActive || m_srtFileStream?.Length > 0 || !m_recordingFinished || (!IsSnapshotActive && !IsLoading);
         }
 
         public void Update(ISubject sender)
@@ -532,6 +533,13 @@ namespace dalviNo.ViewModels
 
                     } while (elapsedTimeMs < 1000);
 
+                    if (subtitlesAvailable)
+                    {
+                        m_srtFileStream?.Close();
+                        m_srtFileStream = null;
+                        m_srtFileWithPath = null;
+                    }
+
                     return new Tuple<bool, bool, int>(false, false, elapsedTimeMs);
 
                 }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).ContinueWith(t =>
@@ -722,16 +730,29 @@ namespace dalviNo.ViewModels
             TakeSnapshot();
             ShowHandleAnnotationPopup = false;
 
-            if (m_toggleStreamWithActiveAnnotation)
+            // The strokes are cleared only after the snapshot has rendered the ink canvas.
+            Action exitAction = () =>
             {
-                m_toggleStreamWithActiveAnnotation = false;
-                DeleteAnnotations();
-                Play();
-                ToggleStream();
-                return;
-            }
+                if (m_toggleStreamWithActiveAnnotation)
+                {
+                    m_toggleStreamWithActiveAnnotation = false;
+                    DeleteAnnotations();
+                    Play();
+                    ToggleStream();
+                    return;
+                }
 
-            ExecuteExitAction();
+                ExecuteExitAction();
+            };
+
+            if (IsSnapshotActive)
+            {
+                exitAction();
+            }
+            else
+            {
+                m_pendingSnapshotExitAction = exitAction;
+            }
         }
 
         private void DiscardDrawing()
@@ -1181,6 +1202,10 @@ namespace dalviNo.ViewModels
                     {
                         pngEncoder.Save(streamFile);
                     }
+
+                    var pendingExitAction = m_pendingSnapshotExitAction;
+                    m_pendingSnapshotExitAction = null;
+                    pendingExitAction?.Invoke();
                 }
             });
 
@@ -1188,7 +1213,7 @@ namespace dalviNo.ViewModels
             // reads it.
             if (!m_snapshotForAnnotation)
             {
-                FetchSnapshotBitmapsAndSaveSnapshot();
+                Application.Current?.Dispatcher.Invoke(FetchSnapshotBitmapsAndSaveSnapshot);
             }
         }
 
@@ -1219,7 +1244,7 @@ namespace dalviNo.ViewModels
             var vlcLibDirectory = new DirectoryInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "vlc"));
             var vlcMediaPlayerOptions = new[]
             {
-                $"--sub-file='{subtitleFile}'"
+                $"--sub-file={subtitleFile}"
             };
 
             m_mergingPlayerControl.SourceProvider.CreatePlayer(vlcLibDirectory, vlcMediaPlayerOptions);
@@ -1389,8 +1414,14 @@ namespace dalviNo.ViewModels
                     if (m_srtFileStream == null)
                     {
                         var srtFileWithPath = Path.Combine(App.AppTmpPath, m_recordingFilenameWithoutExtension + "_src.srt");
-                        // If a file of that name already exists, no stream is opened and the Write
-                        // below runs on a null stream.
+                        // If a file of that name already exists, a numbered name is used instead,
+                        // so a stream is always opened.
+                        int srtIndex = 1;
+                        while (File.Exists(srtFileWithPath))
+                        {
+                            srtFileWithPath = Path.Combine(App.AppTmpPath, $"{m_recordingFilenameWithoutExtension}_src_({srtIndex}).srt");
+                            srtIndex++;
+                        }
                         if (!File.Exists(srtFileWithPath))
                         {
                             m_srtFileStream = File.Create(srtFileWithPath);
