@@ -221,7 +221,7 @@ namespace dalviNo.ViewModels
             if (meetingWindow?.WindowTypeInfo.AdditionalTeamsInfo != null)
             {
                 IsMuted = meetingWindow.WindowTypeInfo.AdditionalTeamsInfo.IsAudioMuted;
-                IsVideoActive = meetingWindow.WindowTypeInfo.AdditionalTeamsInfo.IsVideoMuted;
+                IsVideoActive = !meetingWindow.WindowTypeInfo.AdditionalTeamsInfo.IsVideoMuted;
                 IsRaiseHandActive = meetingWindow.WindowTypeInfo.AdditionalTeamsInfo.IsHandRaised;
             }
         }
