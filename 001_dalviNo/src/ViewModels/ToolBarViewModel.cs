@@ -351,7 +351,7 @@ public class ToolBarViewModel : BindableBase
     private string m_togglePauseIcon = Icons.icon_v3_pause;  // default icon
     private string m_togglePauseToolTip = Resources.screen_share__controls__pause;  // default tooltip
     /// <summary>
-    /// True until the first poll that reads a volume different from the stored value. While it is
+    /// True until the first poll that reads the volume from the device. While it is
     /// true the setter does not send.
     /// </summary>
     private bool m_volumeHasBeenChangedOnDevice = true;
@@ -1291,6 +1291,7 @@ public class ToolBarViewModel : BindableBase
                 SpeakerVolume = speakerVolume;
                 m_volumeHasBeenChangedOnDevice = false;
             }
+            m_volumeHasBeenChangedOnDevice = false;
 
             bool muted;
             commResult = m_device.Commands.GetVideobarMasterMute(m_device, out muted);
