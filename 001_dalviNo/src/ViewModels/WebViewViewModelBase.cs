@@ -220,6 +220,7 @@ namespace dalviNo.ViewModels
         {
             // Downloads are not supported here; stepping back leaves the page that triggered the
             // download.
+            e.Cancel = true;
             WebView.GoBack();
         }
 
