@@ -328,12 +328,11 @@ namespace dalviNo.ViewModels
             if (meetingWindow != null)
             {
                 IsMuted = meetingWindow.WindowTypeInfo.IsAudioMuted;
-                IsVideoActive = meetingWindow.WindowTypeInfo.IsVideoMuted;
-            }
+                IsVideoActive = !meetingWindow.WindowTypeInfo.IsVideoMuted;
 
-            // This dereferences meetingWindow outside the null check above, so it expects a
-            // non-null window.
-            IsHost = meetingWindow.WindowTypeInfo.Role == ZoomWebconferenceRole.Host;
+                // The host role is read only when a meeting window is present.
+                IsHost = meetingWindow.WindowTypeInfo.Role == ZoomWebconferenceRole.Host;
+            }
         }
 
         /// <summary>
