@@ -26,6 +26,7 @@ public class ChangesViewModel : BindableBase
     private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
     private readonly List<string> m_DownloadedFiles = [];
     private readonly CancellationTokenSource m_cts = new CancellationTokenSource();
+    private static string m_NsisUninstallString = string.Empty;
 
     private DownloadProgressView? m_withEventsField_ProgView;
 
@@ -494,7 +495,7 @@ public class ChangesViewModel : BindableBase
             // NSIS installation
             if (isNSISInstallation)
             {
-                var uninstallString = RegistryHklmValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\vSolution App by LorviRio", "UninstallString");
+                var uninstallString = m_NsisUninstallString;
                 if (!string.IsNullOrEmpty(uninstallString)) uninstall.StartInfo.Arguments = "/S"; // start without gui
                 uninstall.StartInfo.FileName = uninstallString;
                 uninstall.StartInfo.Verb = "runas";
@@ -505,7 +506,7 @@ public class ChangesViewModel : BindableBase
                 var uninst = Process.GetProcesses().Where(p => p.ProcessName.Equals("Un_A") || p.ProcessName.Equals("Un"));
 
                 // wait until uninstall process is running (will be later ended by itself!)
-                while (!uninst.Any())
+                while (!uninst.Any() && !uninstall.HasExited)
                 {
                     uninst = Process.GetProcesses().Where(p => p.ProcessName.Equals("Un_A") || p.ProcessName.Equals("Un"));
                     Thread.Sleep(50);
@@ -926,6 +927,7 @@ public class ChangesViewModel : BindableBase
         isMSIInstallation = false;
         msiProductGuid = string.Empty;
         isNSISInstallation = false;
+        m_NsisUninstallString = string.Empty;
 
         // search uninstall commando in registry, if application was installed with NSIS setup
         const string regUninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -953,7 +955,7 @@ public class ChangesViewModel : BindableBase
                                 break;
                             }
 
-                            if (regUninstallString.Contains("Uninst.exe")) isNSISInstallation = true;
+                            if (regUninstallString.Contains("Uninst.exe")) { isNSISInstallation = true; m_NsisUninstallString = regUninstallString; }
                         }
                     }
                 }
