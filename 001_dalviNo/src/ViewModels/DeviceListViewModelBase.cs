@@ -112,7 +112,7 @@ namespace dalviNo.ViewModels
       {
         DeviceListService.ResumeDeviceDiscovery();
 
-        // A null result counts as non-success, but commResult.Value below throws on null.
+        // A null result has the default value Success, so it does not enter this branch.
         if (commResult.GetValueOrDefault() != CommResults.Success)
         {
           var source = $"{nameof(DeviceListViewModelBase)}.{nameof(CloseActionSelection)}";
