@@ -27,7 +27,7 @@ namespace UpdateTool
         }
         public static bool ReadConfigFile(string configFile)
         {
-            string _c = "XMLFunctions.ReadConfigFile";
+            string message = "XMLFunctions.ReadConfigFile";
             if (PreChecks.BaseProgramDirectory != string.Empty)
             {
                 try
@@ -43,14 +43,14 @@ namespace UpdateTool
 
             }
 
-            LorviRioUpdateSettings ws = null;
+            LorviRioUpdateSettings settings = null;
             XmlSerializer serializer = new XmlSerializer(typeof(LorviRioUpdateSettings));
 
             try
             {
                 using (StreamReader reader = new StreamReader(configFile))
                 {
-                    ws = (LorviRioUpdateSettings)serializer.Deserialize(reader);
+                    settings = (LorviRioUpdateSettings)serializer.Deserialize(reader);
                 }
             }
             catch (Exception ex)
@@ -59,107 +59,107 @@ namespace UpdateTool
                 // an unusable path format.
                 if (ex is FileNotFoundException || ex is DirectoryNotFoundException || ex is NotSupportedException)
                 {
-                    m_logger.Error(ex, _c + ": Configuration file not found");
+                    m_logger.Error(ex, message + ": Configuration file not found");
                     ShowMsgBox(MyResources.MyResource.mb_XML_Config_FileNotFound, MyResources.MyResource.mb_XML_Config_FileNotFound_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 else if (ex is InvalidOperationException || ex is XmlException)
                 {
-                    m_logger.Error(ex, _c + ": Configuration file contains errors");
+                    m_logger.Error(ex, message + ": Configuration file contains errors");
                     ShowMsgBox(MyResources.MyResource.mb_XML_Config_FileContainsErrors, MyResources.MyResource.mb_XML_Config_FileContainsErrors_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 else
                 {
-                    m_logger.Error(ex, _c + ": Unexpected error occurred");
+                    m_logger.Error(ex, message + ": Unexpected error occurred");
                     ShowMsgBox(string.Format(MyResources.MyResource.mb_XML_Config_UnexpErr, ex.ToString()), MyResources.MyResource.mb_XML_Common_UnexpErr_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 return false;
             }
 
             // A deserializer result of null is reported the same way as a malformed file.
-            if (ws == null)
+            if (settings == null)
             {
-                m_logger.Error(_c + ": Configuration file contains errors");
+                m_logger.Error(message + ": Configuration file contains errors");
                 ShowMsgBox(MyResources.MyResource.mb_XML_Config_FileContainsErrors, MyResources.MyResource.mb_XML_Config_FileContainsErrors_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
             
             // Extract general parameters
-            PreChecks.GeneralLogfile = ws.General.Logfile;
+            PreChecks.GeneralLogfile = settings.General.Logfile;
             // The required settings return false without logging or a message box; Restart is
             // taken as is.
             if (string.IsNullOrEmpty(PreChecks.GeneralLogfile))
             {
                 return false;
             }
-            PreChecks.GeneralUpdateInfosFile = ws.General.UpdateInfosFile;
+            PreChecks.GeneralUpdateInfosFile = settings.General.UpdateInfosFile;
             if (string.IsNullOrEmpty(PreChecks.GeneralUpdateInfosFile))
             {
                 return false;
             }
 
             // Extract application parameters
-            PreChecks.AppName = ws.Application.Name;
+            PreChecks.AppName = settings.Application.Name;
             if (string.IsNullOrEmpty(PreChecks.AppName))
             {
                 return false;
             }
-            PreChecks.AppExecutable = ws.Application.Executable;
+            PreChecks.AppExecutable = settings.Application.Executable;
             if (string.IsNullOrEmpty(PreChecks.AppExecutable))
             {
                 return false;
             }
-            PreChecks.AppRestart = ws.Application.Restart;
+            PreChecks.AppRestart = settings.Application.Restart;
 
             return true;
         }
         public static bool ReadUpdateFile(string updateFile)
         {
-            string _c = "XMLFunctions.ReadUpdateFile";
+            string message = "XMLFunctions.ReadUpdateFile";
             // Unlike the config file, the update file path is used exactly as the caller passes
             // it.
-            LorviRioUpdateInfos wui = null;
+            LorviRioUpdateInfos updateInfos = null;
             XmlSerializer serializer = new XmlSerializer(typeof(LorviRioUpdateInfos));
 
             try
             {
                 using (StreamReader reader = new StreamReader(updateFile))
                 {
-                    wui = (LorviRioUpdateInfos)serializer.Deserialize(reader);
+                    updateInfos = (LorviRioUpdateInfos)serializer.Deserialize(reader);
                 }
             }
             catch (Exception ex)
             {
                 if (ex is FileNotFoundException || ex is DirectoryNotFoundException || ex is NotSupportedException)
                 {
-                    m_logger.Error(ex, _c + ": Update information file not found");
+                    m_logger.Error(ex, message + ": Update information file not found");
                     ShowMsgBox(MyResources.MyResource.mb_XML_Update_FileNotFound, MyResources.MyResource.mb_XML_Update_FileNotFound_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 else if (ex is InvalidOperationException || ex is XmlException)
                 {
-                    m_logger.Error(ex, _c + ": Update information file contains errors");
+                    m_logger.Error(ex, message + ": Update information file contains errors");
                     ShowMsgBox(MyResources.MyResource.mb_XML_Update_FileContainsErrors, MyResources.MyResource.mb_XML_Update_FileContainsErrors_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 else
                 {
-                    m_logger.Error(ex, _c + ": Unexpected error occurred");
+                    m_logger.Error(ex, message + ": Unexpected error occurred");
                     ShowMsgBox(string.Format(MyResources.MyResource.mb_XML_Update_UnexpErr, ex.ToString()), MyResources.MyResource.mb_XML_Common_UnexpErr_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 return false;
             }
 
-            // Check if wui is available otherwise it contains errors
-            if (wui == null)
+            // Check if the update infos are available otherwise it contains errors
+            if (updateInfos == null)
             {
-                m_logger.Error(_c + ": Update information file contains errors");
+                m_logger.Error(message + ": Update information file contains errors");
                 ShowMsgBox(MyResources.MyResource.mb_XML_Update_FileContainsErrors, MyResources.MyResource.mb_XML_Update_FileContainsErrors_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
 
             // Find the newest version that supports the current OS version
-            var supportedVersions = wui.Versions.Where(v => v.MinSupportedOSVersion <= Environment.OSVersion.Version);
+            var supportedVersions = updateInfos.Versions.Where(v => v.MinSupportedOSVersion <= Environment.OSVersion.Version);
             if (supportedVersions == null)
             {
-                m_logger.Error($"{_c}: Could not find version information for OS version {Environment.OSVersion.Version} based on minimum supported OS version");
+                m_logger.Error($"{message}: Could not find version information for OS version {Environment.OSVersion.Version} based on minimum supported OS version");
                 return false;
             }
 
@@ -168,7 +168,7 @@ namespace UpdateTool
             var bestSupportedVersion = supportedVersions.OrderByDescending(v => v?.MinSupportedOSVersion).ThenByDescending(v => v?.Version).FirstOrDefault();
             if (bestSupportedVersion == null)
             {
-                m_logger.Error($"{_c}: Could not find best version information for OS version {Environment.OSVersion.Version} based on minimum supported OS version");
+                m_logger.Error($"{message}: Could not find best version information for OS version {Environment.OSVersion.Version} based on minimum supported OS version");
                 return false;
             }
             // The chosen version is stored before the platform and changelog checks, so it stays
@@ -176,11 +176,11 @@ namespace UpdateTool
             App.ChangesViewModel.UpdateVersion = bestSupportedVersion.Version;
 
             // Find the correct download platform for the current OS
-            PlatformType pf = Environment.Is64BitOperatingSystem ? PlatformType.WIN64 : PlatformType.WIN32;
-            var bestSupportedPlatform = bestSupportedVersion.Platforms.FirstOrDefault(p => p.Type == pf);
+            PlatformType platform = Environment.Is64BitOperatingSystem ? PlatformType.WIN64 : PlatformType.WIN32;
+            var bestSupportedPlatform = bestSupportedVersion.Platforms.FirstOrDefault(p => p.Type == platform);
             if (bestSupportedPlatform == null)
             {
-                m_logger.Error($"{_c}: Could not find platform information for {pf} in update infos for version {App.ChangesViewModel.UpdateVersion}");
+                m_logger.Error($"{message}: Could not find platform information for {platform} in update infos for version {App.ChangesViewModel.UpdateVersion}");
                 return false;
             }
 
@@ -189,35 +189,34 @@ namespace UpdateTool
             PreChecks.UpdateDownloads = bestSupportedPlatform.Downloads;
 
             // Calculate the download size of the update
-            int lUpSize = PreChecks.UpdateDownloads.Where(f => f.Type == (isMSIInstallation ? FileItemType.MSI : FileItemType.Standalone)).Sum(f => f.Size);
+            int downloadSize = PreChecks.UpdateDownloads.Where(f => f.Type == (isMSIInstallation ? FileItemType.MSI : FileItemType.Standalone)).Sum(f => f.Size);
             // Sizes of 1 MiB and up show in MB with two decimals, smaller ones in whole KB; for
             // example 3670016 bytes gives "3.50 MB" and 512000 bytes gives "500 KB".
-            App.ChangesViewModel.UpdateSize = lUpSize >= (1024*1024) ? $"{(double)lUpSize / (1024*1024):N2} MB" : $"{((double)lUpSize / 1024):N0} KB";
+            App.ChangesViewModel.UpdateSize = downloadSize >= (1024*1024) ? $"{(double)downloadSize / (1024*1024):N2} MB" : $"{((double)downloadSize / 1024):N0} KB";
 
             // Find changelog for current language
-            Changes c = wui.General.Changes.FirstOrDefault(x => x.Language.Equals(MyResources.MyResource.Culture.Name.Substring(0, 2)));
-            if (c == null)
+            Changes changelog = updateInfos.General.Changes.FirstOrDefault(x => x.Language.Equals(MyResources.MyResource.Culture.Name.Substring(0, 2)));
+            if (changelog == null)
             {
                 // When no changelog found for current language, look for english one
-                c = wui.General.Changes.FirstOrDefault(x => x.Language.Equals("en"));
+                changelog = updateInfos.General.Changes.FirstOrDefault(x => x.Language.Equals("en"));
             }
-            if (c == null)
+            if (changelog == null)
             {
-                m_logger.Error(_c + ": Could not find changelog");
+                m_logger.Error(message + ": Could not find changelog");
                 return false;
             }
 
             // Find the changelog title entry of the update version
-            var lVersionChange = c.ChangeList.FindIndex(c => c.IsTitle && c.Version == App.ChangesViewModel.UpdateVersion);
-            if (lVersionChange == -1)
+            var titleIndex = changelog.ChangeList.FindIndex(c => c.IsTitle && c.Version == App.ChangesViewModel.UpdateVersion);
+            if (titleIndex == -1)
             {
-                m_logger.Error($"{_c}: Could not find version {App.ChangesViewModel.UpdateVersion} in changelog");
+                m_logger.Error($"{message}: Could not find version {App.ChangesViewModel.UpdateVersion} in changelog");
                 return false;
             }
 
             // Skip over the changelog entries listed before the update version
-            var lUpdataChanges = c.ChangeList.Skip(lVersionChange);
-            PreChecks.UpdateChanges = lUpdataChanges.ToList();
+            PreChecks.UpdateChanges = changelog.ChangeList.Skip(titleIndex).ToList();
 
             return true;
         }
