@@ -28,7 +28,7 @@ public class ChangesViewModel : BindableBase
     private readonly CancellationTokenSource m_cts = new CancellationTokenSource();
     private static string m_NsisUninstallString = string.Empty;
 
-    private DownloadProgressView? m_withEventsField_ProgView;
+    private DownloadProgressView? m_ProgView;
 
     private int m_ProgBarMaximum;
     private bool m_DownloadCancelled;
@@ -36,7 +36,7 @@ public class ChangesViewModel : BindableBase
     private Visibility m_ChangesViewVisibility;
     private Version? m_AppVersion;
     private Version? m_UpdateVersion;
-    private long static_OnDownloadProgressChanged_LastDownloadedBytes;
+    private long m_LastDownloadedBytes;
 
     private string m_ImportantNote = string.Empty;
     private string m_ChangesView_Title = string.Empty;
@@ -52,12 +52,12 @@ public class ChangesViewModel : BindableBase
 
     private DownloadProgressView? ProgView
     {
-        get => m_withEventsField_ProgView;
+        get => m_ProgView;
         set
         {
-            if (m_withEventsField_ProgView != null) m_withEventsField_ProgView.Closing -= ProgForm_Closing;
-            m_withEventsField_ProgView = value;
-            if (m_withEventsField_ProgView != null) m_withEventsField_ProgView.Closing += ProgForm_Closing;
+            if (m_ProgView != null) m_ProgView.Closing -= ProgView_Closing;
+            m_ProgView = value;
+            if (m_ProgView != null) m_ProgView.Closing += ProgView_Closing;
         }
     }
 
@@ -240,8 +240,7 @@ public class ChangesViewModel : BindableBase
     private bool Startup()
     {
         string message = "ChangesViewModel.Startup";
-        var serverFileVersionString = string.Empty;
-        int retVal;
+        int updateCheckResult;
 
         // version of the running changestool application
         var changesTool = Assembly.GetEntryAssembly();
@@ -363,17 +362,17 @@ public class ChangesViewModel : BindableBase
 
         // check if update is available
         if (PreChecks.UserStarted) App.StatusViewModel.StatusText = MyResources.MyResource.StatusView_CheckingUpdates;
-        retVal = PreChecks.IsUpdateAvailable();
+        updateCheckResult = PreChecks.IsUpdateAvailable();
         App.StatusView!.Hide();
 
-        if (retVal == -1)
+        if (updateCheckResult == -1)
         {
             XMLFunctions.ShowMsgBox(string.Format(MyResources.MyResource.mb_CheckUpdInfoFile, MyResources.MyResource.mb_Common_FurtherInfosInLog), MyResources.MyResource.mb_CheckUpdInfoFile_Cap, MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown();
             return false;
         }
 
-        if (retVal == 0)
+        if (updateCheckResult == 0)
         {
             XMLFunctions.ShowMsgBox(string.Format(MyResources.MyResource.mb_NoUpdateAvail, PreChecks.AppName), MyResources.MyResource.mb_NoUpdateAvail_Cap, MessageBoxButton.OK, MessageBoxImage.Information);
             Shutdown();
@@ -396,7 +395,7 @@ public class ChangesViewModel : BindableBase
                     ListChanges.Add(new List(new ListItem(new Paragraph(new Run(item.Text)))) { Margin = new Thickness(0, 0, 0, 0) });
             }
 
-        ChangesText = serverFileVersionString;
+        ChangesText = string.Empty;
         return true;
     }
 
@@ -484,9 +483,7 @@ public class ChangesViewModel : BindableBase
     private bool UninstallOldVersions(bool isMSIInstallation, string msiProductGuid, bool isNSISInstallation)
     {
         string message = "ChangesViewModel.UninstallOldVersions";
-        var uninstallProgressInfo = new ProcessStartInfo();
         var uninstall = new Process();
-        uninstall.StartInfo = uninstallProgressInfo;
         uninstall.StartInfo.UseShellExecute = true;
 
         try
@@ -559,9 +556,7 @@ public class ChangesViewModel : BindableBase
     {
         const string message = "ChangesViewModel.InstallUpdate";
         var isMsiInstallation = false;
-        var installProgressInfo = new ProcessStartInfo();
         var process = new Process();
-        process.StartInfo = installProgressInfo;
 
         // show only gui input dialogs
         process.StartInfo.UseShellExecute = true;
@@ -619,7 +614,7 @@ public class ChangesViewModel : BindableBase
 
     #endregion
 
-    private void ProgForm_Closing(object? sender, CancelEventArgs e)
+    private void ProgView_Closing(object? sender, CancelEventArgs e)
     {
         m_cts.Cancel();
     }
@@ -631,7 +626,7 @@ public class ChangesViewModel : BindableBase
         string destination;
         string[] filenameSplit = [];
 
-        var FinalError = false;
+        var success = false;
 
         var locFileInfo = default(DownloadUpdateFiles);
         var listFiles = new List<DownloadUpdateFiles>();
@@ -673,9 +668,8 @@ public class ChangesViewModel : BindableBase
         // all values read in, start downloading
         try
         {
-            foreach (var locFile2 in listFiles)
+            foreach (var locFile in listFiles)
             {
-                var locFile = locFile2;
                 FileDownloader? fileDownloader;
 
                 filename = locFile.Filename;
@@ -738,12 +732,12 @@ public class ChangesViewModel : BindableBase
                         // in contrast to exe files we can't report the results of an msi processing
                         // report downloading of update, no matter if installation was ok or not
                         SmartAssembly.ReportUsage.UsageCounter.ReportUsage("Update download successful");
-                        FinalError = true;
+                        success = true;
                     }
                     else
                     {
                         m_logger.Error(message + ": Something went wrong while downloading file " + locFile.Filename);
-                        FinalError = false;
+                        success = false;
                     }
                 }
             }
@@ -751,18 +745,18 @@ public class ChangesViewModel : BindableBase
         catch (Exception ex)
         {
             m_logger.Error(ex, message + ": An unexpected error occurred while downloading a file");
-            FinalError = false;
+            success = false;
         }
 
         ProgView.Close();
-        return FinalError;
+        return success;
     }
 
-    private static string RegistryHklmValue(string KeyName, string SubKeyRef)
+    private static string RegistryHklmValue(string keyName, string valueName)
     {
         try
         {
-            return Convert.ToString(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(KeyName)?.GetValue(SubKeyRef, ""));
+            return Convert.ToString(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(keyName)?.GetValue(valueName, ""));
         }
         catch (Exception ex)
         {
@@ -775,19 +769,19 @@ public class ChangesViewModel : BindableBase
         // We need to re-calcualte the downloaded bytes difference,
         // since on file change we must start from 0
         long diffDownloadedBytes;
-        if (downloadedBytes < static_OnDownloadProgressChanged_LastDownloadedBytes)
+        if (downloadedBytes < m_LastDownloadedBytes)
             diffDownloadedBytes = downloadedBytes;
         else
-            diffDownloadedBytes = downloadedBytes - static_OnDownloadProgressChanged_LastDownloadedBytes;
-        static_OnDownloadProgressChanged_LastDownloadedBytes = downloadedBytes;
+            diffDownloadedBytes = downloadedBytes - m_LastDownloadedBytes;
+        m_LastDownloadedBytes = downloadedBytes;
 
         // Show the correct progress and current download values
         Application.Current.Dispatcher.BeginInvoke(() =>
         {
-            dynamic? oRetVal = SetPbTotalValue(diffDownloadedBytes);
-            if (oRetVal != null && oRetVal is double)
+            dynamic? newTotal = SetPbTotalValue(diffDownloadedBytes);
+            if (newTotal != null && newTotal is double)
             {
-                SetlblDownloadedText($"{((int)oRetVal >> 10) / 1024d:N2} MB / {(m_ProgBarMaximum >> 10) / 1024d:N2} MB");
+                SetlblDownloadedText($"{((int)newTotal >> 10) / 1024d:N2} MB / {(m_ProgBarMaximum >> 10) / 1024d:N2} MB");
             }
         });
     }
