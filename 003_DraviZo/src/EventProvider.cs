@@ -53,19 +53,19 @@ public sealed class EventProvider : IDisposable
 	public bool WriteMessageEvent(string text, TraceLevel level = TraceLevel.Off, ulong keywords = 0UL)
 	{
 		// https://learn.microsoft.com/en-us/windows/win32/api/evntrace/nf-evntrace-eventwritestring
-		AdvApi32.TRACE_LEVEL tl = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_VERBOSE;
+		AdvApi32.TRACE_LEVEL traceLevel = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_VERBOSE;
 		// TraceLevel.Off, the default, matches no case and is written as verbose. Only Log filters
 		// Off out beforehand.
 		switch (level)
 		{
-			case TraceLevel.Error: tl = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_ERROR; break;
-			case TraceLevel.Warning: tl = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_WARNING; break;
-			case TraceLevel.Info: tl = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_INFORMATION; break;
-			case TraceLevel.Verbose: tl = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_VERBOSE; break;
+			case TraceLevel.Error: traceLevel = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_ERROR; break;
+			case TraceLevel.Warning: traceLevel = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_WARNING; break;
+			case TraceLevel.Info: traceLevel = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_INFORMATION; break;
+			case TraceLevel.Verbose: traceLevel = AdvApi32.TRACE_LEVEL.TRACE_LEVEL_VERBOSE; break;
 		}
 		// Null text is written as an empty string. Failure is reported through the return value,
 		// not by an exception.
-		return AdvApi32.EventWriteString(m_handle, (byte)tl, keywords, text ?? string.Empty).Succeeded;
+		return AdvApi32.EventWriteString(m_handle, (byte)traceLevel, keywords, text ?? string.Empty).Succeeded;
 	}
 
 	#region IDisposable implementation

@@ -17,8 +17,7 @@ public static class Extensions
 		// Only negative codes are FFmpeg errors; zero and positive results pass.
 		if (error < 0)
 		{
-			string? result = GetAVErrorString(error);
-			throw new ApplicationException("FFmpeg error: " + (result ?? "No message text defined"));
+			throw new ApplicationException("FFmpeg error: " + (GetAVErrorString(error) ?? "No message text defined"));
 		}
 	}
 

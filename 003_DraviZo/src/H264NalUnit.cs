@@ -33,18 +33,18 @@ public class H264NalUnit
 	/// <returns>Header with payload bytes</returns>
 	public byte[] GetBytes()
 	{
-		byte[] arr1 = Header;
-		byte[] arr2 = Payload;
+		byte[] header = Header;
+		byte[] payload = Payload;
 		int offset = 0;
 		// Example: a 10-byte payload gives a 14-byte array. Each call allocates and copies anew.
-		byte[] result = new byte[arr1.Length + arr2.Length];
-		Span<byte> res = result;
-		ReadOnlySpan<byte> array = arr1;
-		array.CopyTo(res.Slice(offset, array.Length));
-		offset += array.Length;
-		array = arr2;
-		array.CopyTo(res.Slice(offset, array.Length));
-		offset += array.Length;
+		byte[] result = new byte[header.Length + payload.Length];
+		Span<byte> target = result;
+		ReadOnlySpan<byte> source = header;
+		source.CopyTo(target.Slice(offset, source.Length));
+		offset += source.Length;
+		source = payload;
+		source.CopyTo(target.Slice(offset, source.Length));
+		offset += source.Length;
 		return result;
 	}
 
