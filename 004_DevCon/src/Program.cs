@@ -365,7 +365,7 @@ namespace DevCon
                 return null;
 
             // now prepare buffer
-            IntPtr propertyBuffer = Marshal.AllocCoTaskMem((int)requiredSize);
+            IntPtr propertyBuffer = Marshal.AllocCoTaskMem(requiredSize);
             try
             {
                 if (!SetupDiGetDeviceRegistryProperty(
