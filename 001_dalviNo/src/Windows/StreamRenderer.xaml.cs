@@ -65,17 +65,17 @@ namespace dalviNo.Windows
                     {
                         // This is the source byte count: the first-plane line size times the row
                         // count.
-                        var absolutelemt = frame.linesize[0] * frame.height;
+                        var sourceByteCount = frame.linesize[0] * frame.height;
                         // This is the destination capacity: the bitmap stride times the pixel
                         // height.
-                        var relativesize = m_bitmap.BackBufferStride * m_bitmap.PixelHeight;
+                        var destinationCapacity = m_bitmap.BackBufferStride * m_bitmap.PixelHeight;
                         var src = (void*)frame.data[0];
                         var dst = m_bitmap.BackBuffer.ToPointer();
 
 #pragma warning disable S5045 // Make sure this library doesn't introduce a vulnerability
                         // MemoryCopy throws when the source byte count exceeds the destination
                         // capacity, so frames must fit the bitmap's stride layout.
-                        Buffer.MemoryCopy(src, dst, relativesize, absolutelemt);
+                        Buffer.MemoryCopy(src, dst, destinationCapacity, sourceByteCount);
 #pragma warning restore S5045 // Make sure this library doesn't introduce a vulnerability
                         // Marking the whole frame as dirty makes WPF redraw the entire image after
                         // Unlock.
