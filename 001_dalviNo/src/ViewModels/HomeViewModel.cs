@@ -42,7 +42,7 @@ namespace dalviNo.ViewModels
     {
         #region Private Defs
 
-        private const int MAX_SCREENSHARESTATE_RETRIES = 5;
+        private const int MAX_SCREENSAVERSTATE_RETRIES = 5;
 
         private static readonly NLog.ILogger m_logger = LogManager.GetCurrentClassLogger();
 
@@ -300,16 +300,16 @@ namespace dalviNo.ViewModels
                 // Spaces are removed before validating, so the nine-character limit applies to the
                 // code without the spaces that FormatConnectionId adds back in. Input that fails
                 // the check is dropped silently and the previous value stays.
-                string connnectionIDWithoutSpace = value.Replace(" ", string.Empty).Trim();
-                if ((string.IsNullOrEmpty(connnectionIDWithoutSpace)
-                     || RegexHelper.MatchesRegex(connnectionIDWithoutSpace, Pattern.OnlyLetters, RegexOptions.IgnoreCase))
-                    && connnectionIDWithoutSpace.Length <= 9)
+                string connectionIDWithoutSpaces = value.Replace(" ", string.Empty).Trim();
+                if ((string.IsNullOrEmpty(connectionIDWithoutSpaces)
+                     || RegexHelper.MatchesRegex(connectionIDWithoutSpaces, Pattern.OnlyLetters, RegexOptions.IgnoreCase))
+                    && connectionIDWithoutSpaces.Length <= 9)
                 {
-                    SetProperty(ref m_connectionID, FormatHelper.FormatConnectionId(connnectionIDWithoutSpace));
+                    SetProperty(ref m_connectionID, FormatHelper.FormatConnectionId(connectionIDWithoutSpaces));
                     // Connect is enabled only when the code also parses into an address and a
                     // seed. Letters alone, up to nine of them, are not enough.
                     IsConnectEnabled = (!string.IsNullOrEmpty(m_connectionID))
-                                       && DeviceIDHelper.TryParseConnectionID(connnectionIDWithoutSpace,
+                                       && DeviceIDHelper.TryParseConnectionID(connectionIDWithoutSpaces,
                                            out _, out _);
                 }
             }
@@ -473,7 +473,7 @@ namespace dalviNo.ViewModels
                 }
             }
 
-            NavigationParameters dialogParameters = new NavigationParameters()
+            NavigationParameters navigationParameters = new NavigationParameters()
                 {
                     {
                         "",
@@ -487,13 +487,13 @@ namespace dalviNo.ViewModels
                     }
                 };
             m_regionManager.RequestNavigate(RegionNames.GetRegionForUri(PageUris.ControlDevice),
-                PageUris.ControlDevice, dialogParameters);
+                PageUris.ControlDevice, navigationParameters);
             Application.Current?.MainWindow?.SetWindowState(WindowState.Maximized);
         }
 
         private void ShowViewer()
         {
-            NavigationParameters dialogParameters = new NavigationParameters()
+            NavigationParameters navigationParameters = new NavigationParameters()
                 {
                     {
                         "",
@@ -507,7 +507,7 @@ namespace dalviNo.ViewModels
                     }
                 };
             m_regionManager.RequestNavigate(RegionNames.GetRegionForUri(PageUris.ControlDevice),
-                PageUris.ControlDevice, dialogParameters);
+                PageUris.ControlDevice, navigationParameters);
             Application.Current?.MainWindow?.SetWindowState(WindowState.Maximized);
         }
 
@@ -616,7 +616,7 @@ namespace dalviNo.ViewModels
 
         private void ShowCapture()
         {
-            NavigationParameters dialogParameters = new NavigationParameters()
+            NavigationParameters navigationParameters = new NavigationParameters()
                 {
                     {
                         "",
@@ -628,7 +628,7 @@ namespace dalviNo.ViewModels
                     }
                 };
             m_regionManager.RequestNavigate(RegionNames.GetRegionForUri(PageUris.StreamPlayer),
-                PageUris.StreamPlayer, dialogParameters);
+                PageUris.StreamPlayer, navigationParameters);
             Application.Current?.MainWindow?.SetWindowState(WindowState.Maximized);
             m_titleBarService.IsMaximizeButtonEnabled = false;
         }
@@ -652,7 +652,7 @@ namespace dalviNo.ViewModels
                 }
             }
 
-            NavigationParameters dialogParameters = new NavigationParameters()
+            NavigationParameters navigationParameters = new NavigationParameters()
                 {
                     {
                         "",
@@ -664,7 +664,7 @@ namespace dalviNo.ViewModels
                     }
                 };
             m_regionManager.RequestNavigate(RegionNames.GetRegionForUri(PageUris.Webconference),
-                PageUris.Webconference, dialogParameters);
+                PageUris.Webconference, navigationParameters);
         }
 
         private void DeviceMouseDown(MouseEventArgs e)
@@ -746,7 +746,7 @@ namespace dalviNo.ViewModels
 
             string locFunctionName = "HomeViewModel.UpdateDeviceStateInfos";
 
-            bool tmpBool = false;
+            bool isLoginRequired = false;
 
             try
             {
@@ -774,12 +774,12 @@ namespace dalviNo.ViewModels
 
                         commResult =
                             m_selectedDevice.Commands.GetRemotePassword(m_selectedDevice,
-                            out tmpBool);
+                            out isLoginRequired);
 
                         if (commResult == CommResults.NoError)
                         {
                             //Update IsLoginRequired
-                            m_selectedDevice.IsLoginRequired = tmpBool;
+                            m_selectedDevice.IsLoginRequired = isLoginRequired;
                             //Get password type
                             commResult = m_selectedDevice.Commands.GetPasswordType(m_selectedDevice,
                                 out PasswordType passwordType);
@@ -799,16 +799,16 @@ namespace dalviNo.ViewModels
                                     if (m_selectedDevice.ScreenSaverState == ScreenSaverState.ScreenOff)
                                     {
                                         // The screen-off counter permits
-                                        // MAX_SCREENSHARESTATE_RETRIES - 1 consecutive screen-off
+                                        // MAX_SCREENSAVERSTATE_RETRIES - 1 consecutive screen-off
                                         // polls before disconnecting. With 5, polls one to four
                                         // only log "Retry (n/5)" and the fifth poll closes the
                                         // selection.
                                         if (m_checkScreenSaverStateCounter
-                                            < (MAX_SCREENSHARESTATE_RETRIES - 1))
+                                            < (MAX_SCREENSAVERSTATE_RETRIES - 1))
                                         {
                                             m_checkScreenSaverStateCounter++;
                                             m_logger.Info(
-                                                $"{locFunctionName}: Screen off -> Retry ({m_checkScreenSaverStateCounter}/{MAX_SCREENSHARESTATE_RETRIES})");
+                                                $"{locFunctionName}: Screen off -> Retry ({m_checkScreenSaverStateCounter}/{MAX_SCREENSAVERSTATE_RETRIES})");
                                         }
                                         else
                                         {
@@ -826,7 +826,7 @@ namespace dalviNo.ViewModels
                                         // screen-off reading disconnects at once.
                                         // CloseActionSelection is the only place that resets it to
                                         // zero, which gives a fresh selection its retries back.
-                                        m_checkScreenSaverStateCounter = MAX_SCREENSHARESTATE_RETRIES;
+                                        m_checkScreenSaverStateCounter = MAX_SCREENSAVERSTATE_RETRIES;
                                     }
                                 }
                                 else
@@ -1229,7 +1229,7 @@ namespace dalviNo.ViewModels
                         {
                             commResult =
                                 m_selectedDevice.Commands.GetControlScreenEnabled(m_selectedDevice,
-                                out bool tmpBool);
+                                out bool isComposerMode);
 
                             if (commResult != CommResults.NoError)
                             {
@@ -1240,7 +1240,7 @@ namespace dalviNo.ViewModels
                             }
 
                             //Update IsComposerMode
-                            m_selectedDevice.IsComposerMode = tmpBool;
+                            m_selectedDevice.IsComposerMode = isComposerMode;
                         }
 
                         // Update button visibility
@@ -1412,7 +1412,7 @@ namespace dalviNo.ViewModels
                         Device manualDevice = dialogResult.Parameters.GetValue<Device>("Device");
                         if (manualDevice != null)
                         {
-                            string locfunctionName = $"{nameof(HomeViewModel)}.{nameof(ShowAddDeviceDialog)}({manualDevice})";
+                            string locFunctionName = $"{nameof(HomeViewModel)}.{nameof(ShowAddDeviceDialog)}({manualDevice})";
                             DeviceListService.UpdateIsManuallyRegistered(manualDevice, true);
 
                             if (DeviceListService.IsDeviceAvailable(manualDevice))
@@ -1434,7 +1434,7 @@ namespace dalviNo.ViewModels
                                         if (commResult != CommResults.NoError)
                                         {
                                             m_logger.Error(
-                                                $"{locfunctionName}: Failed to get login level (Error: {Communicator.GetError(commResult)})");
+                                                $"{locFunctionName}: Failed to get login level (Error: {Communicator.GetError(commResult)})");
                                             m_dialogService?.ShowMsgBox(MessageBoxType.Error, null,
                                                 Resources.dialog_device_not_available_msg);
                                             return;
@@ -1447,7 +1447,7 @@ namespace dalviNo.ViewModels
                                         {
                                             //No need for login, we already have the right access level
                                             m_logger.Info(
-                                                $"{locfunctionName}: Login with seed not required because we already have correct access level");
+                                                $"{locFunctionName}: Login with seed not required because we already have correct access level");
                                         }
                                         else
                                         {
@@ -1462,16 +1462,16 @@ namespace dalviNo.ViewModels
                                             if (commResult == CommResults.NoError)
                                             {
                                                 m_logger.Info(
-                                                    $"{locfunctionName}: Login with seed successful");
+                                                    $"{locFunctionName}: Login with seed successful");
                                             }
                                             else if (commResult == CommResults.Err_AuthRequired)
                                             {
                                                 m_logger.Info(
-                                                    $"{locfunctionName}: Login with seed failed, most likely caused by an outdated connection ID");
+                                                    $"{locFunctionName}: Login with seed failed, most likely caused by an outdated connection ID");
                                             }
                                             else
                                             {
-                                                m_logger.Error($"{locfunctionName}: Login with seed failed");
+                                                m_logger.Error($"{locFunctionName}: Login with seed failed");
                                                 m_dialogService?.ShowMsgBox(MessageBoxType.Error, null,
                                                     Resources.dialog_device_not_available_msg);
                                                 return;
@@ -1485,7 +1485,7 @@ namespace dalviNo.ViewModels
                                                 if (commResult != CommResults.NoError)
                                                 {
                                                     m_logger.Error(
-                                                        $"{locfunctionName}: Failed to get login level (Error: {Communicator.GetError(commResult)})");
+                                                        $"{locFunctionName}: Failed to get login level (Error: {Communicator.GetError(commResult)})");
                                                     m_dialogService?.ShowMsgBox(MessageBoxType.Error, null,
                                                         Resources.dialog_device_not_available_msg);
                                                     return;
@@ -1500,7 +1500,7 @@ namespace dalviNo.ViewModels
                                                 {
                                                     // Moderator pin only -> Wrong seed or second login still needed
                                                     m_logger.Info(
-                                                        $"{locfunctionName}: Access level still None because moderator password is enabled");
+                                                        $"{locFunctionName}: Access level still None because moderator password is enabled");
                                                 }
                                                 else
                                                 {
@@ -1508,12 +1508,12 @@ namespace dalviNo.ViewModels
                                                     if (commResult == CommResults.NoError)
                                                     {
                                                         m_logger.Info(
-                                                            $"{locfunctionName}: Login with seed successful");
+                                                            $"{locFunctionName}: Login with seed successful");
                                                     }
                                                     else
                                                     {
                                                         m_logger.Error(
-                                                            $"{locfunctionName}: Failed to update access token (Error: {Communicator.GetError(commResult)})");
+                                                            $"{locFunctionName}: Failed to update access token (Error: {Communicator.GetError(commResult)})");
                                                         m_dialogService?.ShowMsgBox(MessageBoxType.Error, null,
                                                             Resources.dialog_device_not_available_msg);
                                                         return;
