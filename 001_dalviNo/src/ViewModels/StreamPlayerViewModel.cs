@@ -479,7 +479,7 @@ namespace dalviNo.ViewModels
                             // subtitles it is moved straight to the storage folder.
                             var srcFilename = Path.Combine(Path.GetDirectoryName(fileInfoArray[0].FullName), $"{m_recordingFilenameWithoutExtension}_src.mp4");
                             var dstFilename = Path.Combine(GetStorageLocation(), $"{m_recordingFilenameWithoutExtension}.mp4");
-                            var workname = subtitlesAvailable ? srcFilename : dstFilename;
+                            var moveTargetPath = subtitlesAvailable ? srcFilename : dstFilename;
                             // The move is retried up to 20 times, 50 ms apart (about 1 s), because
                             // the player may still hold the file open right after stopping.
                             var retry = 20;
@@ -489,8 +489,8 @@ namespace dalviNo.ViewModels
                             {
                                 try
                                 {
-                                    File.Move(fileInfoArray[0].FullName, workname);
-                                    m_logger.Info($"{locFunctionName}: {fileInfoArray[0].FullName} moved successfully to {workname}");
+                                    File.Move(fileInfoArray[0].FullName, moveTargetPath);
+                                    m_logger.Info($"{locFunctionName}: {fileInfoArray[0].FullName} moved successfully to {moveTargetPath}");
                                     moved = true;
                                 }
                                 catch (Exception)
@@ -504,7 +504,7 @@ namespace dalviNo.ViewModels
                             // continues into the merge or success path after that.
                             if (retry == 0)
                             {
-                                m_logger.Error($"{locFunctionName}: Failed to move {fileInfoArray[0].FullName} to {workname} (Timeout)");
+                                m_logger.Error($"{locFunctionName}: Failed to move {fileInfoArray[0].FullName} to {moveTargetPath} (Timeout)");
                             }
 
                             // The SRT stream must be closed before merging so the player can read
@@ -1182,14 +1182,14 @@ namespace dalviNo.ViewModels
                 else
                 {
                     // Get Screenshot from InkCanvas
-                    var s = new Rect(m_inkCanvasViewbox.RenderSize);
+                    var inkCanvasBounds = new Rect(m_inkCanvasViewbox.RenderSize);
                     DrawingVisual dv = new DrawingVisual();
                     using (DrawingContext dc = dv.RenderOpen())
                     {
-                        dc.DrawRectangle(new VisualBrush(m_inkCanvas), null, s);
+                        dc.DrawRectangle(new VisualBrush(m_inkCanvas), null, inkCanvasBounds);
                     }
-                    var width = (int)s.Width;
-                    var height = (int)s.Height;
+                    var width = (int)inkCanvasBounds.Width;
+                    var height = (int)inkCanvasBounds.Height;
                     var snapshotInkCanvas = new RenderTargetBitmap(width, height, 96d, 96d, PixelFormats.Default);
                     snapshotInkCanvas.Render(dv);
 
@@ -1689,8 +1689,8 @@ namespace dalviNo.ViewModels
         {
             // The video frame is scaled to the viewbox size so it lines up with the annotation
             // layer, which was rendered at that same size.
-            int hWidth = (int)m_inkCanvasViewbox.ActualWidth;
-            int hHeight = (int)m_inkCanvasViewbox.ActualHeight;
+            int viewboxWidth = (int)m_inkCanvasViewbox.ActualWidth;
+            int viewboxHeight = (int)m_inkCanvasViewbox.ActualHeight;
             var tempAnnotationFileName = Path.Combine(App.AppTmpPath, m_tempAnnotationFilename);
             var snapshotFilePath = Path.Combine(App.AppTmpPath, m_vlcTempFilename);
             Image snapshotImg = null;
@@ -1740,10 +1740,10 @@ namespace dalviNo.ViewModels
                             {
                                 grp.InterpolationMode = InterpolationMode.HighQualityBicubic;
 
-                                grp.DrawImage(snapshotImg, new System.Drawing.Rectangle(0, 0, hWidth, hHeight));
+                                grp.DrawImage(snapshotImg, new System.Drawing.Rectangle(0, 0, viewboxWidth, viewboxHeight));
                                 // The annotation layer is drawn unscaled over the frame; its
                                 // transparent areas let the video show through.
-                                grp.DrawImageUnscaledAndClipped(annotationImage, new System.Drawing.Rectangle(0, 0, hWidth, hHeight));
+                                grp.DrawImageUnscaledAndClipped(annotationImage, new System.Drawing.Rectangle(0, 0, viewboxWidth, viewboxHeight));
                                 grp.Save();
                             }
 
