@@ -1322,8 +1322,7 @@ namespace dalviNo.ViewModels
 
         private void MergingMediaPlayer_Playing(object sender, Vlc.DotNet.Core.VlcMediaPlayerPlayingEventArgs e)
         {
-            var media = m_mergingPlayerControl.SourceProvider.MediaPlayer.GetMedia();
-            var locVideoDuration = media.Duration;
+            var locVideoDuration = m_mergingPlayerControl.SourceProvider.MediaPlayer.GetMedia().Duration;
 
             Application.Current?.Dispatcher.Invoke(() =>
             {
@@ -1398,7 +1397,7 @@ namespace dalviNo.ViewModels
                     // used as they are. Example: note at 5000 ms, recording start at 2000 ms gives
                     // 3000 * 10000 ticks = 00:00:03,000.
                     var startTimeSpan = Device.RTSPEnabled
-                        ? TimeSpan.FromTicks(10000 * (m_playbackTimeNoteStartTime - m_playbackTimeStartRecording))
+                        ? TimeSpan.FromTicks(TimeSpan.TicksPerMillisecond * (m_playbackTimeNoteStartTime - m_playbackTimeStartRecording))
                         : TimeSpan.FromTicks(m_playbackTimeNoteStartTime - m_playbackTimeStartRecording);
                     var endTimeSpan = startTimeSpan + new TimeSpan(0, 0, secDuration);
                     // Writes one SRT cue: index line, "start --> end" with comma milliseconds, the
@@ -1528,7 +1527,7 @@ namespace dalviNo.ViewModels
                 {
                     dc.DrawEllipse(new SolidColorBrush(Colors.Black), null, new System.Windows.Point(centerX, centerY), rx + 1, ry + 1);
                 }
-                else if (brush.Color == Color.FromArgb(BrushAlpha, (byte)0, (byte)0, (byte)0))
+                else if (brush.Color == Color.FromArgb(BrushAlpha, 0, 0, 0))
                 {
                     dc.DrawEllipse(new SolidColorBrush(Colors.White), null, new System.Windows.Point(centerX, centerY), rx + 1, ry + 1);
                 }
