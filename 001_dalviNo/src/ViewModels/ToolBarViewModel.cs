@@ -1252,8 +1252,8 @@ public class ToolBarViewModel : BindableBase
             {
                 if (m_device.SupportsSimpleWindowsBasic)
                 {
-                    SimpleMelnotroWindows? windowTypes = null;
-                    commResult = m_device.Commands.GetSimpleWindowsBasicPrivate(m_device, ref windowTypes);
+                    SimpleMelnotroWindows? simpleWindowInfos = null;
+                    commResult = m_device.Commands.GetSimpleWindowsBasicPrivate(m_device, ref simpleWindowInfos);
                     if (commResult != CommResults.NoError)
                     {
                         m_logger.Error($"{GN_FUNC}: Failed to get list of windows (Simple Windows Basic Private) (Error: {Communicator.GetError(commResult)})");
@@ -1261,7 +1261,7 @@ public class ToolBarViewModel : BindableBase
                         return;
                     }
 
-                    UpdateWindowButtons(windowTypes);
+                    UpdateWindowButtons(simpleWindowInfos);
                 }
                 else
                 {
