@@ -527,10 +527,10 @@ namespace dalviNo.ViewModels
                 RegionManager.RequestNavigate(RegionNames.GetRegionForUri(PageUris.Webconference), PageUris.Webconference, new NavigationParameters() { { "", Parameters } });
             }
 
-            var mainWindow = System.Windows.Application.Current;
-            if (mainWindow is not null)
+            var application = System.Windows.Application.Current;
+            if (application is not null)
             {
-                mainWindow.MainWindow.SetWindowState(WindowState.Normal);
+                application.MainWindow.SetWindowState(WindowState.Normal);
             }
         }
 
