@@ -82,14 +82,14 @@ namespace dalviNo.ViewModels
         public AboutViewModel(NotificationManager notificationManager)
         {
             m_notificationManager = notificationManager;
-            var assemblyInfo = Assembly.GetExecutingAssembly().GetName().Version;
-            if(assemblyInfo!.Revision != 0)
+            var assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
+            if(assemblyVersion!.Revision != 0)
             {
-                Version = string.Format(Resources.about_version_major_minor_build_revision, assemblyInfo.Major, assemblyInfo.Minor, assemblyInfo.Build, assemblyInfo.Revision);
+                Version = string.Format(Resources.about_version_major_minor_build_revision, assemblyVersion.Major, assemblyVersion.Minor, assemblyVersion.Build, assemblyVersion.Revision);
             }
             else
             {
-                Version = string.Format(Resources.about_version_major_minor_build, assemblyInfo.Major, assemblyInfo.Minor, assemblyInfo.Build);
+                Version = string.Format(Resources.about_version_major_minor_build, assemblyVersion.Major, assemblyVersion.Minor, assemblyVersion.Build);
             }
             // Appends a language path to the homepage link for the supported UI languages; any
             // other language keeps the base address. Japanese maps to "/jp", not "/ja".
