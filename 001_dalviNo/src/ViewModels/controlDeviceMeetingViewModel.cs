@@ -24,7 +24,7 @@ namespace dalviNo.ViewModels
         /// Set once a meeting window has been seen, so a meeting that has not shown its window yet
         /// is not treated as ended.
         /// </summary>
-        private bool m_checkMeetingEnded = false;
+        private bool m_hasSeenMeetingWindow = false;
         private Polling? m_polling;
         private bool m_isControlDeviceMeetingVisible;
 
@@ -107,12 +107,12 @@ namespace dalviNo.ViewModels
             // Only the first meeting-type window matters.
             var meetingWindow = windows.Windows.FirstOrDefault(x => Helper.MelnotroWindowsHelper.IsMeetingWindow(x.WindowType));
 
-            if (meetingWindow != null && m_checkMeetingEnded == false)
+            if (meetingWindow != null && m_hasSeenMeetingWindow == false)
             {
-                m_checkMeetingEnded = true;
+                m_hasSeenMeetingWindow = true;
             }
             //If no meeting window is active anymore, the meeting ended
-            if (m_checkMeetingEnded && meetingWindow == null)
+            if (m_hasSeenMeetingWindow && meetingWindow == null)
             {
                 CloseMeeting(new MeetingCloseInfo(result, closedByApp: false));
                 return;
