@@ -332,14 +332,14 @@ namespace dalviNo.ViewModels
 
             // The end of the meeting is watched for only after a meeting window has been seen
             // once. This keeps a meeting that hasn't started yet from closing immediately.
-            if (meetingWindow != null && !m_checkMeetingEnded)
+            if (meetingWindow != null && !m_hasSeenMeetingWindow)
             {
-                m_checkMeetingEnded = true;
+                m_hasSeenMeetingWindow = true;
             }
 
             // The window vanished after being seen: the meeting ended on the device, so it is
             // reported as not closed by the user.
-            if (m_checkMeetingEnded && meetingWindow == null)
+            if (m_hasSeenMeetingWindow && meetingWindow == null)
             {
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
@@ -439,7 +439,7 @@ namespace dalviNo.ViewModels
 
         private DateTime m_startTime;
         private SynchronousTimer m_elapsedTimeTimer;
-        private bool m_checkMeetingEnded;
+        private bool m_hasSeenMeetingWindow;
         private Uri m_uri;
         private Polling m_polling;
         #endregion
