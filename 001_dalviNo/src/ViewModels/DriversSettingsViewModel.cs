@@ -162,7 +162,7 @@ namespace dalviNo.ViewModels
                     return;
             }
 
-            string logHeaderFormat = $"{nameof(DriversSettingsViewModel)}.{nameof(InstallDeviceDriver)}({driverName})";
+            string locFunctionName = $"{nameof(DriversSettingsViewModel)}.{nameof(InstallDeviceDriver)}({driverName})";
             try
             {
                 // An elevated process installs directly. Otherwise CanElevateToAdmin decides, and
@@ -259,7 +259,7 @@ namespace dalviNo.ViewModels
             {
                 // Only synchronous failures land here: elevation checks, prompt setup, or starting
                 // the task.
-                m_logger.Warn(ex, logHeaderFormat + ": Failed to install the driver");
+                m_logger.Warn(ex, locFunctionName + ": Failed to install the driver");
             }
         }
 
