@@ -176,7 +176,7 @@ namespace dalviNo.ViewModels
         /// </summary>
         public static string EnsureStorageLocationExists(string desiredPath)
         {
-            string threadHeader = "GeneralSettingsViewModel.EnsureStorageLocationExists";
+            string locFunctionName = "GeneralSettingsViewModel.EnsureStorageLocationExists";
 
             string defaultPath = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
 
@@ -184,7 +184,7 @@ namespace dalviNo.ViewModels
             {
                 if (string.IsNullOrWhiteSpace(desiredPath))
                 {
-                    m_logger.Info($"{threadHeader}: Desired storage location empty, using default '{defaultPath}'");
+                    m_logger.Info($"{locFunctionName}: Desired storage location empty, using default '{defaultPath}'");
                     return defaultPath;
                 }
 
@@ -194,7 +194,7 @@ namespace dalviNo.ViewModels
                 string root = Path.GetPathRoot(desiredPath);
                 if (string.IsNullOrEmpty(root))
                 {
-                    m_logger.Warn($"{threadHeader}: Could not determine root for path '{desiredPath}', falling back to default '{defaultPath}'");
+                    m_logger.Warn($"{locFunctionName}: Could not determine root for path '{desiredPath}', falling back to default '{defaultPath}'");
                     return defaultPath;
                 }
 
@@ -205,14 +205,14 @@ namespace dalviNo.ViewModels
                     // UNC path
                     if (!Directory.Exists(root))
                     {
-                        m_logger.Warn($"{threadHeader}: Network share root '{root}' not available, falling back to default '{defaultPath}'");
+                        m_logger.Warn($"{locFunctionName}: Network share root '{root}' not available, falling back to default '{defaultPath}'");
                         return defaultPath;
                     }
 
                     if (CreateDirectory(desiredPath))
                         return desiredPath;
 
-                    m_logger.Warn($"{threadHeader}: Failed to create directory '{desiredPath}' on network share, falling back to default '{defaultPath}'");
+                    m_logger.Warn($"{locFunctionName}: Failed to create directory '{desiredPath}' on network share, falling back to default '{defaultPath}'");
                     return defaultPath;
                 }
                 else
@@ -225,26 +225,26 @@ namespace dalviNo.ViewModels
                         var driveInfo = new DriveInfo(root);
                         if (!driveInfo.IsReady)
                         {
-                            m_logger.Warn($"{threadHeader}: Drive '{root}' is not ready, falling back to default '{defaultPath}'");
+                            m_logger.Warn($"{locFunctionName}: Drive '{root}' is not ready, falling back to default '{defaultPath}'");
                             return defaultPath;
                         }
                     }
                     catch (Exception ex)
                     {
-                        m_logger.Warn(ex, $"{threadHeader}: Failed to get DriveInfo for root '{root}', falling back to default '{defaultPath}'");
+                        m_logger.Warn(ex, $"{locFunctionName}: Failed to get DriveInfo for root '{root}', falling back to default '{defaultPath}'");
                         return defaultPath;
                     }
 
                     if (CreateDirectory(desiredPath))
                         return desiredPath;
 
-                    m_logger.Warn($"{threadHeader}: Failed to create directory '{desiredPath}', falling back to default '{defaultPath}'");
+                    m_logger.Warn($"{locFunctionName}: Failed to create directory '{desiredPath}', falling back to default '{defaultPath}'");
                     return defaultPath;
                 }
             }
             catch (Exception ex)
             {
-                m_logger.Error(ex, $"{threadHeader}: Unexpected error");
+                m_logger.Error(ex, $"{locFunctionName}: Unexpected error");
                 return defaultPath;
             }
         }
