@@ -83,12 +83,12 @@ namespace dalviNo.ViewModels
             {
                 if (Application.Current?.MainWindow is not null)
                 {
-                    var MainWindow = Application.Current.MainWindow as MainWindow;
-                    WebViewWidth = MainWindow.ActualWidth;
+                    var mainWindow = Application.Current.MainWindow as MainWindow;
+                    WebViewWidth = mainWindow.ActualWidth;
                     // The browser gets the window area below the title bar. When the window is not
                     // maximized, 100 is taken off each side, so a 1200x800 window with a 40 high
                     // title bar gives 1100x660.
-                    WebViewHeight = MainWindow.ActualHeight - MainWindow.TitleBar.ActualHeight;
+                    WebViewHeight = mainWindow.ActualHeight - mainWindow.TitleBar.ActualHeight;
                     if (Application.Current.MainWindow.WindowState != WindowState.Maximized)
                     {
                         WebViewWidth -= 100;
@@ -168,10 +168,10 @@ namespace dalviNo.ViewModels
             Task.Run(() =>
             {
                 // Step 1: Authentication
-                var task = m_communicator.Authenticate(oAuthCode);
+                var authStatus = m_communicator.Authenticate(oAuthCode);
 
                 // Step 2: Verification
-                return task == OAuthCommStatus.Success ? m_communicator.UpdateUserInfo() : task;
+                return authStatus == OAuthCommStatus.Success ? m_communicator.UpdateUserInfo() : authStatus;
 
             }).ContinueWith(t => Application.Current?.Dispatcher.Invoke(new Action(() =>
             {
