@@ -121,10 +121,10 @@ namespace dalviNo.ViewModels
                                 {
                                     // OAuth views close with false (login not completed); all
                                     // other views close with CommResults.NoError.
-                                    var _p = ((viewParameters is OAuthWebViewParameters) ? (object)false : CommResults.NoError);
-                                    if (CloseViewCommand is not null && CloseViewCommand.CanExecute(_p))
+                                    var closeResult = ((viewParameters is OAuthWebViewParameters) ? (object)false : CommResults.NoError);
+                                    if (CloseViewCommand is not null && CloseViewCommand.CanExecute(closeResult))
                                     {
-                                        CloseViewCommand.Execute(_p);
+                                        CloseViewCommand.Execute(closeResult);
                                     }
                                 }
                             })
@@ -175,9 +175,9 @@ namespace dalviNo.ViewModels
 
             // All views share one user-data folder under the app temp path, so cookies and other
             // profile data persist between browser instances until they are cleared on unload.
-            CoreWebView2Environment cenv = await CoreWebView2Environment.CreateAsync(null, Path.Combine(App.AppTmpPath, "UserData"), environmentOptions);
+            CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(App.AppTmpPath, "UserData"), environmentOptions);
             // CoreWebView2 is null until this completes; the settings below depend on it.
-            await WebView.EnsureCoreWebView2Async(cenv);
+            await WebView.EnsureCoreWebView2Async(environment);
             WebView.CoreWebView2.Settings.IsPinchZoomEnabled = false;
             WebView.CoreWebView2.Settings.IsZoomControlEnabled = false;
             WebView.CoreWebView2.Settings.AreDevToolsEnabled = false;
