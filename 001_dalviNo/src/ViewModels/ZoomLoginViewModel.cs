@@ -88,16 +88,16 @@ namespace dalviNo.ViewModels
                             {
                                 foreach (var cookie in cookies!)
                                 {
-                                    var ncc = cookieManager.CreateCookie(cookie!["name"]?.ToString(), cookie!["value"]?.ToString(), cookie!["domain"]?.ToString(), cookie!["path"]?.ToString());
+                                    var newCookie = cookieManager.CreateCookie(cookie!["name"]?.ToString(), cookie!["value"]?.ToString(), cookie!["domain"]?.ToString(), cookie!["path"]?.ToString());
 
                                     if (cookie!["httpOnly"] != null)
                                     {
-                                        ncc.IsHttpOnly = bool.Parse(cookie!["httpOnly"]!.ToString());
+                                        newCookie.IsHttpOnly = bool.Parse(cookie!["httpOnly"]!.ToString());
                                     }
 
                                     if (cookie!["secure"] != null)
                                     {
-                                        ncc.IsSecure = bool.Parse(cookie!["secure"]!.ToString());
+                                        newCookie.IsSecure = bool.Parse(cookie!["secure"]!.ToString());
                                     }
 
                                     if (cookie!["expirationDate"] != null)
@@ -105,10 +105,10 @@ namespace dalviNo.ViewModels
                                         // expirationDate is Unix seconds, possibly fractional; for
                                         // example 1700000000.7 is truncated to 1700000000, then
                                         // converted to a UTC DateTime.
-                                        ncc.Expires = DateTimeOffset.FromUnixTimeSeconds((long)double.Parse(cookie!["expirationDate"]!.ToString())).DateTime;
+                                        newCookie.Expires = DateTimeOffset.FromUnixTimeSeconds((long)double.Parse(cookie!["expirationDate"]!.ToString())).DateTime;
                                     }
 
-                                    cookieManager.AddOrUpdateCookie(ncc);
+                                    cookieManager.AddOrUpdateCookie(newCookie);
                                 }
                             }
 
@@ -270,44 +270,44 @@ namespace dalviNo.ViewModels
         /// <inheritdoc />
         protected override bool ParseCookies(List<CoreWebView2Cookie> cookies)
         {
-            JsonObject cookiesAndMore = new() { ["cookies"] = new JsonArray() };
-            JsonArray? jsArCookies = cookiesAndMore["cookies"] as JsonArray;
+            JsonObject cookiesJson = new() { ["cookies"] = new JsonArray() };
+            JsonArray? cookieArray = cookiesJson["cookies"] as JsonArray;
 
-            foreach (var c in cookies)
+            foreach (var cookie in cookies)
             {
-                JsonObject jsOcookie = new()
+                JsonObject cookieObj = new()
                 {
-                    ["name"] = c.Name,
-                    ["httpOnly"] = c.IsHttpOnly,
-                    ["secure"] = c.IsSecure,
-                    ["value"] = c.Value,
-                    ["path"] = c.Path,
-                    ["url"] = (c.IsSecure ? "https://" : "http://") + c.Domain.TrimStart('.') + c.Path,
-                    ["domain"] = c.Domain
+                    ["name"] = cookie.Name,
+                    ["httpOnly"] = cookie.IsHttpOnly,
+                    ["secure"] = cookie.IsSecure,
+                    ["value"] = cookie.Value,
+                    ["path"] = cookie.Path,
+                    ["url"] = (cookie.IsSecure ? "https://" : "http://") + cookie.Domain.TrimStart('.') + cookie.Path,
+                    ["domain"] = cookie.Domain
                 };
 
                 // Session cookies report DateTime.MinValue and are stored without expirationDate,
                 // so they are restored without an expiry.
-                if (c.Expires != DateTime.MinValue)
+                if (cookie.Expires != DateTime.MinValue)
                 {
                     try
                     {
                         // Round-trips through a culture-formatted string; parse failures are
                         // swallowed and the cookie is saved without an expiry.
-                        DateTimeOffset unixDate = DateTimeOffset.Parse(c.Expires.ToString());
-                        jsOcookie.Add("expirationDate", unixDate.ToUnixTimeSeconds());
+                        DateTimeOffset unixDate = DateTimeOffset.Parse(cookie.Expires.ToString());
+                        cookieObj.Add("expirationDate", unixDate.ToUnixTimeSeconds());
                     }
                     catch (Exception)
                     {
                     }
                 }
 
-                jsArCookies!.Add(jsOcookie);
+                cookieArray!.Add(cookieObj);
             }
 
             // The saved set is considered usable for 89 days from now in UTC;
             // StartLoginProcessAsync ignores it after that.
-            return m_communicator.UpdateCookies(cookiesAndMore, DateTime.Now.ToUniversalTime().AddDays(89));
+            return m_communicator.UpdateCookies(cookiesJson, DateTime.Now.ToUniversalTime().AddDays(89));
         }
 
         /// <inheritdoc />
