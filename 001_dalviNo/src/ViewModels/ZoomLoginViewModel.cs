@@ -294,8 +294,7 @@ namespace dalviNo.ViewModels
                     {
                         // Round-trips through a culture-formatted string; parse failures are
                         // swallowed and the cookie is saved without an expiry.
-                        DateTimeOffset unixDate = DateTimeOffset.Parse(cookie.Expires.ToString());
-                        cookieObj.Add("expirationDate", unixDate.ToUnixTimeSeconds());
+                        cookieObj.Add("expirationDate", DateTimeOffset.Parse(cookie.Expires.ToString()).ToUnixTimeSeconds());
                     }
                     catch (Exception)
                     {
