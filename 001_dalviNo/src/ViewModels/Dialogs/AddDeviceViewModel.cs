@@ -25,7 +25,7 @@ public class AddDeviceViewModel : DialogViewModelBase
 
     #region Fields
 
-    private string m_adresssWithoutSpaces = string.Empty;
+    private string m_addressWithoutSpaces = string.Empty;
     private string m_address = string.Empty;
     private bool m_isIPAddressFocused = true;
     private bool m_isAddDeviceEnabled = true;
@@ -49,12 +49,12 @@ public class AddDeviceViewModel : DialogViewModelBase
                 SetProperty(ref m_address, formattedRoomID);
                 // The separators and spaces added by the formatter are dropped here so the code
                 // can be parsed later without them.
-                m_adresssWithoutSpaces = m_address.Replace(" ", string.Empty);
+                m_addressWithoutSpaces = m_address.Replace(" ", string.Empty);
             }
             else
             {
                 SetProperty(ref m_address, value.Trim().ToUpper());
-                m_adresssWithoutSpaces = m_address;
+                m_addressWithoutSpaces = m_address;
             }
         }
     }
@@ -171,12 +171,12 @@ public class AddDeviceViewModel : DialogViewModelBase
         FailedToConnect = false;
         FailedToParse = false;
         IPAddress deviceIP = null;
-        // Try parsing the room ID (xxx-xxx-xxx) and store the TIO
-        // Note: If succeeded, the added device will use the saved TIO value if
+        // Try parsing the room ID (xxx-xxx-xxx) and store the seed
+        // Note: If succeeded, the added device will use the saved seed value if
         // its default IP is not valid
-        if (DeviceIDHelper.TryParseConnectionID(m_adresssWithoutSpaces.Replace(" ", string.Empty).Trim(), out IPAddress parsedIpAddress, out byte tio))
+        if (DeviceIDHelper.TryParseConnectionID(m_addressWithoutSpaces.Replace(" ", string.Empty).Trim(), out IPAddress parsedIpAddress, out byte seed))
         {
-            parameters.Add("Seed", tio);
+            parameters.Add("Seed", seed);
             deviceIP = parsedIpAddress;
         }
         if (DeviceIDHelper.TryParseIPAddress(Address, out IPAddress parsedAddress))
