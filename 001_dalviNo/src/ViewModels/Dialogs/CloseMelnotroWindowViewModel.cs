@@ -27,7 +27,7 @@ public class CloseMelnotroWindowViewModel : MelnotroWindowsViewModelBase
 
     #region Fields
 
-    private ShareableWindow m_selecetedWindow;
+    private ShareableWindow m_selectedWindow;
     private int m_listBoxWidth;
 
     #endregion
@@ -36,8 +36,8 @@ public class CloseMelnotroWindowViewModel : MelnotroWindowsViewModelBase
 
     public ShareableWindow SelectedWindow
     {
-        get => m_selecetedWindow;
-        set => SetProperty(ref m_selecetedWindow, value);
+        get => m_selectedWindow;
+        set => SetProperty(ref m_selectedWindow, value);
     }
 
     public int ListBoxWidth
@@ -86,7 +86,7 @@ public class CloseMelnotroWindowViewModel : MelnotroWindowsViewModelBase
                 }
 
                 bool windowFree = false;
-                int index = 0;
+                int freeWindowCheckCount = 0;
                 // The do-while always makes at least one request, even when the window is already
                 // free.
                 do
@@ -97,21 +97,21 @@ public class CloseMelnotroWindowViewModel : MelnotroWindowsViewModelBase
                     if (commResult != CommResults.NoError)
                     {
                         m_logger.Error($"{functionName}: Failed to check for free window (Error: {Communicator.GetError(commResult)})");
-                        // A failed request ends polling early, so "index" then counts only the
+                        // A failed request ends polling early, so "freeWindowCheckCount" then counts only the
                         // successful checks.
                         break;
                     }
-                    index++;
-                } while (!windowFree && index < MAX_NB_OF_REQUEST_FREE_WINDOW); // stay in while loop, until there is a free number or the maximum number of request is reached
+                    freeWindowCheckCount++;
+                } while (!windowFree && freeWindowCheckCount < MAX_NB_OF_REQUEST_FREE_WINDOW); // stay in while loop, until there is a free number or the maximum number of request is reached
 
-                m_logger.Info($"{functionName}: Number of free window checks: {index}");
+                m_logger.Info($"{functionName}: Number of free window checks: {freeWindowCheckCount}");
 
                 if (commResult == CommResults.NoError)
                 {
-                    // After ten polls, "index" has reached the cap whether or not the last reply
+                    // After ten polls, "freeWindowCheckCount" has reached the cap whether or not the last reply
                     // reported a free window, so this error can also be logged when the tenth
                     // check succeeded.
-                    if (index >= MAX_NB_OF_REQUEST_FREE_WINDOW)
+                    if (freeWindowCheckCount >= MAX_NB_OF_REQUEST_FREE_WINDOW)
                     {
                         m_logger.Error($"{functionName}: No free window found");
                     }
