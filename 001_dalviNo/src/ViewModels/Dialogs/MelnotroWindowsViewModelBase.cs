@@ -161,7 +161,7 @@ public abstract class MelnotroWindowsViewModelBase(
 
         if (melnotroWindowsInfo.Windows.Windows.Any(x => x.WindowType != WindowType.None))
         {
-            var lastFocusedWindowIndex = -1;
+            var meetingWindowIndex = -1;
             var isWindowFullscreen = melnotroWindowsInfo.Windows.Windows.Any(x => x.IsFullscreen);
 
             // Two passes: the first adds at most one meeting window so it leads the list, the
@@ -213,14 +213,14 @@ public abstract class MelnotroWindowsViewModelBase(
 
                             // Remembered even when the desktop window is hidden, so the second
                             // pass still skips this meeting window.
-                            lastFocusedWindowIndex = j;
+                            meetingWindowIndex = j;
                         }
                     }
                     else
                     {
                         // Skips the meeting window already handled in the first pass so it is not
                         // listed twice.
-                        if (j == lastFocusedWindowIndex)
+                        if (j == meetingWindowIndex)
                         {
                             continue;
                         }
@@ -242,7 +242,7 @@ public abstract class MelnotroWindowsViewModelBase(
                             IsSharedOverWebRTC = melnotroWindowsInfo.Windows.Windows[j].IsSharedOverWebRTC,
                             IsSelected = (ShouldSelectWindow & isSharedOverWebRTC),
                             IsVisible = true,
-                            IsWindowTypeIconActive = (showWindowTypeIcon) && (!(j == lastFocusedWindowIndex)),
+                            IsWindowTypeIconActive = (showWindowTypeIcon) && (!(j == meetingWindowIndex)),
                             IsWindowSharingActive = isWindowSharingActive,
                             Title = Helper.MelnotroWindowsHelper.GetWindowTitle(melnotroWindowsInfo.Windows.Windows[j])
                         };
