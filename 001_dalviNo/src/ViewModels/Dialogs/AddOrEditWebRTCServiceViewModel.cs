@@ -11,7 +11,7 @@ namespace dalviNo.ViewModels.Dialogs;
 
 public partial class AddOrEditWebRTCServiceViewModel : DialogViewModelBase
 {
-    private bool m_isAddOrEditServiceEnabled;
+    private bool m_isAddOrSaveServiceEnabled;
     /// <summary>
     /// The generated regex is compiled once when the source is built; this field only holds that
     /// instance.
@@ -71,8 +71,8 @@ public partial class AddOrEditWebRTCServiceViewModel : DialogViewModelBase
 
     public bool IsAddOrSaveServiceEnabled
     {
-        get => m_isAddOrEditServiceEnabled;
-        set => SetProperty(ref m_isAddOrEditServiceEnabled, value);
+        get => m_isAddOrSaveServiceEnabled;
+        set => SetProperty(ref m_isAddOrSaveServiceEnabled, value);
     }
 
     public string ButtonText
