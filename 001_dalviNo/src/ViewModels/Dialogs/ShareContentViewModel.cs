@@ -646,7 +646,7 @@ namespace dalviNo.ViewModels.Dialogs
         private void UpdateScreenShareWindowState()
         {   
             string        locFunctionName = $"{nameof(ShareContentViewModel)}.{nameof(UpdateScreenShareWindowState)}";
-            bool          currentState    = false;
+            bool          isScreenshareWindowVisible    = false;
             CommResults   commResult      = CommResults.NoError;
 
             //vCast
@@ -784,7 +784,7 @@ namespace dalviNo.ViewModels.Dialogs
             if (IsSharedInMeeting)
             {
                 // Read on every poll in a meeting. A failure closes the dialog with the error.
-                commResult = Device.Commands.GetScreenshareWindow(Device, ref currentState);
+                commResult = Device.Commands.GetScreenshareWindow(Device, ref isScreenshareWindowVisible);
                 if (commResult != CommResults.NoError)
                 {
                     m_logger.Error($"{locFunctionName}: Failed to get sceenshare window visibility state (Error: {Communicator.GetError(commResult)})");
@@ -795,7 +795,7 @@ namespace dalviNo.ViewModels.Dialogs
                 if (Device.SupportsGenericMeetings)
                 {
                     // If the device closed its screen share window, the dialog closes too.
-                    if (currentState == false)
+                    if (isScreenshareWindowVisible == false)
                     {   
                         Application.Current?.Dispatcher.Invoke(() => CloseDialog(commResult: null, executeScreenshare: false));       //Don't execute StartWebRTCScreenshareAction.Cancel to prevent no current screenshare check
                     }
@@ -804,7 +804,7 @@ namespace dalviNo.ViewModels.Dialogs
                 {
                     // Without generic meetings, an open screen share window on the device is
                     // closed on each poll while this dialog is shown.
-                    if (currentState == true)
+                    if (isScreenshareWindowVisible == true)
                     { //Close screenshare window
                         commResult = Device.Commands.SetScreenshareWindow(Device, false);
 
