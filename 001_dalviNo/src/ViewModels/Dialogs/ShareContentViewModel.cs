@@ -837,7 +837,7 @@ namespace dalviNo.ViewModels.Dialogs
                                                                 // The native call reports success as 0. Any other
                                                                 // value is logged as a Win32 error with the window
                                                                 // title and handle.
-                                                                if (res != 0)
+                                                                if (res != NativeMethods.S_OK)
                                                                 {
                                                                     LogHelper.OutputWin32Error(m_logger, $"{locFunctionName} ({window.Title}, Src: {window.Hwnd}): Failed to unregister thumbnail relationship", res);
                                                                 }
