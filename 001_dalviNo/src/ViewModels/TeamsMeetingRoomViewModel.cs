@@ -73,7 +73,7 @@ namespace dalviNo.ViewModels
             // polling is not begun and the waiting room is not shown.
             if (navigationContext.Parameters[""] is TeamsMeetingRoomParameters parameters)
             {
-                string callingMethod = nameof(TeamsMeetingRoomViewModel) + "." + nameof(OnNavigatedTo);
+                string locFunctionName = nameof(TeamsMeetingRoomViewModel) + "." + nameof(OnNavigatedTo);
 
                 // An empty or null meeting title falls back to the localized sharing subject.
                 Title = !string.IsNullOrEmpty(parameters.MeetingTitle) ? parameters.MeetingTitle : Properties.Resources.meeting__invite_participants__sharing_subject;
@@ -110,7 +110,7 @@ namespace dalviNo.ViewModels
                     commResult = Commands.StartWindowPrivate(Device, 255, WindowType.Office365Teams, Encoding.ASCII.GetBytes(parameters.MeetingJoinUrl), 1, Encoding.ASCII.GetBytes(parameters.Cookies), 0);
                     if (commResult != CommResults.OK)
                     {
-                        m_logger.Error(callingMethod + ": Failed to start meeting (Error: " + Communicator.GetError(commResult) + ")");
+                        m_logger.Error(locFunctionName + ": Failed to start meeting (Error: " + Communicator.GetError(commResult) + ")");
                         Close(new MeetingCloseInfo(commResult));
                         return;
                     }
