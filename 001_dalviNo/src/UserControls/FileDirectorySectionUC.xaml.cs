@@ -459,9 +459,9 @@ namespace dalviNo.UserControls
                         }
 
                         //Copy all the files & Replaces any files with the same name 
-                        foreach (string newPath in Directory.GetFiles(sourcePath, "*", SearchOption.AllDirectories))
+                        foreach (string sourceFilePath in Directory.GetFiles(sourcePath, "*", SearchOption.AllDirectories))
                         {
-                            File.Copy(newPath, Path.Combine(targetPath, newPath.Substring(sourcePath.Length + 1)), true);
+                            File.Copy(sourceFilePath, Path.Combine(targetPath, sourceFilePath.Substring(sourcePath.Length + 1)), true);
                         }
                     }
                     else
