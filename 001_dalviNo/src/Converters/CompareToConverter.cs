@@ -14,21 +14,21 @@ public class CompareToConverter : ConverterMarkupExtension<CompareToConverter>
 		{
 			if (parameter is string text)
 			{
-				string[] array = text.Split(',');
-				if (array.Length == 2 && int.TryParse(array[1], out var result))
+				string[] parts = text.Split(',');
+				if (parts.Length == 2 && int.TryParse(parts[1], out var threshold))
 				{
-					switch (array[0])
+					switch (parts[0])
 					{
 					case "smaller":
-						return num < result;
+						return num < threshold;
 					case "smallerOrEqual":
-						return num <= result;
+						return num <= threshold;
 					case "equal":
-						return num == result;
+						return num == threshold;
 					case "largerOrEqual":
-						return num >= result;
+						return num >= threshold;
 					case "larger":
-						return num > result;
+						return num > threshold;
 					}
 				}
 			}
