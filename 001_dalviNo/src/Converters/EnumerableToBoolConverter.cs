@@ -18,15 +18,15 @@ public class EnumerableToBoolConverter : ConverterMarkupExtension<EnumerableToBo
 			// for two or more items. Counting walks the whole sequence.
 			if (parameter != null)
 			{
-				string[] array = ((string)parameter).Split(',');
-				if (array.Length >= 1 && !string.IsNullOrWhiteSpace(array[0]))
+				string[] bounds = ((string)parameter).Split(',');
+				if (bounds.Length >= 1 && !string.IsNullOrWhiteSpace(bounds[0]))
 				{
-					minCount = int.Parse(array[0]);
+					minCount = int.Parse(bounds[0]);
 				}
 
-				if (array.Length >= 2 && !string.IsNullOrWhiteSpace(array[1]))
+				if (bounds.Length >= 2 && !string.IsNullOrWhiteSpace(bounds[1]))
 				{
-					maxCount = int.Parse(array[1]);
+					maxCount = int.Parse(bounds[1]);
 				}
 
 				IEnumerator enumerator = enumerable.GetEnumerator();
