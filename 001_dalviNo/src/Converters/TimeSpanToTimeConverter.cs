@@ -9,10 +9,10 @@ public class TimeSpanToTimeConverter : ConverterMarkupExtension<TimeSpanToTimeCo
 	public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 	{
 		TimeSpan timeSpan = (TimeSpan)value;
-		string text = string.Empty;
+		string format = string.Empty;
 		if (parameter != null)
 		{
-			text = (string)parameter;
+			format = (string)parameter;
 		}
 		else
 		{
@@ -20,14 +20,14 @@ public class TimeSpanToTimeConverter : ConverterMarkupExtension<TimeSpanToTimeCo
 			// seconds gives "01:05", and 1h5m3s gives "01:05:03".
 			if (timeSpan.Hours > 0)
 			{
-				text = "hh";
+				format = "hh";
 			}
 
 			// Colons are escaped because custom TimeSpan formats treat them as literals only when
 			// escaped.
-			text = text + ((text.Length > 0) ? "\\:" : "") + "mm\\:ss";
+			format = format + ((format.Length > 0) ? "\\:" : "") + "mm\\:ss";
 		}
 
-		return timeSpan.ToString(text);
+		return timeSpan.ToString(format);
 	}
 }
