@@ -20,64 +20,64 @@ public class DeviceTypeToImageSourceConverter : ConverterMarkupExtension<DeviceT
 	public override object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 	{
 		DeviceType deviceType = (DeviceType)value;
-		string text;
+		string fileName;
         switch (deviceType)
         {
             case DeviceType.CB1:
-                text = "CB1.png";
+                fileName = "CB1.png";
                 break;
             case DeviceType.CBR:
-                text = "CBR.png";
+                fileName = "CBR.png";
                 break;
             case DeviceType.CBC:
-                text = "CBC.png";
+                fileName = "CBC.png";
                 break;
             case DeviceType.CCP:
-                text = "CCP.png";
+                fileName = "CCP.png";
                 break;
             case DeviceType.CBP:
             case DeviceType.CPP:
             case DeviceType.CPR:
-                text = "CBP.png";
+                fileName = "CBP.png";
                 break;
             case DeviceType.CPM:
-                text = "CPM.png";
+                fileName = "CPM.png";
                 break;
             case DeviceType.CVB:
-                text = "CVB.png";
+                fileName = "CVB.png";
                 break;
             case DeviceType.EYE12:
             case DeviceType.EYE14:
-                text = "EYE.png";
+                fileName = "EYE.png";
                 break;
             case DeviceType.VZ2_UHD:
-                text = "VZ_2_UHD.png";
+                fileName = "VZ_2_UHD.png";
                 break;
             case DeviceType.VZ3:
             case DeviceType.VZ3_NEO:
             case DeviceType.VZ8_NEO:
             case DeviceType.VCAM:
             case DeviceType.VZ8_NEOP:
-                text = "VZ_3.png";
+                fileName = "VZ_3.png";
                 break;
             case DeviceType.VZ8P_4:
             case DeviceType.VZ8L_4:
             case DeviceType.VZP18:
             case DeviceType.VZP38:
-                text = "VZ_8.png";
+                fileName = "VZ_8.png";
                 break;
             case DeviceType.VZ8_UHD:
-                text = "VZ8_UHD.png";
+                fileName = "VZ8_UHD.png";
                 break;
             case DeviceType.VZ3_NEO_UHD:
             case DeviceType.VZ8_NEO_UHD:
-                text = "VZ8neo_UHD.png";
+                fileName = "VZ8neo_UHD.png";
                 break;
             case DeviceType.VZ9P:
             case DeviceType.VZ9P_3:
             case DeviceType.VZ9_4L:
             case DeviceType.VZ9_4F:
-                text = "VZ_9.png";
+                fileName = "VZ_9.png";
                 break;
             case DeviceType.VZC6:
             case DeviceType.VZC10:
@@ -89,32 +89,32 @@ public class DeviceTypeToImageSourceConverter : ConverterMarkupExtension<DeviceT
             case DeviceType.VZC32:
             case DeviceType.VZC32_3:
             case DeviceType.VZC3D:
-                text = "VZ_C.png";
+                fileName = "VZ_C.png";
                 break;
             case DeviceType.CBB_ROCK5T:
             case DeviceType.CPM_ROCK5T:
-                text = "CBB_ROCK5T.png";
+                fileName = "CBB_ROCK5T.png";
                 break;
             case DeviceType.CBP_ROCK5T:
             case DeviceType.CPP_ROCK5T:
-                text = "CBP_ROCK5T.png";
+                fileName = "CBP_ROCK5T.png";
                 break;
             case DeviceType.CBC_WVCORE:
-                text = "CBC_WVCORE.png";
+                fileName = "CBC_WVCORE.png";
                 break;
             default:
-                text = "NotFound.png";
+                fileName = "NotFound.png";
                 break;
         }
 
 		// Outside the designer, the picture comes from the application's pack resources.
 		if (!DesignerProperties.GetIsInDesignMode(new DependencyObject()))
 		{
-			return new BitmapImage(new Uri("pack://application:,,,/Resources/device/" + text));
+			return new BitmapImage(new Uri("pack://application:,,,/Resources/device/" + fileName));
 		}
 		// In the designer, the picture is read from a relative file path instead of the pack
 		// resources.
-		return ToBitmapImage(new Bitmap("dalviNo\\Resources\\device\\" + text));
+		return ToBitmapImage(new Bitmap("dalviNo\\Resources\\device\\" + fileName));
 	}
 
 	/// <summary>
