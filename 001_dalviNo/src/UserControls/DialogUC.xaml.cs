@@ -19,7 +19,7 @@ namespace dalviNo.UserControls {
         /// <summary>
         /// A dialog with no Padding set gets a default of 24 on every side.
         /// </summary>
-        public static readonly DependencyProperty PaddingProperty = DependencyProperty.Register(nameof(Padding), typeof(Thickness), typeof(DialogUC), new PropertyMetadata((Thickness)new Thickness(24.0)));
+        public static readonly DependencyProperty PaddingProperty = DependencyProperty.Register(nameof(Padding), typeof(Thickness), typeof(DialogUC), new PropertyMetadata(new Thickness(24.0)));
 
         public static readonly DependencyProperty ClickToCloseCommandProperty = DependencyProperty.Register(nameof(ClickToCloseCommand), typeof(ICommand), typeof(DialogUC));
         public static readonly DependencyProperty EnterCommandProperty = DependencyProperty.Register(nameof(EnterCommand), typeof(ICommand), typeof(DialogUC));
