@@ -150,7 +150,7 @@ namespace dalviNo.Views
             // Set the placement of the popup depending on whether the control panel is at the top or bottom of the screen
             double topPlacement = this.IsControlOnScreenTop
                 ? AudioButton.Height * scaleX
-                : -((FrameworkElement)AudioPopup).Height * scaleX;
+                : -AudioPopup.Height * scaleX;
 
             // Set the placement of the popup to the correct position
             CustomPopupPlacement placementAudio = new CustomPopupPlacement(
@@ -174,7 +174,7 @@ namespace dalviNo.Views
             // Set the placement of the popup depending on whether the control panel is at the top or bottom of the screen
             double topPlacementCamera = this.IsControlOnScreenTop
                 ? this.CameraButton.Height * scaleX
-                : -((FrameworkElement)CameraPopup).Height * scaleX;
+                : -CameraPopup.Height * scaleX;
 
             // Set the placement of the popup to the correct position
             CustomPopupPlacement placementCamera = new CustomPopupPlacement(
