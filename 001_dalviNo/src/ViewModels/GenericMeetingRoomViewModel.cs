@@ -219,7 +219,7 @@ namespace dalviNo.ViewModels
                                     // locFunctionName. This keeps repeated dumps from overwriting
                                     // each other.
                                     string cookiesFilePath = Path.Combine(App.AppTmpPath, $"{string.Format("{0:yyyy-MM-dd HH-mm-ss-fff}", DateTime.Now)}_{(m_meetingType.Family == MeetingFamily.Zoom ? "Zoom" : "Teams")}_{(locFunctionName.Split('.')[0])}.txt");
-                                    JsonHelper.SaveCookiesToFile(((MeetingParameters)navigationContext.Parameters[string.Empty]).Cookies, cookiesFilePath, true);
+                                    JsonHelper.SaveCookiesToFile(meetingParameters.Cookies, cookiesFilePath, true);
                                 }
 
                                 // OPEN THE TEAMS LOGIN IN CASE THERE IS NO VALID LICENSE FOR US. THIS WILL ONLY BE CALLED ONCE
@@ -230,27 +230,27 @@ namespace dalviNo.ViewModels
 
                                     // WE NEED TO ENSURE TO LOAD THE CORRECT TEAMS WEBSITE, OTHERWISE THE VALID COOKIES CAN'T BE OBTAINED. THIS WORKS IN COMPOSER MODE AND NORMAL MODE
                                     if (m_device.IsComposerMode)
-                                        commResult = m_device.Commands.StartAppMeeting(m_device, MelnotroOutput.HDMI1, windowType, System.Text.Encoding.ASCII.GetBytes("https://teams.cloud.microsoft"), 1, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).Cookies));
+                                        commResult = m_device.Commands.StartAppMeeting(m_device, MelnotroOutput.HDMI1, windowType, System.Text.Encoding.ASCII.GetBytes("https://teams.cloud.microsoft"), 1, System.Text.Encoding.ASCII.GetBytes(meetingParameters.Cookies));
                                     else
-                                        commResult = m_device.Commands.StartWindowPrivate(m_device, 255, windowType, System.Text.Encoding.ASCII.GetBytes("https://teams.cloud.microsoft"), 1, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).Cookies), 0);
+                                        commResult = m_device.Commands.StartWindowPrivate(m_device, 255, windowType, System.Text.Encoding.ASCII.GetBytes("https://teams.cloud.microsoft"), 1, System.Text.Encoding.ASCII.GetBytes(meetingParameters.Cookies), 0);
                                 }
                                 else
                                 {
                                     m_isTeamsLoginOnly = false;
 
                                     if (m_device.IsComposerMode)
-                                        commResult = m_device.Commands.StartAppMeeting(m_device, MelnotroOutput.HDMI1, windowType, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).MeetingJoinUrl), 1, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).Cookies));
+                                        commResult = m_device.Commands.StartAppMeeting(m_device, MelnotroOutput.HDMI1, windowType, System.Text.Encoding.ASCII.GetBytes(meetingParameters.MeetingJoinUrl), 1, System.Text.Encoding.ASCII.GetBytes(meetingParameters.Cookies));
                                     else
-                                        commResult = m_device.Commands.StartWindowPrivate(m_device, 255, windowType, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).MeetingJoinUrl), 1, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).Cookies), 0);
+                                        commResult = m_device.Commands.StartWindowPrivate(m_device, 255, windowType, System.Text.Encoding.ASCII.GetBytes(meetingParameters.MeetingJoinUrl), 1, System.Text.Encoding.ASCII.GetBytes(meetingParameters.Cookies), 0);
                                 }
                             }
                             break;
 
                         case MeetingFamily.WebRTC:
                             if (m_device.IsComposerMode)
-                                commResult = m_device.Commands.StartAppMeeting(m_device, MelnotroOutput.HDMI1, WindowType.Webconference, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).MeetingJoinUrl), 1, null);
+                                commResult = m_device.Commands.StartAppMeeting(m_device, MelnotroOutput.HDMI1, WindowType.Webconference, System.Text.Encoding.ASCII.GetBytes(meetingParameters.MeetingJoinUrl), 1, null);
                             else
-                                commResult = m_device.Commands.StartWindowPrivate(m_device, 255, WindowType.Webconference, System.Text.Encoding.ASCII.GetBytes(((MeetingParameters)navigationContext.Parameters[string.Empty]).MeetingJoinUrl), 1, null, 0);
+                                commResult = m_device.Commands.StartWindowPrivate(m_device, 255, WindowType.Webconference, System.Text.Encoding.ASCII.GetBytes(meetingParameters.MeetingJoinUrl), 1, null, 0);
                             break;
 
                         default:
