@@ -181,8 +181,7 @@ namespace dalviNo.ViewModels.Dialogs
             {
                 // Multiple buttons defined: On Enter execute command of last button
                 // Only one button defined: On Enter execute ClickToCloseCommand
-                ICommand enterCommand = Buttons.Count == 1 ? ClickToCloseCommand : Buttons[^1].ClickCommand;
-                EnterCommand = enterCommand;
+                EnterCommand = Buttons.Count == 1 ? ClickToCloseCommand : Buttons[^1].ClickCommand;
             }
         }
     }
