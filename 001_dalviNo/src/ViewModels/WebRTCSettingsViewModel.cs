@@ -248,9 +248,7 @@ namespace dalviNo.ViewModels
         {
             // Serializes with default options while loading uses CommonSerializerOptions.Default,
             // so any naming or converter rules in those options apply only when reading.
-            var strServices = JsonSerializer.Serialize(Services);
-
-            Settings.Default.WebRTCServices = strServices;
+            Settings.Default.WebRTCServices = JsonSerializer.Serialize(Services);
             // Save writes user.config immediately, so each add, edit or delete survives a crash.
             Settings.Default.Save();
         }
