@@ -91,9 +91,9 @@ namespace dalviNo.ViewModels
                 // The stored name is limited to 63 UTF-8 bytes, not characters. A name of 40
                 // two-byte characters is 80 bytes and is cut down to fit. A null value throws
                 // here.
-                if (Encoding.UTF8.GetBytes(value).Length > 63)
+                if (Encoding.UTF8.GetBytes(value).Length > FormatHelper.MAX_DISPLAY_NAME_LENGTH)
                 {
-                    value = FormatHelper.TruncateToUTF8ByteLimit(value, 63);
+                    value = FormatHelper.TruncateToUTF8ByteLimit(value, FormatHelper.MAX_DISPLAY_NAME_LENGTH);
                 }
 
                 // Compares the cut-down value, so pasting a longer text that shortens to the
