@@ -80,7 +80,7 @@ namespace dalviNo.Models.CameraBack
         /// </summary>
         public void Close()
         {
-            List<Exception> hurdles = new List<Exception>();
+            List<Exception> exceptions = new List<Exception>();
 
             try
             {
@@ -88,11 +88,11 @@ namespace dalviNo.Models.CameraBack
                 m_streamRenderer.Closed -= StreamRenderer_Closed;
                 Application.Current?.Dispatcher.Invoke(() => m_streamRenderer.Close());
             }
-            catch (Exception ex) { hurdles.Add(ex); }
+            catch (Exception ex) { exceptions.Add(ex); }
 
-            try { m_sinkStreamClient.Close(); } catch (Exception ex) { hurdles.Add(ex); }
+            try { m_sinkStreamClient.Close(); } catch (Exception ex) { exceptions.Add(ex); }
 
-            if (hurdles.Count > 0) throw new Exception("Failed to close stream renderer", hurdles[0]);
+            if (exceptions.Count > 0) throw new Exception("Failed to close stream renderer", exceptions[0]);
         }
 
         private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
