@@ -283,7 +283,7 @@ namespace dalviNo.Services
                         {
                             Device = Device,
                             MeetingType = new MeetingType(MeetingFamily.WebRTC, subType),
-                            MeetingJoinUrl =  (Device.IsMelnotro && Device.FirmwareVersion.CompareTo("v1.66") >= 0 ? joinUrl : IsNativeScreenShareEnabled(joinUrl, Device.SupportsNativeScreenShare)),
+                            MeetingJoinUrl =  (Device.IsMelnotro && Device.FirmwareVersion.CompareTo("v1.66") >= 0 ? joinUrl : AppendNativeScreenShareFlag(joinUrl, Device.SupportsNativeScreenShare)),
                             InvitationUrl = joinUrl,
                             CloseCommand = CloseMeetingViewCommand
                         }
@@ -609,11 +609,11 @@ namespace dalviNo.Services
 
             return Task.Run(() =>
             {
-                var dummy = 0;
+                var waitedMs = 0;
                 // The counter only adds up sleep time, so the real wait is longer than the timeout
                 // by the time the device queries take. With the default timeout of 0 the loop
                 // still runs once.
-                while (!m_stopWaitingForMeeting && dummy <= timeout)
+                while (!m_stopWaitingForMeeting && waitedMs <= timeout)
                 {
                     // Polls every 200 ms until the device reports a meeting window id other than
                     // 255, the loop is stopped, or the timeout passes. A failed query ends the
@@ -625,7 +625,7 @@ namespace dalviNo.Services
                     if (windowId == 255)
                     {
                         Thread.Sleep(sleepInterval);
-                        dummy += sleepInterval;
+                        waitedMs += sleepInterval;
                     }
                     else
                         return new MeetingActiveResult(true, CommResults.NoError);
@@ -637,7 +637,7 @@ namespace dalviNo.Services
 
         #region C/D coding helper functions
 
-        private static string IsNativeScreenShareEnabled(string url, bool deviceSupportsNativeScreenShare)
+        private static string AppendNativeScreenShareFlag(string url, bool deviceSupportsNativeScreenShare)
         {
             // Only Google Meet links on devices without native screen share get wv_native=0. The
             // flag is appended with "?", so a URL that already has a query string ends up with
