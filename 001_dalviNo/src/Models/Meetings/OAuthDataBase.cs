@@ -61,10 +61,10 @@ namespace dalviNo.Models.Meetings
                 return string.Empty;
             }
 
-            var tmp = CryptoService.Decrypt(setting);
-            if (!string.IsNullOrEmpty(tmp))
+            var decrypted = CryptoService.Decrypt(setting);
+            if (!string.IsNullOrEmpty(decrypted))
             {
-                return tmp;
+                return decrypted;
             }
             return string.Empty;
         }
