@@ -74,11 +74,11 @@ namespace dalviNo.Models.RallaRen
             {
                 try
                 {
-                    var tmp_this = JsonConvert.DeserializeObject<WaitingRoom>(json);
-                    this.Type = tmp_this.Type;
+                    var parsed = JsonConvert.DeserializeObject<WaitingRoom>(json);
+                    this.Type = parsed.Type;
                     // Missing participants become an empty list, so callers never receive null
                     // here.
-                    this.Participants = tmp_this.Participants ?? new List<WaitingRoomParticipant>();
+                    this.Participants = parsed.Participants ?? new List<WaitingRoomParticipant>();
                 }
                 catch (JsonException)
                 {
