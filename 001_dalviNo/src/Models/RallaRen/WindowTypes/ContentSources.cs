@@ -47,14 +47,14 @@ namespace dalviNo.Models.RallaRen.WindowTypes
 
                 byte contentLength = data[pos];
                 byte sourceStatus = data[pos + 1];
-                ContentSourceType counterType = ContentSourceType.Undefined;
+                ContentSourceType contentType = ContentSourceType.Undefined;
                 // The type byte is validated against ContentSourceType and cast to it.
                 // Values that ContentSourceType does not define stay Undefined.
                 if (Enum.IsDefined(typeof(ContentSourceType), (ContentSourceType)data[pos + 2]))
                 {
-                    counterType = (ContentSourceType)data[pos + 2];
+                    contentType = (ContentSourceType)data[pos + 2];
                 }
-                Sources.Add(new ContentSource(sourceStatus, counterType));
+                Sources.Add(new ContentSource(sourceStatus, contentType));
                 // Skips the length byte plus contentLength bytes. Example: length 2 advances pos
                 // by 3.
                 pos += 1 + contentLength;
