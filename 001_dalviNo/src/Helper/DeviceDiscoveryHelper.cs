@@ -39,13 +39,13 @@ namespace dalviNo.Helper
             { // New connection handling
                 // This is true only when this call opened the connection. Together with
                 // authenticate, it decides below whether the connection is closed again.
-                bool alreadyConnected = false;
+                bool connectedByThisCall = false;
                 
                 if (!dev.Connection!.Connected)
                 { 
                     // The same flag is passed for both authentication arguments, so a plain status
                     // check never authenticates.
-                    alreadyConnected = dev.Connection.Connect
+                    connectedByThisCall = dev.Connection.Connect
                         (Settings.Default.DeviceDiscoveryTimeout, authenticate, authenticate); 
                 }
 
@@ -67,7 +67,7 @@ namespace dalviNo.Helper
                     // authenticate, because an authenticated session is kept for later use. A
                     // connection is always dropped when the device was not found, even if it was
                     // open before the call.
-                    if ((alreadyConnected && !authenticate) || !dev.FoundDevice)
+                    if ((connectedByThisCall && !authenticate) || !dev.FoundDevice)
                     {
                         dev.Connection.Disconnect(true);
                     }
