@@ -133,17 +133,16 @@ namespace dalviNo.Extensions
         }
 
         /// <summary>
-        /// The Cancel and OK results are fixed, but the button texts can be overridden. The names
-        /// btnYes and btnNo do not match their results: btnYes returns Cancel and btnNo returns OK.
+        /// The Cancel and OK results are fixed, but the button texts can be overridden.
         /// </summary>
         public static void ShowDecisionQuestionBox(this IDialogService dialogService, string title, string message, bool showCloseButton = false, ICommand closeCommand = null, ICommand enterCommand = null, string buttonTextCancel = null, string buttonTextOk = null, bool showToggleButton = false, Action<IDialogResult> callback = null)
         {
-            var btnYes = new LabelLabelItem { Text = buttonTextCancel ?? Resources.common__actions__no, ButtonResult = ButtonResult.Cancel };
-            var btnNo = new LabelLabelItem { TextColorMouseOver = Colors.Gray_900, TextColorSelected = Colors.Gray_900, BackgroundMouseOver = Colors.Melnotro_Orange_Highlight, BackgroundSelected = Colors.Melnotro_Orange, Text = buttonTextOk ?? Resources.common__actions__change, ButtonResult = ButtonResult.OK };
+            var btnCancel = new LabelLabelItem { Text = buttonTextCancel ?? Resources.common__actions__no, ButtonResult = ButtonResult.Cancel };
+            var btnOk = new LabelLabelItem { TextColorMouseOver = Colors.Gray_900, TextColorSelected = Colors.Gray_900, BackgroundMouseOver = Colors.Melnotro_Orange_Highlight, BackgroundSelected = Colors.Melnotro_Orange, Text = buttonTextOk ?? Resources.common__actions__change, ButtonResult = ButtonResult.OK };
 
             // A non-empty list is passed, so ShowMsgBox keeps these buttons rather than its
             // defaults.
-            dialogService.ShowMsgBox(MessageBoxType.Question, title, message, showCloseButton, closeCommand, enterCommand, [btnYes, btnNo], showToggleButton, callback);
+            dialogService.ShowMsgBox(MessageBoxType.Question, title, message, showCloseButton, closeCommand, enterCommand, [btnCancel, btnOk], showToggleButton, callback);
         }
 
         #endregion
