@@ -59,12 +59,12 @@ namespace dalviNo.Models.ScreenSharing
             {
                 //get the Stylus Device
                 var inputManagerType = typeof(InputManager);
-                var fi = inputManagerType.InvokeMember("StylusLogic",
+                var stylusLogic = inputManagerType.InvokeMember("StylusLogic",
                     BindingFlags.NonPublic | BindingFlags.Instance |
                     BindingFlags.GetProperty, null, InputManager.Current, null);
-                if (fi != null)
+                if (stylusLogic != null)
                 {
-                    var stylusLogicType = fi.GetType();
+                    var stylusLogicType = stylusLogic.GetType();
 
                     //call Tablet Device Remove in a Loop
                     while (devices.Count > 0)
@@ -72,7 +72,7 @@ namespace dalviNo.Models.ScreenSharing
                         stylusLogicType.InvokeMember("OnTabletRemoved",
                             BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.NonPublic,
                             null,
-                            fi, new object[] { (uint)0 }
+                            stylusLogic, new object[] { (uint)0 }
                         );
                     }
 
