@@ -75,11 +75,11 @@ namespace dalviNo.Models.ScreenSharing
         {
             var locFunctionName = $"{nameof(Touchback)}.{nameof(StartListeners)}";
             //Collect all network interfaces
-            foreach (var networkInterface in NetworkHelper.GetNetworkInterfaceAddresses(null))
+            foreach (var interfaceAddress in NetworkHelper.GetNetworkInterfaceAddresses(null))
             {
                 try
                 {
-                    var locListener = new TcpListener(networkInterface, PUSHBACK_PORT);
+                    var locListener = new TcpListener(interfaceAddress, PUSHBACK_PORT);
                     locListener.Start();
                     locListener.BeginAcceptSocket(AcceptCallback, locListener);
                     m_logger.Info($"{locFunctionName}: Listening started on {locListener.LocalEndpoint}");
@@ -87,7 +87,7 @@ namespace dalviNo.Models.ScreenSharing
                 }
                 catch (Exception ex)
                 {
-                    m_logger.Error(ex, $"{locFunctionName}: Unable to initialize and start listening on {networkInterface}");
+                    m_logger.Error(ex, $"{locFunctionName}: Unable to initialize and start listening on {interfaceAddress}");
                 }
             }
 
