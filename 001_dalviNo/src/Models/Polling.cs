@@ -19,11 +19,11 @@ namespace dalviNo.Models
         private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
 
         private readonly string m_logSource;
-        private readonly Action m_fct;
+        private readonly Action m_startFct;
         private readonly Action m_cleanupFct;
         private readonly Device m_device;
-        private readonly ICommand m_okResultAction;
-        private readonly Action m_NoErrNoOkResultAction;
+        private readonly ICommand m_resultCommand;
+        private readonly Action m_updateFct;
         private readonly TimeSpan m_interval;
         private readonly int m_maxCycles;
         private readonly object m_lockObj = new object();
@@ -33,21 +33,21 @@ namespace dalviNo.Models
         private SynchronousTimer m_timer;
         private int m_cycles;
 
-        /// <param name="m_fct">The owner's start function (it calls Start), called when the system resumes</param>
-        /// <param name="m_cleanupFct">The owner's stop function, called when the polling ends by itself or the system suspends</param>
-        /// <param name="m_okResultAction">Executed with the CommResults the polling ended with; may be null</param>
-        /// <param name="m_NoErrNoOkResultAction">The update function run on every cycle</param>
-        public Polling(string m_logSource, Action m_fct, Action m_cleanupFct, Device m_device, ICommand m_okResultAction,
-                       Action m_NoErrNoOkResultAction, TimeSpan m_interval, int m_maxCycles = 0)
+        /// <param name="startFct">The owner's start function (it calls Start), called when the system resumes</param>
+        /// <param name="cleanupFct">The owner's stop function, called when the polling ends by itself or the system suspends</param>
+        /// <param name="resultCommand">Executed with the CommResults the polling ended with; may be null</param>
+        /// <param name="updateFct">The update function run on every cycle</param>
+        public Polling(string logSource, Action startFct, Action cleanupFct, Device device, ICommand resultCommand,
+                       Action updateFct, TimeSpan interval, int maxCycles = 0)
         {
-            this.m_logSource = m_logSource;
-            this.m_fct = m_fct;
-            this.m_cleanupFct = m_cleanupFct;
-            this.m_device = m_device;
-            this.m_okResultAction = m_okResultAction;
-            this.m_NoErrNoOkResultAction = m_NoErrNoOkResultAction;
-            this.m_interval = m_interval;
-            this.m_maxCycles = m_maxCycles;
+            this.m_logSource = logSource;
+            this.m_startFct = startFct;
+            this.m_cleanupFct = cleanupFct;
+            this.m_device = device;
+            this.m_resultCommand = resultCommand;
+            this.m_updateFct = updateFct;
+            this.m_interval = interval;
+            this.m_maxCycles = maxCycles;
             m_powerModeMonitoringService = (System.Windows.Application.Current as Prism.Unity.PrismApplication)?.Container?.Resolve(typeof(IPowerModeMonitoringService)) as IPowerModeMonitoringService;
         }
 
@@ -105,7 +105,7 @@ namespace dalviNo.Models
             {
                 m_restartOnResume = false;
                 m_powerModeMonitoringService.Detach(this);
-                m_fct?.Invoke();
+                m_startFct?.Invoke();
             }
         }
 
@@ -113,7 +113,7 @@ namespace dalviNo.Models
         {
             try
             {
-                m_NoErrNoOkResultAction?.Invoke();
+                m_updateFct?.Invoke();
             }
             catch (Exception ex)
             {
@@ -132,9 +132,9 @@ namespace dalviNo.Models
         {
             Stop();
             m_cleanupFct?.Invoke();
-            if (m_okResultAction != null && m_okResultAction.CanExecute(result))
+            if (m_resultCommand != null && m_resultCommand.CanExecute(result))
             {
-                m_okResultAction.Execute(result);
+                m_resultCommand.Execute(result);
             }
         }
     }

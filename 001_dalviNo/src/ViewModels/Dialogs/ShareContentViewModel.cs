@@ -232,14 +232,14 @@ namespace dalviNo.ViewModels.Dialogs
             );
             
             //Start polling
-            m_polling = new Polling(m_logSource:             nameof(ShareContentViewModel)
-                                   ,m_fct:                   StartScreenSharePolling
-                                   ,m_cleanupFct:            StopScreenSharePolling
-                                   ,m_device:                Device
-                                   ,m_okResultAction:        new DelegateCommand<object>(commResult => CloseDialog((CommResults)commResult))
-                                   ,m_NoErrNoOkResultAction: UpdateScreenShareWindowState
-                                   ,m_interval:              TimeSpan.FromMilliseconds(500)
-                                   ,m_maxCycles:             0   //Endless
+            m_polling = new Polling(logSource:               nameof(ShareContentViewModel)
+                                   ,startFct:                StartScreenSharePolling
+                                   ,cleanupFct:              StopScreenSharePolling
+                                   ,device:                  Device
+                                   ,resultCommand:           new DelegateCommand<object>(commResult => CloseDialog((CommResults)commResult))
+                                   ,updateFct:               UpdateScreenShareWindowState
+                                   ,interval:                TimeSpan.FromMilliseconds(500)
+                                   ,maxCycles:               0   //Endless
                                   );
             // Polling starts only after EnterCommand and m_polling are assigned, because the first
             // poll may run the shortcut that executes EnterCommand.
