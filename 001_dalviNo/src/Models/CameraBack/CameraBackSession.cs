@@ -118,27 +118,26 @@ namespace dalviNo.Models.CameraBack
         private void SyncWebcamsNoLock()
         {
             var locFunctionName = "CameraBackSession.SyncWebcamsNoLock";
-            var oldAnnouncements = m_sink.AvailableStreams;
             var newAnnouncements = m_sink.AvailableStreams.FindAll(announcement => announcement.SourceType == StreamAnnouncement.StreamSourceType.WEBCAM);
 
             List<WebcamSession> removedSessions = new List<WebcamSession>();
             List<StreamAnnouncement> newStreams = new List<StreamAnnouncement>();
 
-            foreach(var oldAnnouncement in m_webcamSessions)
+            foreach(var sessionEntry in m_webcamSessions)
             {
-                var newStream = newAnnouncements.Find(announcement => announcement.Id == oldAnnouncement.Key);
+                var newStream = newAnnouncements.Find(announcement => announcement.Id == sessionEntry.Key);
                 if(newStream == null)
                 {
-                    removedSessions.Add(oldAnnouncement.Value);
+                    removedSessions.Add(sessionEntry.Value);
                     continue;
                 }
 
                 // A label change counts as a new stream: the old session is closed and a fresh one
                 // opened with the same id.
-                if(!oldAnnouncement.Value.Announcement.Label.Equals(newStream.Label))
+                if(!sessionEntry.Value.Announcement.Label.Equals(newStream.Label))
                 {
-                    m_logger.Debug($"{locFunctionName}: {oldAnnouncement.Value.Announcement.Label} -> {newStream.Label}");
-                    removedSessions.Add(oldAnnouncement.Value);
+                    m_logger.Debug($"{locFunctionName}: {sessionEntry.Value.Announcement.Label} -> {newStream.Label}");
+                    removedSessions.Add(sessionEntry.Value);
                     newStreams.Add(newStream);
                 }
             }
@@ -177,7 +176,6 @@ namespace dalviNo.Models.CameraBack
         /// </summary>
         private void SyncRoomDisplayNoLock()
         {
-            var oldAnnouncements = m_sink.AvailableStreams;
             var newAnnouncements = m_sink.AvailableStreams.FindAll(announcement => announcement.SourceType == StreamAnnouncement.StreamSourceType.HDMI);
 
             List<StreamRendererAgent> removedRenderers = new List<StreamRendererAgent>();
@@ -185,8 +183,8 @@ namespace dalviNo.Models.CameraBack
 
             foreach (var streamId in m_streamRenderers.Keys)
             {
-                var newStream = newAnnouncements.Any(announcement => announcement.Id == streamId);
-                if (newStream == false)
+                var isStillAnnounced = newAnnouncements.Any(announcement => announcement.Id == streamId);
+                if (isStillAnnounced == false)
                 {
                     removedRenderers.Add(m_streamRenderers[streamId]);
                 }
