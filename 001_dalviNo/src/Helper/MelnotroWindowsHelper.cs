@@ -172,10 +172,10 @@ namespace dalviNo.Helper
             // meaningful.
             float ratio = melnotroWindowWidth / (float)melnotroWindowHeight;
 
-            ushort? size = (ushort?)height;
-            ushort? width = (ushort?)(height * ratio);
+            ushort? imageHeight = (ushort?)height;
+            ushort? imageWidth = (ushort?)(height * ratio);
 
-            return new Point(width!.Value, size!.Value);
+            return new Point(imageWidth!.Value, imageHeight!.Value);
         }
         
         /// <summary>
