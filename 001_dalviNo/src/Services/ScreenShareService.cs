@@ -197,7 +197,7 @@ namespace dalviNo.Services
 			m_eventAggregator = eventAggregator;
 			m_screenRecorderFactory = screenRecorderFactory;
 
-			m_eventAggregator.GetEvent<CameraBackEvent>().Subscribe(RoomDisplay);
+			m_eventAggregator.GetEvent<CameraBackEvent>().Subscribe(OnCameraBackEvent);
 
 			if (Settings.Default.ScreenShareAutoDisplayName)
 			{
@@ -297,10 +297,10 @@ namespace dalviNo.Services
 			var teamsProcesses = GetTeamsProcesses();
 			NativeMethods.EnumWindows(new NativeMethods.EnumWindowsProc(delegate (IntPtr hwnd, IntPtr param)
 			{
-				WindowSource skippedWindow = new WindowSource(hwnd);
-				if (skippedWindow.Initialized && CheckIfWindowIsValidSource(hwnd, teamsProcesses, true))
+				WindowSource windowSource = new WindowSource(hwnd);
+				if (windowSource.Initialized && CheckIfWindowIsValidSource(hwnd, teamsProcesses, true))
 				{
-					result.Add(skippedWindow);
+					result.Add(windowSource);
 				}
 				return true;
 			}), IntPtr.Zero);
@@ -385,25 +385,25 @@ namespace dalviNo.Services
 				}
 			}
 
-			var t = IntPtr.Zero;
-			var h = NativeMethods.GetAncestor(hwnd, NativeMethods.ANCESTOR_FLAGS.ROOTOWNER);
+			var visitedHwnd = IntPtr.Zero;
+			var popupHwnd = NativeMethods.GetAncestor(hwnd, NativeMethods.ANCESTOR_FLAGS.ROOTOWNER);
 
-			if (h != hwnd)
+			if (popupHwnd != hwnd)
 			{
 				// Walks from the root owner through each last active popup until one is visible or
 				// the chain stops changing; the window is only listed if that walk ends on itself,
 				// so owned dialogs and popups are not offered as separate sources.
-				while (h != t)
+				while (popupHwnd != visitedHwnd)
 				{
-					t = h;
-					h = NativeMethods.GetLastActivePopup(t);
-					if (NativeMethods.IsWindowVisible(h)) { break; }
+					visitedHwnd = popupHwnd;
+					popupHwnd = NativeMethods.GetLastActivePopup(visitedHwnd);
+					if (NativeMethods.IsWindowVisible(popupHwnd)) { break; }
 				}
 
-				// Reached only for owned windows; t is the last window visited by the walk, and
+				// Reached only for owned windows; visitedHwnd is the last window visited by the walk, and
 				// anything other than hwnd means a different window stands in for this one in the
 				// task list.
-				if (t != hwnd)
+				if (visitedHwnd != hwnd)
 				{
 					return false;
 				}
@@ -658,7 +658,7 @@ namespace dalviNo.Services
 
 				if (pwMode == VCastPasswordMode.PIN)
 				{
-					commResults = dev.Commands.GetRemotePassword(dev, out var pwCorrect);
+					commResults = dev.Commands.GetRemotePassword(dev, out var loginRequired);
 					if (commResults != CommResults.OK)
 					{
 						return ScreenShareResult.ConnectionError;
@@ -673,7 +673,7 @@ namespace dalviNo.Services
 					// A wrong PIN, or a login level below User, opens the login dialog; the result
 					// is taken from its callback, which must have run by the time the dialog
 					// returns.
-					if (!pwCorrect
+					if (!loginRequired
 						|| (loginLevel != AccessLevel.User && loginLevel != AccessLevel.Admin))
 					{
 						hasValidPIN = false;
@@ -715,36 +715,36 @@ namespace dalviNo.Services
 			string locFunctionName = $"{nameof(ScreenShareService)}.{nameof(ConnectToDevice)}({ip}:{port})";
 
 			var endPoint = new IPEndPoint(ip, port);
-			var tcpClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
+			var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
 			{
 				NoDelay = true
 			};
 
 			// The connect is cancelled after the RallaRenConnectionTimeout setting; both a timeout
 			// and a refused connection end in the check below and return null.
-			Task ctaskConnect = tcpClient.ConnectAsync(endPoint, new CancellationTokenSource(Settings.Default.RallaRenConnectionTimeout).Token).AsTask();
+			Task connectTask = socket.ConnectAsync(endPoint, new CancellationTokenSource(Settings.Default.RallaRenConnectionTimeout).Token).AsTask();
 			try
 			{
-				if (!ctaskConnect.IsCompleted)
-					ctaskConnect.Wait();
+				if (!connectTask.IsCompleted)
+					connectTask.Wait();
 			}
 			catch (AggregateException)
 			{
 				// Timeout and connection failures are evaluated below
 			}
 
-			if (ctaskConnect.IsCanceled || !tcpClient.Connected)
+			if (connectTask.IsCanceled || !socket.Connected)
 			{
-				tcpClient.Close();
+				socket.Close();
 				m_logger.Error(locFunctionName + ": Error while trying to connect to device (Connection Timeout)");
 				return null;
 			}
 
 			// Get used local port 0->65,535 (from IPv4-end point)
 			// Ephemeral ports are from 49,152 to 65,535.
-			m_logger.Info($"{locFunctionName}: Successfully connected from {((IPEndPoint)(tcpClient.LocalEndPoint)).Address}:{((IPEndPoint)(tcpClient.LocalEndPoint)).Port}");
+			m_logger.Info($"{locFunctionName}: Successfully connected from {((IPEndPoint)(socket.LocalEndPoint)).Address}:{((IPEndPoint)(socket.LocalEndPoint)).Port}");
 			// The stream owns the socket, so disposing the stream also closes the connection.
-			var stream = new NetworkStream(tcpClient, true);
+			var stream = new NetworkStream(socket, true);
 
 			return stream;
 		}
@@ -1041,8 +1041,8 @@ namespace dalviNo.Services
 				}
 
 				// sends an i-Frame when the new source "starts up"
-				int arg = recorder.IsPaused ? 100 : 0;
-				if (!recorder.SetSource(newSource, arg))
+				int startupDelay = recorder.IsPaused ? 100 : 0;
+				if (!recorder.SetSource(newSource, startupDelay))
 				{
 					return false;
 				}
@@ -1127,19 +1127,19 @@ namespace dalviNo.Services
 		public void DisconnectAndCleanup(bool isForStream2 = false)
 		{
 			m_pauseAutomaticStartStream2 = false;
-			bool anyVirtualvScreenSource = false;
+			bool anyVirtualScreenSource = false;
 			if (isForStream2)
 			{
-				anyVirtualvScreenSource = IsRecorder2Initialized && SourceStream2 is VirtualScreenSource;
+				anyVirtualScreenSource = IsRecorder2Initialized && SourceStream2 is VirtualScreenSource;
 				DisconnectAndCleanupStream2();
 			}
 			else
 			{
-				anyVirtualvScreenSource = (IsRecorderInitialized && Source is VirtualScreenSource)
+				anyVirtualScreenSource = (IsRecorderInitialized && Source is VirtualScreenSource)
 					|| (IsRecorder2Initialized && SourceStream2 is VirtualScreenSource);
 				DisconnectAndCleanupStream1();
 			}
-			if (anyVirtualvScreenSource)
+			if (anyVirtualScreenSource)
 			{
 				m_screenRecorderFactory.UpdateEncodersForScreens();
 			}
@@ -1302,7 +1302,7 @@ namespace dalviNo.Services
 
 					const string locFunctionName = $"{nameof(ScreenShareService)}.{nameof(UpdateSharedTeamsContentInfo)}";
 
-					bool isAnyMachineActive = false;
+					bool showSelectSharedContentDialog = false;
 
 					// Prepare the shared content recorder if not yet initialized
 					if (!IsRecorder2Initialized
@@ -1395,7 +1395,7 @@ namespace dalviNo.Services
 									if (!IsRunningStream2 && !m_selectSharedContentCanceled && !m_pauseAutomaticStartStream2)
 									{
 										m_logger.Info($"{locFunctionName}: Detected multiple shared content candidates ({sharedContentCandidates.Count}) -> Show 'Share Content' dialog for user to select the correct one");
-										isAnyMachineActive = true;
+										showSelectSharedContentDialog = true;
 									}
 								}
 							}
@@ -1413,12 +1413,12 @@ namespace dalviNo.Services
 							// not shown after a detection failure.
 							if (!m_isRoomDisplayVisible)
 							{
-								isAnyMachineActive = true;
+								showSelectSharedContentDialog = true;
 							}
 						}
 					}
 
-					if (isAnyMachineActive)
+					if (showSelectSharedContentDialog)
 					{
 						// sharedContentCandidates is always assigned by the out parameter, so this
 						// is safe to read even when detection failed; an empty list means the
@@ -1556,33 +1556,33 @@ namespace dalviNo.Services
 							}
 
 							// (3) Detect admin windows (fallback when borderWindow doesn't exist if requester is also admin!)
-							goOn = NativeMethods.EnumWindows(new NativeMethods.EnumWindowsProc(delegate (IntPtr hwnd1, IntPtr param1)
+							goOn = NativeMethods.EnumWindows(new NativeMethods.EnumWindowsProc(delegate (IntPtr adminHwnd, IntPtr param1)
 							{
 								// Canidate must be admin window!
 								try
 								{
-									if (CheckIfWindowIsValidSource(hwnd1, teamsProcesses))
+									if (CheckIfWindowIsValidSource(adminHwnd, teamsProcesses))
 									{
 										// (2) Below (Search with topmost window order) is not supported => No help when admin highlight border is used (hiding any admin window below borderWindow).
 
 										// Check that sharable window is as large as next admin window (ShareContent highlight)
-										if (!NativeMethods.GetWindowRect(hwnd1, out var windowRect1))
+										if (!NativeMethods.GetWindowRect(adminHwnd, out var adminRect))
 										{
-											m_logger.Error($"{locFunctionName}(Admin): Failed to get window ({hwnd1}) rectangle");
+											m_logger.Error($"{locFunctionName}(Admin): Failed to get window ({adminHwnd}) rectangle");
 											return false;
 										}
-										if (HasApproxSamePosition(windowRect, windowRect1))
+										if (HasApproxSamePosition(windowRect, adminRect))
 										{
 											// Check that window is an admin window
-											if (NativeMethods.GetWindowThreadProcessId(hwnd1, out int windowPid) == 0)
+											if (NativeMethods.GetWindowThreadProcessId(adminHwnd, out int windowPid) == 0)
 											{
-												m_logger.Error($"{locFunctionName}(Admin): Failed to get process ID for window ({hwnd1})");
+												m_logger.Error($"{locFunctionName}(Admin): Failed to get process ID for window ({adminHwnd})");
 												return false;
 											}
 											if (IsAdminGroupMember(windowPid))
 											{
 												// Admin window found!
-												WindowSource adminSourceWindow = new WindowSource(hwnd1);
+												WindowSource adminSourceWindow = new WindowSource(adminHwnd);
 												if (adminSourceWindow.Initialized)
 												{
 													// Add valid admin windows
@@ -1806,7 +1806,7 @@ namespace dalviNo.Services
 			}
 		}
 
-		private void	RoomDisplay	(CameraBackResult cameraBackEventArg)
+		private void	OnCameraBackEvent	(CameraBackResult cameraBackEventArg)
 		{
 			switch (cameraBackEventArg)
 			{
