@@ -744,9 +744,7 @@ namespace dalviNo.Services
 			// Ephemeral ports are from 49,152 to 65,535.
 			m_logger.Info($"{locFunctionName}: Successfully connected from {((IPEndPoint)(socket.LocalEndPoint)).Address}:{((IPEndPoint)(socket.LocalEndPoint)).Port}");
 			// The stream owns the socket, so disposing the stream also closes the connection.
-			var stream = new NetworkStream(socket, true);
-
-			return stream;
+			return new NetworkStream(socket, true);
 		}
 
 		public ScreenShareResult Start(ICaptureSource source, bool isForStream2 = false)
@@ -833,9 +831,8 @@ namespace dalviNo.Services
 			FileStream rawFileWriter = null;
 			if (Settings.Default.ScreenShareWriteToFile)
 			{
-				string appDataFolder = App.AppDataPath;
 				// --- FOR TEST PURPOSES -------
-				rawFileWriter = File.Create(Path.Combine(appDataFolder, $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_stream{(isForStream2 ? "2" : string.Empty)}-dump.mkv"));
+				rawFileWriter = File.Create(Path.Combine(App.AppDataPath, $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_stream{(isForStream2 ? "2" : string.Empty)}-dump.mkv"));
 			}
 
 			// The recorder must be connected before its source is set; a failed switch drops the
@@ -1746,8 +1743,7 @@ namespace dalviNo.Services
 		private static List<Process> GetTeamsProcesses()
 		{
 			// Get all running "ms-teams" processes. This will detect "User" and "Admin"-Teams instances
-			var processes = Process.GetProcessesByName(MS_TEAMS_PROCESS_NAME).ToList();
-			return processes;
+			return Process.GetProcessesByName(MS_TEAMS_PROCESS_NAME).ToList();
 		}
 		#endregion
 
