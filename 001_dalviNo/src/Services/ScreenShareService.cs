@@ -360,7 +360,7 @@ namespace dalviNo.Services
 			if (hwnd == IntPtr.Zero || !NativeMethods.IsWindowVisible(hwnd))
 				return false;
 
-			// Prevent self capturing (#17583)
+			// Prevent self capturing
 			NativeMethods.GetWindowThreadProcessId(hwnd, out int processId);
 			// The app's own windows are excluded only when hideVAppWindows is true; shared-content
 			// detection passes false for the window below a border.
