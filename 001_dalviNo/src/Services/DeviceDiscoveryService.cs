@@ -225,7 +225,7 @@ namespace dalviNo.Services
             List<Device> locDiscoveredDevices = new List<Device>();
             List<Device> locDiscoveredWVBTDevices = new List<Device>();
             List<Device> locDiscoveredNetworkDevices = new List<Device>();
-            List<Device> locNotDiscoveredDevicesTmp = new List<Device>();
+            List<Device> locDirectProbeDevices = new List<Device>();
 
             var locNetworkInterfaceAddresses = NetworkHelper.GetNetworkInterfaceAddresses();
             // With no local interface addresses the lists stay empty. An empty list is still
@@ -279,10 +279,10 @@ namespace dalviNo.Services
                                                 select dev.Address;
                     // These queries are deferred and re-evaluated on every Contains. They are
                     // cheap only while the discovered lists are small.
-                    var locDevicesOnlyDiscoveredByBT = from btDev in locDiscoveredWVBTDevs
+                    var locAddressesOnlyDiscoveredByBT = from btDev in locDiscoveredWVBTDevs
                                                        where !locKnownNTAddresses.Contains(btDev.Address) && !locKnownMDNSAddresses.Contains(btDev.Address)
                                                        select btDev.Address;
-                    addressesToDiscover.AddRange(locDevicesOnlyDiscoveredByBT);
+                    addressesToDiscover.AddRange(locAddressesOnlyDiscoveredByBT);
 
                     //favorite devices
                     var locKnownFavAddressesToDiscover = (from favDev in m_deviceListService.FavoriteDevices
@@ -349,16 +349,16 @@ namespace dalviNo.Services
                         // Devices found by this second probe are held apart. They are not passed
                         // to the connection check, and they are added back only after devices with
                         // failures have been removed.
-                        locNotDiscoveredDevicesTmp = m_ntDiscovery.DiscoverDevices(addressesToDiscover);
+                        locDirectProbeDevices = m_ntDiscovery.DiscoverDevices(addressesToDiscover);
                         if (LoggingSettings.Default.LogDeviceListUpdate)
                         {
-                            m_logger.Debug($"{locMethodName}: Discovered {locNotDiscoveredDevicesTmp.Count} device{(locNotDiscoveredDevicesTmp.Count > 1 ? "s" : String.Empty)} (RallaRen commands)");
+                            m_logger.Debug($"{locMethodName}: Discovered {locDirectProbeDevices.Count} device{(locDirectProbeDevices.Count > 1 ? "s" : String.Empty)} (RallaRen commands)");
                         }
                         if (ExitUpdateTimerElapsed("after discovering unknown IP addresses (RallaRen commands)")) { return; }
 
                         // An established connection from the previous cycle is carried over, so
                         // the new Device object does not reconnect.
-                        foreach (Device locNewDev in locNotDiscoveredDevicesTmp)
+                        foreach (Device locNewDev in locDirectProbeDevices)
                         {
                             Device locOldDev = m_prevFoundDevices.FirstOrDefault(dev => dev.Address.Equals(locNewDev.Address));
                             if ((locOldDev != null) && locOldDev.Connection.Connected)
@@ -374,7 +374,7 @@ namespace dalviNo.Services
                     locDiscoveredDevices.AddRange(locNewlyDiscoveredP2PDevices);
 
                     //add known WV/BT devices (or devices that are no longer detected by BT)
-                    locDiscoveredDevices.AddRange(FindBufferedDevices(locNetworkInterfaceAddresses, [.. locDiscoveredDevices, .. locNotDiscoveredDevicesTmp]));
+                    locDiscoveredDevices.AddRange(FindBufferedDevices(locNetworkInterfaceAddresses, [.. locDiscoveredDevices, .. locDirectProbeDevices]));
 
                     //remove duplicates
                     locDiscoveredDevices = locDiscoveredDevices.Distinct().ToList<Device>();
@@ -405,7 +405,7 @@ namespace dalviNo.Services
 
                 // The second-probe devices join after the failure removal, so they skip the
                 // connection check in this cycle.
-                locDiscoveredDevices.AddRange(locNotDiscoveredDevicesTmp);
+                locDiscoveredDevices.AddRange(locDirectProbeDevices);
 
                 locDiscoveredDevices = locDiscoveredDevices.Distinct().ToList();
 
