@@ -58,7 +58,7 @@ namespace dalviNo.Models.CameraBack
             m_bytesPerFrame = dataFormat.BytesPerContainer * dataFormat.NumChannels;
             m_state = RoomAudioTypes.KSSTATE.KSSTATE_STOP;
 
-            var commonAddres = m_ioControls.GetCommonDataAddress();
+            var commonAddress = m_ioControls.GetCommonDataAddress();
 
             // Address of DevicePos inside the shared block, worked out once here so each report
             // can write just that field.
@@ -67,7 +67,7 @@ namespace dalviNo.Models.CameraBack
 
             var devicePosRelOffset = hostOffset + devicePosOffset;
 
-            m_devicePositionAddress = commonAddres + devicePosRelOffset;
+            m_devicePositionAddress = commonAddress + devicePosRelOffset;
             m_dataFormat = dataFormat;
 
             m_ioControls.SetDataFormat(m_dataFormat);
@@ -91,8 +91,8 @@ namespace dalviNo.Models.CameraBack
             {
                 // Each interval delivers half of the ring buffer. Example: 960 buffer frames at 8
                 // bytes per frame ask for 480 frames, 3840 bytes.
-                var PcmwritablebytesInterval = commonData.Drv.SI.BufferFrames / 2;
-                var pcmData = m_buffer.ReadBytes(PcmwritablebytesInterval * m_bytesPerFrame);
+                var framesPerInterval = commonData.Drv.SI.BufferFrames / 2;
+                var pcmData = m_buffer.ReadBytes(framesPerInterval * m_bytesPerFrame);
 
                 WriteToRingBuffer(commonData, pcmData);
 
