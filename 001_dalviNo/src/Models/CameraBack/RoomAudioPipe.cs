@@ -184,9 +184,7 @@ namespace dalviNo.Models.CameraBack
                 return null;
             }
 
-            var fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(driverFile);
-
-            return fileVersionInfo;
+            return System.Diagnostics.FileVersionInfo.GetVersionInfo(driverFile);
         }
 
         private static string FindDriverInterfacePath(Guid productGuid)
