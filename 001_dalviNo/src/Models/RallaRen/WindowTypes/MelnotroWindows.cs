@@ -85,15 +85,15 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                 Array.Copy(data, bufferBaseIndex, buffer, 0, windowInfoLength);
 
                 IWindowTypeInfo windowTypeInfo = null;
-                // Only windowTypeInfo2 is parsed before it is stored. A successful parse moves it
+                // Only infoToParse is parsed before it is stored. A successful parse moves it
                 // into windowTypeInfo.
-                IWindowTypeInfo windowTypeInfo2 = null;
+                IWindowTypeInfo infoToParse = null;
                 switch (windowType)
                 {
                     case WindowType.Visualizer:
                     case WindowType.HDMI:
                         {
-                            windowTypeInfo2 = new VisualizerAndHDMIWindowTypeInfo();
+                            infoToParse = new VisualizerAndHDMIWindowTypeInfo();
                             break;
                         }
                     case WindowType.Browser:
@@ -107,7 +107,7 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                     case WindowType.Office365Teams:
                     case WindowType.Office365Whiteboard:
                     {
-                        windowTypeInfo2 = new BrowserWindowTypeInfo();
+                        infoToParse = new BrowserWindowTypeInfo();
                         break;
                     }
                     case WindowType.Miracast:
@@ -116,30 +116,30 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                     case WindowType.VMatrixPullStreamFromStation:
                     case WindowType.VMatrixGroupworkStream:
                     {
-                        windowTypeInfo2 = new StreamWindowTypeInfo();
+                        infoToParse = new StreamWindowTypeInfo();
                         break;
                     }
                     case WindowType.Video:
                     case WindowType.Audio:
                     {
-                        windowTypeInfo2 = new AudioVideoWindowTypeInfo();
+                        infoToParse = new AudioVideoWindowTypeInfo();
                         break;
                     }
                     case WindowType.Image:
                     {
-                        windowTypeInfo2 = new ImageWindowTypeInfo();
+                        infoToParse = new ImageWindowTypeInfo();
                         break;
                     }
                     case WindowType.PDF:
                     {
-                        windowTypeInfo2 = new PDFWindowTypeInfo();
+                        infoToParse = new PDFWindowTypeInfo();
                         break;
                     }
                     case WindowType.OfficePPTOrPPTX:
                     case WindowType.OfficeDOCOrDOCXOrTXT:
                     case WindowType.OfficeXLSOrXLSX:
                     {
-                        windowTypeInfo2 = new OfficeWindowTypeInfo();
+                        infoToParse = new OfficeWindowTypeInfo();
                         break;
                     }
                     case WindowType.Whiteboard:
@@ -152,37 +152,37 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                         }
                         else
                         {
-                            windowTypeInfo2 = new BrowserWindowTypeInfo();
+                            infoToParse = new BrowserWindowTypeInfo();
                         }
                         break;
                     }
                     case WindowType.Webcam:
                     {
-                        windowTypeInfo2 = new WebcamWindowTypeInfo();
+                        infoToParse = new WebcamWindowTypeInfo();
                         break;
                     }
                     case WindowType.StreamInput:
                     {
-                        windowTypeInfo2 = new StreamInputWindowTypeInfo();
+                        infoToParse = new StreamInputWindowTypeInfo();
                         break;
                     }
                     case WindowType.ZoomWebconference:
                     {
                         // The long header selects browser decoding for Zoom. The short header
                         // keeps the Zoom-specific decoder.
-                        windowTypeInfo2 = hasWindowRestrictedInfo ? new BrowserWindowTypeInfo() : new ZoomWebconferenceWindowTypeInfo();
+                        infoToParse = hasWindowRestrictedInfo ? new BrowserWindowTypeInfo() : new ZoomWebconferenceWindowTypeInfo();
                         break;
                     }
                 }
-                if (windowTypeInfo2 != null)
+                if (infoToParse != null)
                 {
                     // hasWindowRestrictedInfo is passed as the isWindows3 flag, which changes how
                     // the browser tail is read.
-                    if (windowTypeInfo2.Parse(buffer, windowType, hasWindowRestrictedInfo) == false)
+                    if (infoToParse.Parse(buffer, windowType, hasWindowRestrictedInfo) == false)
                     {
                         return false;
                     }
-                    windowTypeInfo = windowTypeInfo2;
+                    windowTypeInfo = infoToParse;
                 }
                 Windows.Add(new MelnotroWindow(idx, windowType, isFullscreen, x, y, width, height, isMuted, volume, isAuxOnSecondOutput, isTransparentWindowForRecording, isSharedOverWebRTC, isRestricted, windowTypeInfo));
                 // Advances past the info bytes to the next slot's length byte.
