@@ -121,7 +121,7 @@ namespace dalviNo.Models.RallaRen
                 Array.Copy(data, windowTypeInfoOffset, windowTypeInfoData, 0, windowTypeInfoLength);
 
                 IWindowTypeInfo windowTypeInfo = null;                
-                IWindowTypeInfo wti = null;
+                IWindowTypeInfo infoToParse = null;
                 IWindowFactory factory;
 
                 switch (windowType)
@@ -129,7 +129,7 @@ namespace dalviNo.Models.RallaRen
                     case WindowType.Visualizer:
                     case WindowType.HDMI:
                         factory = MelnotroWindowFactory<VisualizerAndHDMIWindowTypeInfo>.Factory;
-                        wti = new VisualizerAndHDMIWindowTypeInfo();
+                        infoToParse = new VisualizerAndHDMIWindowTypeInfo();
                         break;
                     
                     case WindowType.Browser:
@@ -143,10 +143,10 @@ namespace dalviNo.Models.RallaRen
                     case WindowType.Office365Teams:
                     case WindowType.Office365Whiteboard:
                         factory = MelnotroWindowFactory<BrowserWindowTypeInfo>.Factory;
-                        wti = new BrowserWindowTypeInfo();
+                        infoToParse = new BrowserWindowTypeInfo();
                         break;
                     
-                    // Restricted windows carry no parsed detail; wti stays null and the window is
+                    // Restricted windows carry no parsed detail; infoToParse stays null and the window is
                     // created with a null info object.
                     case WindowType.Restricted:
                         factory = MelnotroWindowFactory<BrowserWindowTypeInfo>.Factory;
@@ -158,45 +158,45 @@ namespace dalviNo.Models.RallaRen
                     case WindowType.VMatrixPullStreamFromStation:
                     case WindowType.VMatrixGroupworkStream:
                         factory = MelnotroWindowFactory<StreamWindowTypeInfo>.Factory;
-                        wti = new StreamWindowTypeInfo();
+                        infoToParse = new StreamWindowTypeInfo();
                         break;
                     
                     case WindowType.Video:
                     case WindowType.Audio:
                         factory = MelnotroWindowFactory<AudioVideoWindowTypeInfo>.Factory;
-                        wti = new AudioVideoWindowTypeInfo();
+                        infoToParse = new AudioVideoWindowTypeInfo();
                         break;
 
                     case WindowType.Image:
                         factory = MelnotroWindowFactory<ImageWindowTypeInfo>.Factory;
-                        wti = new ImageWindowTypeInfo();
+                        infoToParse = new ImageWindowTypeInfo();
                         break;
 
                     case WindowType.PDF:
                         factory = MelnotroWindowFactory<PDFWindowTypeInfo>.Factory;
-                        wti = new PDFWindowTypeInfo();
+                        infoToParse = new PDFWindowTypeInfo();
                         break;
 
                     case WindowType.OfficePPTOrPPTX:
                     case WindowType.OfficeDOCOrDOCXOrTXT:
                     case WindowType.OfficeXLSOrXLSX:
                         factory = MelnotroWindowFactory<OfficeWindowTypeInfo>.Factory;
-                        wti = new OfficeWindowTypeInfo();
+                        infoToParse = new OfficeWindowTypeInfo();
                         break;
 
                     case WindowType.Whiteboard:
                         factory = MelnotroWindowFactory<WhiteboardWindowTypeInfo>.Factory;
-                        wti = new WhiteboardWindowTypeInfo();
+                        infoToParse = new WhiteboardWindowTypeInfo();
                         break;
 
                     case WindowType.Webcam:
                         factory = MelnotroWindowFactory<WebcamWindowTypeInfo>.Factory;
-                        wti = new WebcamWindowTypeInfo();
+                        infoToParse = new WebcamWindowTypeInfo();
                         break;
                     
                     case WindowType.StreamInput:
                         factory = MelnotroWindowFactory<StreamInputWindowTypeInfo>.Factory;
-                        wti = new StreamInputWindowTypeInfo();
+                        infoToParse = new StreamInputWindowTypeInfo();
                         break;
 
                     case WindowType.ZoomWebconference:
@@ -205,13 +205,13 @@ namespace dalviNo.Models.RallaRen
                         if (!isWindows3) 
                         {
                             factory = MelnotroWindowFactory<ZoomWebconferenceWindowTypeInfo>.Factory;
-                            wti = new ZoomWebconferenceWindowTypeInfo();
+                            infoToParse = new ZoomWebconferenceWindowTypeInfo();
                             break;
                         }
                         else 
                         {
                             factory = MelnotroWindowFactory<BrowserWindowTypeInfo>.Factory;
-                            wti = new BrowserWindowTypeInfo();
+                            infoToParse = new BrowserWindowTypeInfo();
                         }
                         break;
 
@@ -223,13 +223,13 @@ namespace dalviNo.Models.RallaRen
 
                 // A failing detail parse aborts the whole message, even though earlier windows
                 // were already added.
-                if (wti != null) 
+                if (infoToParse != null) 
                 {
-                    if (!wti.Parse(windowTypeInfoData, windowType, isWindows3))
+                    if (!infoToParse.Parse(windowTypeInfoData, windowType, isWindows3))
                     {
                         return false;
                     }
-                    windowTypeInfo = wti;
+                    windowTypeInfo = infoToParse;
                 }
 
                 // Create window object
