@@ -73,25 +73,25 @@ class VirtualScreenSource : BindableBase, ICaptureSource
     // this virtual screen. I.e. when OS did not yet map it to a physical screen
     BitmapImage CreateScreenshot()
     {
-        Bitmap monitor;
+        Bitmap image;
 
         if (PhysicalScreen != null)
         {
-            monitor = new Bitmap(PhysicalScreen.Bounds.Width, PhysicalScreen.Bounds.Height);
+            image = new Bitmap(PhysicalScreen.Bounds.Width, PhysicalScreen.Bounds.Height);
         }
         else
         {
-            monitor = new Bitmap(1920, 1080);
+            image = new Bitmap(1920, 1080);
         }
 
-        Rectangle rect = new Rectangle(0, 0, monitor.Width, monitor.Height);
-        Graphics gfx = Graphics.FromImage(monitor);
+        Rectangle rect = new Rectangle(0, 0, image.Width, image.Height);
+        Graphics gfx = Graphics.FromImage(image);
 
         if (PhysicalScreen != null)
         {
             // Copies the live desktop region of the mapped screen into the bitmap, so the preview
             // shows what is on that screen.
-            gfx.CopyFromScreen(PhysicalScreen.Bounds.Left, PhysicalScreen.Bounds.Top, 0, 0, monitor.Size);
+            gfx.CopyFromScreen(PhysicalScreen.Bounds.Left, PhysicalScreen.Bounds.Top, 0, 0, image.Size);
         }
 
         var format = new StringFormat()
@@ -102,7 +102,7 @@ class VirtualScreenSource : BindableBase, ICaptureSource
 
         // The number is half the screen height, e.g. 540 px on 1080 lines, so it stays readable
         // when scaled down to a thumbnail.
-        int firstEmSize = monitor.Height / 2;
+        int firstEmSize = image.Height / 2;
         var path = new GraphicsPath();
 
         if (PhysicalScreen != null)
@@ -111,9 +111,9 @@ class VirtualScreenSource : BindableBase, ICaptureSource
         }
         else
         {
-            gfx.FillRectangle(Brushes.White, 0, 0, monitor.Width, monitor.Height);
+            gfx.FillRectangle(Brushes.White, 0, 0, image.Width, image.Height);
             // The "+" uses the full height because the placeholder has no other content.
-            path.AddString("+", FontFamily.GenericSansSerif, 0, monitor.Height, rect, format);
+            path.AddString("+", FontFamily.GenericSansSerif, 0, image.Height, rect, format);
         }
 
         // A black outline with a half-transparent white fill keeps the glyph visible on both light
@@ -124,7 +124,7 @@ class VirtualScreenSource : BindableBase, ICaptureSource
         // The stream is disposed when the method returns; OnLoad decodes it fully during EndInit,
         // so the image does not depend on it afterwards.
         using var ms = new MemoryStream();
-        monitor.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+        image.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
         ms.Seek(0, SeekOrigin.Begin);
 
         var bitmap = new BitmapImage();
