@@ -204,11 +204,11 @@ public class WindowSource : BindableBase, ICaptureSource
         {
             image = new Bitmap(1920, 1080);
 
-            var gfx2 = Graphics.FromImage(image);
+            var fallbackGfx = Graphics.FromImage(image);
             
             // Create a rectangle that covers the entire image
             var rect = new Rectangle(0, 0, image.Width, image.Height);
-            gfx2.FillRectangle(System.Drawing.Brushes.White, rect);
+            fallbackGfx.FillRectangle(System.Drawing.Brushes.White, rect);
 
             var format = new StringFormat()
             {
@@ -218,7 +218,7 @@ public class WindowSource : BindableBase, ICaptureSource
 
             // The hint text is one tenth of the image height, which is 108.
             int firstEmSize = image.Height / 10;
-            gfx2.DrawString(Properties.Resources.dialog__share_content__preview_requires_admin_rights,
+            fallbackGfx.DrawString(Properties.Resources.dialog__share_content__preview_requires_admin_rights,
                 new Font(FontFamily.GenericSansSerif, firstEmSize), System.Drawing.Brushes.Black, rect, format);
         }
 
