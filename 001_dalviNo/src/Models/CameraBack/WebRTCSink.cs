@@ -110,12 +110,12 @@ namespace dalviNo.Models.CameraBack
                                 string prefix;
                                 // A webcam already known keeps its numbered prefix so its name
                                 // stays stable across announcements.
-                                StreamAnnouncement? oldAnnoucent = m_currentAvailableStreams.Find(x => x.Id == announcedStream.Id);
-                                if (oldAnnoucent != null)
+                                StreamAnnouncement? oldAnnouncement = m_currentAvailableStreams.Find(x => x.Id == announcedStream.Id);
+                                if (oldAnnouncement != null)
                                 {
                                     // The prefix is the device name, a space and a single digit,
                                     // hence the length plus two.
-                                    prefix = oldAnnoucent.Label.Substring(0, Resources.common__titles__video_device_name.Length + 2);
+                                    prefix = oldAnnouncement.Label.Substring(0, Resources.common__titles__video_device_name.Length + 2);
                                     announcedStream.Label = prefix + " " + announcedStream.Label;
                                 }
                                 else
@@ -220,7 +220,7 @@ namespace dalviNo.Models.CameraBack
         /// The receiver can restore the approximated bitrate with:
         ///   bitrate = mantissa << exponent;
         /// </remarks>
-        private static void BandwithToMantissaAndExponent(uint bitsPerSecond, ref uint mantissaRet, ref uint exponentRet)
+        private static void BandwidthToMantissaAndExponent(uint bitsPerSecond, ref uint mantissaRet, ref uint exponentRet)
         {
             // Halves until the value fits in 18 bits, dropping low bits. For example 1,000,000
             // becomes mantissa 250,000 with exponent 2, which restores to 1,000,000.
@@ -251,7 +251,7 @@ namespace dalviNo.Models.CameraBack
             rembFbMessage[15] = (byte)'B';
             int numSSRCs = 1;
             UInt32 mantissa = 0, exponent = 0;
-            BandwithToMantissaAndExponent(bitsPerSecond, ref mantissa, ref exponent);
+            BandwidthToMantissaAndExponent(bitsPerSecond, ref mantissa, ref exponent);
             // Packs a 6-bit exponent above the 18-bit mantissa into 24 bits written big-endian in
             // bytes 17 to 19.
             UInt32 mxe_mantissa = (exponent << 18) | mantissa;
