@@ -232,8 +232,8 @@ namespace dalviNo.Models.CameraBack
                 mantissa >>= 1;
                 ++exponent;
             }
-            mantissaRet = (uint)mantissa;
-            exponentRet = (uint)exponent;
+            mantissaRet = mantissa;
+            exponentRet = exponent;
         }
 
         /// <summary>
