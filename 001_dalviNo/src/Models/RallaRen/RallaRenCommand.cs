@@ -600,9 +600,9 @@ namespace dalviNo.Models.RallaRen
         /// Adding ERROR to the header's first byte sets its bit 7, which assumes the header does not already have it
         /// set; the reply keeps the same command.
         /// </summary>
-        public RallaRenCommand CreateErrorReply(byte ErrorCode)
+        public RallaRenCommand CreateErrorReply(byte errorCode)
         {
-            return new RallaRenCommand((ushort)(this.Header + (this.Is2ByteHeader ? (ERROR << 8) : ERROR)), this.Command, 0, ErrorCode);
+            return new RallaRenCommand((ushort)(this.Header + (this.Is2ByteHeader ? (ERROR << 8) : ERROR)), this.Command, 0, errorCode);
         }
 
         /// <summary>
