@@ -152,7 +152,7 @@ namespace dalviNo.Models.CameraBack
         /// Receives the user-mode address of the block shared with the driver; RoomAudioPipe reads
         /// and writes through it directly.
         /// </summary>
-        public struct GetCommandDataAddressResponse
+        public struct GetCommonDataAddressResponse
         {
             public IntPtr CommonDataAddress;
         }
@@ -260,7 +260,7 @@ namespace dalviNo.Models.CameraBack
                 ApiVer = ApiVersion
             };
 
-            var resp = GenericDriverRequest<GetCommonDataAddressReq, GetCommandDataAddressResponse>(IoCtl_Local_GetCommonDataAddress, reqStruct);
+            var resp = GenericDriverRequest<GetCommonDataAddressReq, GetCommonDataAddressResponse>(IoCtl_Local_GetCommonDataAddress, reqStruct);
 
             return resp.CommonDataAddress;
         }
