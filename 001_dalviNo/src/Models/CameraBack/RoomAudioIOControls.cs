@@ -173,8 +173,7 @@ namespace dalviNo.Models.CameraBack
             IntPtr memPtr = Marshal.AllocHGlobal(byteCount);
             try
             {
-                var res = func(memPtr);
-                return res;
+                return func(memPtr);
             }
             finally
             {
