@@ -98,12 +98,11 @@ namespace dalviNo.Models.Meetings
                     {
                         // The file name carries a millisecond timestamp, so repeated updates write
                         // separate files, e.g. "2024-01-02 03-04-05-006_Zoom_UpdateCookies.txt".
-                        string logFilePath = App.AppTmpPath;
-                        string logFileName = Path.Combine(logFilePath,
+                        string logFilePath = Path.Combine(App.AppTmpPath,
                                                           $"{string.Format("{0:yyyy-MM-dd HH-mm-ss-fff}", DateTime.Now)}_" +
                                                               $"{((this is ZoomCommunicator) ? "Zoom" : "Teams")}_" +
                                                               $"{nameof(UpdateCookies)}.txt");
-                        JsonHelper.SaveCookiesToFile(cookies.ToString(), logFileName, true);
+                        JsonHelper.SaveCookiesToFile(cookies.ToString(), logFilePath, true);
                     }
 
                     SaveCookies(cookies, expirationDate);
