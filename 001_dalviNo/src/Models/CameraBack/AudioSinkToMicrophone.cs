@@ -13,7 +13,7 @@ namespace dalviNo.Models.CameraBack
         /// <summary>
         /// Private; instances come only from Create.
         /// </summary>
-        AudioSinkToMicrophone(RoomAudioPipe virtualMirophone) => m_virtualMicrophone = virtualMirophone;
+        AudioSinkToMicrophone(RoomAudioPipe virtualMicrophone) => m_virtualMicrophone = virtualMicrophone;
         /// <summary>
         /// Wraps a room audio pipe opened on the fixed pipeline id, which must match the one
         /// checked in IsDriverInstalled.

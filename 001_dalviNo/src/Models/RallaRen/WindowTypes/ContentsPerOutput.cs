@@ -67,7 +67,7 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                     // Geometry values are 16-bit big-endian. RefWidth and RefHeight give the frame
                     // that x, y, width and height refer to.
                     ushort refWidth = (ushort)((data[contentsBaseIndex + 12] << 8) + (data[contentsBaseIndex + 13]));
-                    ushort refHeigth = (ushort)((data[contentsBaseIndex + 14] << 8) + (data[contentsBaseIndex + 15]));
+                    ushort refHeight = (ushort)((data[contentsBaseIndex + 14] << 8) + (data[contentsBaseIndex + 15]));
                     ushort x = (ushort)((data[contentsBaseIndex + 16] << 8) + (data[contentsBaseIndex + 17]));
                     ushort y = (ushort)((data[contentsBaseIndex + 18] << 8) + (data[contentsBaseIndex + 19]));
                     ushort width = (ushort)((data[contentsBaseIndex + 20] << 8) + (data[contentsBaseIndex + 21]));
@@ -183,7 +183,7 @@ namespace dalviNo.Models.RallaRen.WindowTypes
                             return false;
                         }
                     }
-                    Contents.Add(new MelnotroContent(contentType, windowType, appId, windowIdx, outputPort, refWidth, refHeigth, x, y, width, height, isMuted, volume, isRec, isSharedOverWebRTC, isFullscreen, isWindowRestricted, isAuxOnSecondOutput, windowTypeInfo));
+                    Contents.Add(new MelnotroContent(contentType, windowType, appId, windowIdx, outputPort, refWidth, refHeight, x, y, width, height, isMuted, volume, isRec, isSharedOverWebRTC, isFullscreen, isWindowRestricted, isAuxOnSecondOutput, windowTypeInfo));
                     // Moves to the next record. This must land exactly on data.Length for the loop
                     // to end.
                     idx = bufferBaseIndex + windowInfoLength;

@@ -34,14 +34,14 @@ namespace dalviNo.Models.RallaRen.WindowTypes
         /// <summary>
         /// Adds the per-output fields to the common window state held in the base class.
         /// </summary>
-        public MelnotroContent(byte contentType, WindowType windowType, byte[] appId, byte windowIdx, MelnotroOutput outputPort, ushort refWidth, ushort refHeigth, ushort x, ushort y, ushort width, ushort height, bool isMuted, byte volume, bool isRec, bool isSharedOverWebRTC, bool isFullscreen, bool isWindowRestricted, bool isAuxOnSecondOutput, IWindowTypeInfo windowTypeInfo) : base(windowType, x, y, width, height, isMuted, volume, isSharedOverWebRTC, isFullscreen, isAuxOnSecondOutput, windowTypeInfo)
+        public MelnotroContent(byte contentType, WindowType windowType, byte[] appId, byte windowIdx, MelnotroOutput outputPort, ushort refWidth, ushort refHeight, ushort x, ushort y, ushort width, ushort height, bool isMuted, byte volume, bool isRec, bool isSharedOverWebRTC, bool isFullscreen, bool isWindowRestricted, bool isAuxOnSecondOutput, IWindowTypeInfo windowTypeInfo) : base(windowType, x, y, width, height, isMuted, volume, isSharedOverWebRTC, isFullscreen, isAuxOnSecondOutput, windowTypeInfo)
         {
             ContentType = contentType;
             AppId = appId;
             WindowIdx = windowIdx;
             OutputPort = outputPort;
             RefWidth = refWidth;
-            RefHeight = refHeigth;
+            RefHeight = refHeight;
             IsRec = isRec;
             IsWindowRestricted = isWindowRestricted;
         }
