@@ -175,9 +175,9 @@ namespace dalviNo.Models.Communication
 
         private void UpdateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            string LBDESC = $"{nameof(DeviceDiscoveryService)}.{nameof(UpdateTimer_Elapsed)}";
+            string locFunctionName = $"{nameof(DeviceDiscoveryService)}.{nameof(UpdateTimer_Elapsed)}";
             if (Properties.Settings.Default.LogDeviceListUpdate)
-                m_logger.Debug($"{LBDESC}: Started");
+                m_logger.Debug($"{locFunctionName}: Started");
 
             var locStopWatch = new Stopwatch();
             locStopWatch.Start();
@@ -202,15 +202,15 @@ namespace dalviNo.Models.Communication
                 var locMDDevs = m_mDNSDiscovery.DiscoveredDevices;
                 var locBTDevs = m_btDiscovery.DetectedDevices;
                 
-                LBDESC += $"({locBTDevs.Count}/{locDiscoveredNTDevs.Count}/{locMDDevs.Count})";
+                locFunctionName += $"({locBTDevs.Count}/{locDiscoveredNTDevs.Count}/{locMDDevs.Count})";
                 if (Properties.Settings.Default.LogDeviceListUpdate)
                 {
                     foreach (var locBTDev in locBTDevs)
-                        m_logger.Debug($"{LBDESC}(BT) {locBTDev}");
+                        m_logger.Debug($"{locFunctionName}(BT) {locBTDev}");
                     foreach (var locNTDev in locDiscoveredNTDevs)
-                        m_logger.Debug($"{LBDESC}(NT) {locNTDev.Address,15} {locNTDev.Description}");
+                        m_logger.Debug($"{locFunctionName}(NT) {locNTDev.Address,15} {locNTDev.Description}");
                     foreach (var locMDDev in locMDDevs)
-                        m_logger.Debug($"{LBDESC}(MD) {locMDDev.Address,15} {locMDDev.Description}");
+                        m_logger.Debug($"{locFunctionName}(MD) {locMDDev.Address,15} {locMDDev.Description}");
                 }
                 foreach (var locMDDev in locMDDevs)
                 {
@@ -245,12 +245,12 @@ namespace dalviNo.Models.Communication
                     if (locUnknownIPAddresses.Count > 0)
                     {
                         if (Properties.Settings.Default.LogDeviceListUpdate)
-                            m_logger.Debug($"{LBDESC}: Discover {locUnknownIPAddresses.Count} devices");
+                            m_logger.Debug($"{locFunctionName}: Discover {locUnknownIPAddresses.Count} devices");
 
                         locNewDevs = m_ntDiscovery.DiscoverDevices(locUnknownIPAddresses);
 
                         if (Properties.Settings.Default.LogDeviceListUpdate)
-                            m_logger.Debug($"{LBDESC}: Discovered {locNewDevs.Count} devices");
+                            m_logger.Debug($"{locFunctionName}: Discovered {locNewDevs.Count} devices");
                     }
 
                     if (ExitUpdateTimerElapsed("after discovering unknown IP addresses"))
@@ -294,7 +294,7 @@ namespace dalviNo.Models.Communication
                                     locDetectedDevices.Add(locNewDev2);
                                 }
                                 else if (Properties.Settings.Default.LogDeviceListUpdate)
-                                    m_logger.Debug($"{LBDESC}(NF,BT): {locWVBTDev}");
+                                    m_logger.Debug($"{locFunctionName}(NF,BT): {locWVBTDev}");
                             }
                         }
                     }
@@ -356,22 +356,22 @@ namespace dalviNo.Models.Communication
 
                 if (Properties.Settings.Default.LogDeviceListUpdate)
                 {
-                    m_logger.Debug($"{LBDESC}(DL,BT) {locDevsWithBTDL.Count} devices");
+                    m_logger.Debug($"{locFunctionName}(DL,BT) {locDevsWithBTDL.Count} devices");
                     foreach (var locDev in locDevsWithBTDL)
                     {
                         if (string.IsNullOrEmpty(locDev.BTDeviceDiscoveryLog))
-                            m_logger.Debug($"{LBDESC}(DL,BT) {locDev.Address,15}{(locDev.PowerState == 0 ? $" {locDev.PowerState}" : string.Empty)}{(locDev.FilteredDistance.HasValue ? $" {locDev.FilteredDistance,5:F2}m" : string.Empty)} {locDev.Description}");
+                            m_logger.Debug($"{locFunctionName}(DL,BT) {locDev.Address,15}{(locDev.PowerState == 0 ? $" {locDev.PowerState}" : string.Empty)}{(locDev.FilteredDistance.HasValue ? $" {locDev.FilteredDistance,5:F2}m" : string.Empty)} {locDev.Description}");
                         else
-                            m_logger.Debug($"{LBDESC}(DL,BT) {locDev.Address,15} {locDev.BTDeviceDiscoveryLog.Replace(Environment.NewLine, " ")}{(locDev.PowerState == 0 ? $" {locDev.PowerState}" : string.Empty)} {locDev.Description}");
+                            m_logger.Debug($"{locFunctionName}(DL,BT) {locDev.Address,15} {locDev.BTDeviceDiscoveryLog.Replace(Environment.NewLine, " ")}{(locDev.PowerState == 0 ? $" {locDev.PowerState}" : string.Empty)} {locDev.Description}");
                     }
 
-                    m_logger.Debug($"{LBDESC}(DL,NT) {locDevsWithNTDL.Count} devices");
+                    m_logger.Debug($"{locFunctionName}(DL,NT) {locDevsWithNTDL.Count} devices");
                     foreach (var locDev in locDevsWithNTDL)
-                        m_logger.Debug($"{LBDESC}(DL,NT) {locDev.Address,15}{(locDev.PowerState == 0 ? $" {locDev.PowerState}" : string.Empty)} {locDev.Description}");
+                        m_logger.Debug($"{locFunctionName}(DL,NT) {locDev.Address,15}{(locDev.PowerState == 0 ? $" {locDev.PowerState}" : string.Empty)} {locDev.Description}");
                 }
             }
             else
-                LBDESC += "(No interfaces found)";
+                locFunctionName += "(No interfaces found)";
 
             if (ExitUpdateTimerElapsed("before updating device list"))
                 return;
@@ -399,7 +399,7 @@ namespace dalviNo.Models.Communication
                     {
                         locNextIntervalInMs = NO_DEVS_FOUND_UPDATE_INTERVAL;
                         if (Properties.Settings.Default.LogDeviceListUpdate)
-                            m_logger.Debug($"{LBDESC}: Next start in {locNextIntervalInMs}ms");
+                            m_logger.Debug($"{locFunctionName}: Next start in {locNextIntervalInMs}ms");
                     }
                     else
                     {
@@ -411,14 +411,14 @@ namespace dalviNo.Models.Communication
                         if (locNextIntervalInMs < 5000)
                         {
                             if (Properties.Settings.Default.LogDeviceListUpdate)
-                                m_logger.Debug($"{LBDESC}: Next start in 5000ms ({locNextIntervalInMs}ms was too small)");
+                                m_logger.Debug($"{locFunctionName}: Next start in 5000ms ({locNextIntervalInMs}ms was too small)");
 
                             locNextIntervalInMs = 5000;
                         }
                         else
                         {
                             if (Properties.Settings.Default.LogDeviceListUpdate)
-                                m_logger.Debug($"{LBDESC}: Next start in {locNextIntervalInMs}ms");
+                                m_logger.Debug($"{locFunctionName}: Next start in {locNextIntervalInMs}ms");
                         }
                     }
                     m_updateTimer.Interval = locNextIntervalInMs;
@@ -427,10 +427,10 @@ namespace dalviNo.Models.Communication
                 }
             }
             else if (Properties.Settings.Default.LogDeviceListUpdate)
-                m_logger.Debug($"{LBDESC}: Next start not initiated ({Status})");
+                m_logger.Debug($"{locFunctionName}: Next start not initiated ({Status})");
 
             if (Properties.Settings.Default.LogDeviceListUpdate)
-                m_logger.Debug($"{LBDESC}: Finished");
+                m_logger.Debug($"{locFunctionName}: Finished");
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace dalviNo.Models.Communication
         /// </summary>
         private List<Device> FindBufferedDevices(Collection<IPAddress> networkInterfaceAddresses, List<Device> detectedDevices)
         {
-            var locBESC = $"{nameof(DeviceDiscoveryService)}.{nameof(FindBufferedDevices)}";
+            var locFunctionName = $"{nameof(DeviceDiscoveryService)}.{nameof(FindBufferedDevices)}";
             var locBufferedDevs = new List<Device>();
 
             var locBTBufferTime = new TimeSpan(0, 0, Properties.Settings.Default.DeviceListBTBufferTime);
@@ -486,7 +486,7 @@ namespace dalviNo.Models.Communication
                                 {
                                     locBufferedDevs.Add(locOldDev);
                                     if (Properties.Settings.Default.LogDeviceListUpdate)
-                                        m_logger.Debug($"{locBESC}: Added BT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
+                                        m_logger.Debug($"{locFunctionName}: Added BT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
                                 }
                                 else
                                 {
@@ -496,10 +496,10 @@ namespace dalviNo.Models.Communication
                                         UpdateDeviceWithWVBTDevice(locOldDev, null);
                                         locBufferedDevs.Add(locOldDev);
                                         if (Properties.Settings.Default.LogDeviceListUpdate)
-                                            m_logger.Debug($"{locBESC}: Added BT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}) as NT, last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
+                                            m_logger.Debug($"{locFunctionName}: Added BT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}) as NT, last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
                                     }
                                     else if (Properties.Settings.Default.LogDeviceListUpdate)
-                                        m_logger.Debug($"{locBESC}: Removed BT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
+                                        m_logger.Debug($"{locFunctionName}: Removed BT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
                                 }
                             }
                             else
@@ -509,14 +509,14 @@ namespace dalviNo.Models.Communication
                                 {
                                     locBufferedDevs.Add(locOldDev);
                                     if (Properties.Settings.Default.LogDeviceListUpdate)
-                                        m_logger.Debug($"{locBESC}: Added NT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
+                                        m_logger.Debug($"{locFunctionName}: Added NT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
                                 }
                                 else if (Properties.Settings.Default.LogDeviceListUpdate)
-                                    m_logger.Debug($"{locBESC}: Removed NT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
+                                    m_logger.Debug($"{locFunctionName}: Removed NT {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), last seen {locSinceLastSeen.TotalSeconds,6:F3}s ago");
                             }
                         }
                         else if (Properties.Settings.Default.LogDeviceListUpdate)
-                            m_logger.Debug($"{locBESC}: Removed {(locOldDev.FilteredDistance.HasValue ? "BT" : "NT")} {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), interface {locOldDev.InterfaceAddress} gone");
+                            m_logger.Debug($"{locFunctionName}: Removed {(locOldDev.FilteredDistance.HasValue ? "BT" : "NT")} {locOldDev.Description} ({locOldDev.SerialNumber}, {locOldDev.Address}), interface {locOldDev.InterfaceAddress} gone");
                     }
                 }
             }
@@ -531,11 +531,11 @@ namespace dalviNo.Models.Communication
         /// </summary>
         private List<Device> GetDevicesWithCommIssues(List<Device> devs)
         {
-            var locBESC = $"{nameof(DeviceDiscoveryService)}.{nameof(GetDevicesWithCommIssues)}";
+            var locFunctionName = $"{nameof(DeviceDiscoveryService)}.{nameof(GetDevicesWithCommIssues)}";
             var locDevsWithCommIssue = new List<Device>();
 
             if (Properties.Settings.Default.LogDeviceListUpdate)
-                m_logger.Debug(locBESC + ": Started");
+                m_logger.Debug(locFunctionName + ": Started");
 
             if (devs.Count > 0)
             {
@@ -557,7 +557,7 @@ namespace dalviNo.Models.Communication
                             {
                                 locDevsWithCommIssue.Add(locDev);
                                 if (Properties.Settings.Default.LogDeviceListUpdate)
-                                    m_logger.Debug($"{locBESC}({(locTask.Result.FilteredDistance.HasValue ? "BT" : "NT")}): {locTask.Result.Address,15} {locTask.Result.Description}");
+                                    m_logger.Debug($"{locFunctionName}({(locTask.Result.FilteredDistance.HasValue ? "BT" : "NT")}): {locTask.Result.Address,15} {locTask.Result.Description}");
                             }
                         }
                     }
@@ -565,7 +565,7 @@ namespace dalviNo.Models.Communication
             }
 
             if (Properties.Settings.Default.LogDeviceListUpdate)
-                m_logger.Debug(locBESC + ": Finished");
+                m_logger.Debug(locFunctionName + ": Finished");
 
             return locDevsWithCommIssue;
         }
