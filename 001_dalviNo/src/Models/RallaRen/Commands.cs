@@ -491,7 +491,7 @@ namespace dalviNo.Models.RallaRen
             param[i++] = (byte)(parameter.Length & 0xff);
             if (parameter.Length > 0)
             {
-                Array.Copy(parameter, 0, param, i, (int)parameter.Length);
+                Array.Copy(parameter, 0, param, i, parameter.Length);
                 i += parameter.Length;
             }
 

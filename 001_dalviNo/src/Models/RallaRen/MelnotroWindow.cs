@@ -85,7 +85,7 @@ namespace dalviNo.Models.RallaRen
         /// Exposes the typed detail through the shared interface so callers can read it without
         /// knowing T; it may be null when no detail was parsed.
         /// </summary>
-        public IWindowTypeInfo AbstractWindowTypeInfo { get => (IWindowTypeInfo)WindowTypeInfo; }
+        public IWindowTypeInfo AbstractWindowTypeInfo { get => WindowTypeInfo; }
 
         public T WindowTypeInfo { get; }
 
