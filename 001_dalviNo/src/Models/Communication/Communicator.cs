@@ -1605,8 +1605,7 @@ namespace dalviNo.Models.Communication
             {
                 m_logger.Error(ex, $"{locFuncName}: Failed to get HTTP response -> Use local system time");
             }
-            DateTimeOffset offset = DateTimeOffset.Now;
-            return offset.ToUnixTimeSeconds();
+            return DateTimeOffset.Now.ToUnixTimeSeconds();
         }
 
         /// <summary>
