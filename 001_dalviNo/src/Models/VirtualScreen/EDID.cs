@@ -63,7 +63,7 @@ public class EDID
         m_data[24] = 0x0E;
         Array.Copy(m_sRGBChromaticity, 0, m_data, 25, m_sRGBChromaticity.Length);
         // No established timings (bytes 35 to 37); the 8 standard timings are unused (01 01)
-        for (int i = 38; i < 54; i++)
+        for (int i = 38; i < FIRST_DESCRIPTOR_OFFSET; i++)
         {
             m_data[i] = 0x01;
         }
