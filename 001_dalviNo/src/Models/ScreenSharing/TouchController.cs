@@ -253,7 +253,7 @@ namespace dalviNo.Models.ScreenSharing
                     for (var i = 0; i < locContactsArray.Length; i++)
                     {
                         //Pointer is cancelled and sends an "up" message
-                        locContactsArray[i].pointerInfo.pointerFlags = (NativeMethods.POINTER_FLAGS)(0x00000400 | 0x00040000);
+                        locContactsArray[i].pointerInfo.pointerFlags = (NativeMethods.POINTER_FLAGS)0x00000400 | NativeMethods.POINTER_FLAGS.UP;
                     }
 
                     locSuccess = InjectTouch(locContactsArray, ref lastError);
