@@ -34,7 +34,7 @@ namespace dalviNo.Models.ScreenSharing
         private PositionConverter m_positionConverter;
         private Point m_prevTouchPosition;
         private ICaptureSource m_captureSource;
-        private IntPtr m_hwnd = (IntPtr)0x00000000;
+        private IntPtr m_hwnd = IntPtr.Zero;
 
         private int m_lastMouseX;
         private int m_lastMouseY;
