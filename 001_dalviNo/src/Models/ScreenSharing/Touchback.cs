@@ -14,7 +14,7 @@ namespace dalviNo.Models.ScreenSharing
 {
     internal class Touchback
     {
-        // NOTE: bug 6856 - repeated listen breaks mechanism of pinging and touch emulation!, don't change this port for now.
+        // NOTE: repeated listen breaks mechanism of pinging and touch emulation!, don't change this port for now.
         private const int PUSHBACK_PORT = 0xC6EA;
 
         private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
@@ -424,8 +424,8 @@ namespace dalviNo.Models.ScreenSharing
                                         && Math.Abs(locRealXY.X - m_lastMouseDown_X) < 20
                                         && Math.Abs(locRealXY.Y - m_lastMouseDown_Y) < 20)
                                     {
-                                        //[STUDIO-4272] Avoid map to left click into double click under Marec 2 it touch XY position very quickly (in ms) is not allow in most applications
-                                        //[STUDIO-4430][STUDIO-4597] Avoid micro movement during normal click map it into double click. It only accept small movement.
+                                        //Avoid map to left click into double click under Marec 2 it touch XY position very quickly (in ms) is not allow in most applications
+                                        //Avoid micro movement during normal click map it into double click. It only accept small movement.
                                         locRealXY.X = m_lastMouseDown_X;
                                         locRealXY.Y = m_lastMouseDown_Y;
                                     }
