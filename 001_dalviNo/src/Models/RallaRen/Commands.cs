@@ -1522,9 +1522,9 @@ namespace dalviNo.Models.RallaRen
                 byte[] nameBytes = Encoding.UTF8.GetBytes(displayName);
                 // The display name is limited to 63 UTF-8 bytes. It is truncated through the
                 // helper so the cut follows the UTF-8 byte limit.
-                if (nameBytes.Length > 63)
+                if (nameBytes.Length > FormatHelper.MAX_DISPLAY_NAME_LENGTH)
                 {
-                    string truncatedName = FormatHelper.TruncateToUTF8ByteLimit(displayName, 63);
+                    string truncatedName = FormatHelper.TruncateToUTF8ByteLimit(displayName, FormatHelper.MAX_DISPLAY_NAME_LENGTH);
                     nameBytes = Encoding.UTF8.GetBytes(truncatedName);
                 }
 
