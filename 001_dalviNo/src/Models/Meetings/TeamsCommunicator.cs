@@ -311,7 +311,7 @@ namespace dalviNo.Models.Meetings
 						new("endDateTime", to.ToString("u").Replace(" ", "T")),
 						new("$orderBy", "start/dateTime"),
 						new("$filter", "isCancelled eq false"),
-						new("$top", $"{10}"),
+						new("$top", $"{MAX_EVENTS_TOP_COUNT}"),
 					];
 					// Pages of 10 events are fetched, with skip growing by 10 each time. At most
 					// 100 pages are read, so no more than 1000 events are examined per call.
@@ -499,14 +499,14 @@ namespace dalviNo.Models.Meetings
 											break;
 										}
 										// Last page reached?
-										else if (meetingCount < 10)
+										else if (meetingCount < MAX_EVENTS_TOP_COUNT)
 										{
 											m_logger.Info($"{locFunctionName}: No more meetings");
 											break;
 										}
 
 										// Next page
-										skip += 10;
+										skip += MAX_EVENTS_TOP_COUNT;
 										// The per-page counter restarts so that the next page's
 										// size can be compared with 10.
 										meetingCount = 0;
