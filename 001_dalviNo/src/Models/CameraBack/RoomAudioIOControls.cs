@@ -152,7 +152,7 @@ namespace dalviNo.Models.CameraBack
         /// Receives the user-mode address of the block shared with the driver; RoomAudioPipe reads
         /// and writes through it directly.
         /// </summary>
-        public struct GetCommandDataAddressResponse
+        public struct GetCommonDataAddressResponse
         {
             public IntPtr CommonDataAddress;
         }
@@ -173,8 +173,7 @@ namespace dalviNo.Models.CameraBack
             IntPtr memPtr = Marshal.AllocHGlobal(byteCount);
             try
             {
-                var res = func(memPtr);
-                return res;
+                return func(memPtr);
             }
             finally
             {
@@ -260,7 +259,7 @@ namespace dalviNo.Models.CameraBack
                 ApiVer = ApiVersion
             };
 
-            var resp = GenericDriverRequest<GetCommonDataAddressReq, GetCommandDataAddressResponse>(IoCtl_Local_GetCommonDataAddress, reqStruct);
+            var resp = GenericDriverRequest<GetCommonDataAddressReq, GetCommonDataAddressResponse>(IoCtl_Local_GetCommonDataAddress, reqStruct);
 
             return resp.CommonDataAddress;
         }

@@ -491,7 +491,7 @@ namespace dalviNo.Models.RallaRen
             param[i++] = (byte)(parameter.Length & 0xff);
             if (parameter.Length > 0)
             {
-                Array.Copy(parameter, 0, param, i, (int)parameter.Length);
+                Array.Copy(parameter, 0, param, i, parameter.Length);
                 i += parameter.Length;
             }
 
@@ -1522,9 +1522,9 @@ namespace dalviNo.Models.RallaRen
                 byte[] nameBytes = Encoding.UTF8.GetBytes(displayName);
                 // The display name is limited to 63 UTF-8 bytes. It is truncated through the
                 // helper so the cut follows the UTF-8 byte limit.
-                if (nameBytes.Length > 63)
+                if (nameBytes.Length > FormatHelper.MAX_DISPLAY_NAME_LENGTH)
                 {
-                    string truncatedName = FormatHelper.TruncateToUTF8ByteLimit(displayName, 63);
+                    string truncatedName = FormatHelper.TruncateToUTF8ByteLimit(displayName, FormatHelper.MAX_DISPLAY_NAME_LENGTH);
                     nameBytes = Encoding.UTF8.GetBytes(truncatedName);
                 }
 

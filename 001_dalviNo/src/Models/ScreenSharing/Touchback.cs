@@ -14,7 +14,7 @@ namespace dalviNo.Models.ScreenSharing
 {
     internal class Touchback
     {
-        // NOTE: bug 6856 - repeated listen breaks mechanism of pinging and touch emulation!, don't change this port for now.
+        // NOTE: repeated listen breaks mechanism of pinging and touch emulation!, don't change this port for now.
         private const int PUSHBACK_PORT = 0xC6EA;
 
         private static readonly NLog.Logger m_logger = NLog.LogManager.GetCurrentClassLogger();
@@ -34,7 +34,7 @@ namespace dalviNo.Models.ScreenSharing
         private PositionConverter m_positionConverter;
         private Point m_prevTouchPosition;
         private ICaptureSource m_captureSource;
-        private IntPtr m_hwnd = (IntPtr)0x00000000;
+        private IntPtr m_hwnd = IntPtr.Zero;
 
         private int m_lastMouseX;
         private int m_lastMouseY;
@@ -75,11 +75,11 @@ namespace dalviNo.Models.ScreenSharing
         {
             var locFunctionName = $"{nameof(Touchback)}.{nameof(StartListeners)}";
             //Collect all network interfaces
-            foreach (var networkInterface in NetworkHelper.GetNetworkInterfaceAddresses(null))
+            foreach (var interfaceAddress in NetworkHelper.GetNetworkInterfaceAddresses(null))
             {
                 try
                 {
-                    var locListener = new TcpListener(networkInterface, PUSHBACK_PORT);
+                    var locListener = new TcpListener(interfaceAddress, PUSHBACK_PORT);
                     locListener.Start();
                     locListener.BeginAcceptSocket(AcceptCallback, locListener);
                     m_logger.Info($"{locFunctionName}: Listening started on {locListener.LocalEndpoint}");
@@ -87,7 +87,7 @@ namespace dalviNo.Models.ScreenSharing
                 }
                 catch (Exception ex)
                 {
-                    m_logger.Error(ex, $"{locFunctionName}: Unable to initialize and start listening on {networkInterface}");
+                    m_logger.Error(ex, $"{locFunctionName}: Unable to initialize and start listening on {interfaceAddress}");
                 }
             }
 
@@ -424,8 +424,8 @@ namespace dalviNo.Models.ScreenSharing
                                         && Math.Abs(locRealXY.X - m_lastMouseDown_X) < 20
                                         && Math.Abs(locRealXY.Y - m_lastMouseDown_Y) < 20)
                                     {
-                                        //[STUDIO-4272] Avoid map to left click into double click under Marec 2 it touch XY position very quickly (in ms) is not allow in most applications
-                                        //[STUDIO-4430][STUDIO-4597] Avoid micro movement during normal click map it into double click. It only accept small movement.
+                                        //Avoid map to left click into double click under Marec 2 it touch XY position very quickly (in ms) is not allow in most applications
+                                        //Avoid micro movement during normal click map it into double click. It only accept small movement.
                                         locRealXY.X = m_lastMouseDown_X;
                                         locRealXY.Y = m_lastMouseDown_Y;
                                     }
