@@ -102,7 +102,7 @@ namespace DevCon
         const int DIGCF_PRESENT = 0x2;
         [DllImport("setupapi.dll", SetLastError = true)]
         private static extern IntPtr SetupDiGetClassDevs(
-            Guid ClassGuid,
+            ref Guid ClassGuid,
             IntPtr Enumerator,
             IntPtr hwndParent,
             int Flags
@@ -190,12 +190,13 @@ namespace DevCon
                     return false;
                 }
 
-                // Add the HardwareID to the Device's HardwareID property.
+                // Add the HardwareID to the Device's HardwareID property, a multi-string: the ID,
+                // its NUL and the NUL that ends the list (the marshaller adds the last).
                 if (!SetupDiSetDeviceRegistryProperty(devInfo,
                     devInfoData,
                     SPDRP_HARDWAREID,
-                    hwID,
-                    hwID.Length))
+                    hwID + "\0",
+                    hwID.Length + 2))
                 {
                     SetupDiDestroyDeviceInfoList(devInfo);
                     HandleWin32Error("SetupDiSetDeviceRegistryProperty");
@@ -291,7 +292,7 @@ namespace DevCon
                 }
 
                 // Get the list of currently installed devices of this particular class.
-                IntPtr devInfo = SetupDiGetClassDevs(ClassGUID,
+                IntPtr devInfo = SetupDiGetClassDevs(ref ClassGUID,
                     IntPtr.Zero,
                     IntPtr.Zero,
                     DIGCF_PRESENT);

@@ -1,8 +1,7 @@
 /*
  * Stand-in for Windows' device-installation host, setupapi.dll and newdev.dll, as far as
  * 004_DevCon calls them. build.sh compiles it with gcc into bin/libsetupapi.so; DevCon's App.config
- * maps both DLL names to it under Mono. The signatures are the ones DevCon declares (e.g.
- * SetupDiGetClassDevs takes the GUID by value).
+ * maps both DLL names to it under Mono. The signatures are the ones DevCon declares.
  *
  * The devices it registers are kept as lines of a plain text file (instance ID, class GUID,
  * hardware ID, driver INF; tab-separated, "-" for an empty field), named by the environment
@@ -236,7 +235,8 @@ BOOL SetupDiCreateDeviceInfo(Set *set, const char *DeviceName, const GUID *Class
     return ok();
 }
 
-/* Only the hardware ID is kept; DevCon passes it as a string of PropertyBufferSize characters. */
+/* Only the hardware ID is kept: the first string of the REG_MULTI_SZ in PropertyBuffer, whose
+   PropertyBufferSize bytes must end with the NULs of its last string and of the list. */
 BOOL SetupDiSetDeviceRegistryProperty(Set *set, const SP_DEVINFO_DATA *DeviceInfoData,
     DWORD Property, const char *PropertyBuffer, DWORD PropertyBufferSize)
 {
@@ -245,7 +245,10 @@ BOOL SetupDiSetDeviceRegistryProperty(Set *set, const SP_DEVINFO_DATA *DeviceInf
         return 0;
     if (Property != SPDRP_HARDWAREID)
         return fail(ERROR_INVALID_REG_PROPERTY);
-    snprintf(d->hwid, sizeof d->hwid, "%.*s", (int)PropertyBufferSize, PropertyBuffer ? PropertyBuffer : "");
+    if (!PropertyBuffer || PropertyBufferSize < 2 || PropertyBuffer[PropertyBufferSize - 1]
+        || PropertyBuffer[PropertyBufferSize - 2])
+        return fail(ERROR_INVALID_DATA);
+    snprintf(d->hwid, sizeof d->hwid, "%s", PropertyBuffer);
     return ok();
 }
 
@@ -310,15 +313,15 @@ BOOL SetupDiCallClassInstaller(DWORD InstallFunction, Set *set, const SP_DEVINFO
 }
 
 /* The set of stored devices of the class; all of them are present, so Flags changes nothing. */
-void *SetupDiGetClassDevs(GUID ClassGuid, const char *Enumerator, void *hwndParent, DWORD Flags)
+void *SetupDiGetClassDevs(const GUID *ClassGuid, const char *Enumerator, void *hwndParent, DWORD Flags)
 {
-    Set *set = SetupDiCreateDeviceInfoList(&ClassGuid, hwndParent);
+    Set *set = SetupDiCreateDeviceInfoList(ClassGuid, hwndParent);
     int n, i;
     if (set == INVALID_HANDLE_VALUE)
         return set;
     n = load(&set->dev);
     for (i = 0; i < n; i++)
-        if (!memcmp(&set->dev[i].cls, &ClassGuid, sizeof ClassGuid))
+        if (!memcmp(&set->dev[i].cls, ClassGuid, sizeof *ClassGuid))
             set->dev[set->n++] = set->dev[i];
     ok();
     return set;
