@@ -531,8 +531,8 @@ namespace dalviNo.Services
             if (Device.IsComposerMode)
             {
                 // In Composer mode, a Webconference app that is already running is left as it is
-                // when the meeting is not to be controlled. The method still returns true with
-                // NoError, so the caller goes on to wait for the meeting window.
+                // when the meeting is not to be controlled. The method then returns false with
+                // NoError, so the caller neither maximizes nor waits for a meeting window.
                 commResult = MelnotroWindowsHelper.IsWebconferenceAppRunning(Device, out bool result);
                 if (commResult != CommResults.NoError)
                     return false;
@@ -547,7 +547,7 @@ namespace dalviNo.Services
                 else
                 {
                     // app is already running, it is not allowed to start new. It has to be closed first
-                    return true;
+                    return false;
                 }
             }
             else
@@ -640,12 +640,15 @@ namespace dalviNo.Services
         private static string AppendNativeScreenShareFlag(string url, bool deviceSupportsNativeScreenShare)
         {
             // Only Google Meet links on devices without native screen share get wv_native=0. The
-            // flag is appended with "?", so a URL that already has a query string ends up with
-            // two. For example, an empty URL becomes "?wv_native=1".
+            // flag starts the query string, or is added to one the URL already has. An empty URL
+            // stays empty.
+            if (string.IsNullOrEmpty(url))
+                return url;
+            string separator = url.Contains('?') ? "&" : "?";
             if (url.Contains("meet.google.", StringComparison.CurrentCultureIgnoreCase) is false || deviceSupportsNativeScreenShare)
-                return url + "?wv_native=1";
+                return url + separator + "wv_native=1";
             else
-                return url + "?wv_native=0";
+                return url + separator + "wv_native=0";
         }
 
         #endregion

@@ -530,6 +530,7 @@ namespace dalviNo.Services
                 DataContext = m_toolBarViewModel,
                 Topmost = true
             };
+            m_toolBarView.Show();
         }
 
         /// <summary>
