@@ -935,7 +935,7 @@ public class ChangesViewModel : BindableBase
                 if (regUninstallItemKey is not null)
                 {
                     var productName = regUninstallItemKey.GetValue("DisplayName") as string;
-                    if (!string.IsNullOrEmpty(productName) && productName.Contains(appName))
+                    if (!string.IsNullOrEmpty(productName) && productName == appName)
                     {
                         // check if uninstall string contains a path to an exe file -> look for NSIS setup uninstaller
                         var regUninstallString = regUninstallItemKey.GetValue("UninstallString")?.ToString();
